@@ -1,0 +1,2 @@
+// Stand-in for the game.
+namespace Il2CppScheduleOne { }
