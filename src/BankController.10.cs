@@ -12,48 +12,6 @@ namespace DradeNor
     /// </summary>
     public partial class BankController : MonoBehaviour
     {
-        #region Fields
-
-        // Font cache
-        private static UnityEngine.Font _font;
-        // Account Detail Modal
-        private string _currentUser;
-        private GameObject _modalDim;
-        private GameObject _openAccountModal;
-        private GameObject _accountDetailModal;
-        private UnityEngine.UI.Text _accountDetailText;
-        private BankSubAccount _currentViewedAccount;
-        // Withdraw Modal
-        private GameObject _withdrawModal;
-        // Deposit Modal
-        private GameObject _depositModal;
-        private UnityEngine.UI.InputField _withdrawAmountInput;
-        // Goal Modal
-        private GameObject _goalModal;
-        private UnityEngine.UI.InputField _goalNameInput;
-        private UnityEngine.UI.InputField _goalAmountInput;
-        private UnityEngine.UI.Text _goalError;
-        private BankSubAccount _goalEditingAccount;  // Track which account we're setting goal for
-        private UnityEngine.UI.InputField _depositAmountInput;
-        private UnityEngine.UI.Toggle _withdrawToCash;
-        private UnityEngine.UI.Toggle _withdrawToCard;
-        private UnityEngine.UI.Toggle _depositFromCash;
-        private UnityEngine.UI.Toggle _depositFromCard;
-        private UnityEngine.UI.Text _withdrawError;
-        private UnityEngine.UI.Text _depositError;
-        private float _balanceRefreshTimer;
-        private float _withdrawnThisPeriod = 0f;  // Total withdrawn in current 10-min period
-        // Account Detail Tabs
-        private GameObject[] _accountDetailTabPages;
-        // Multiple account support
-        private List<BankSubAccount> _subAccounts;
-
-        // Withdrawal rate limiting for GameFunds
-        private DateTime _lastGameFundsWithdrawal = DateTime.MinValue;
-        public static bool NotifyLowBalance;
-
-        #endregion
-
         // ====================================================================
         // ACCOUNT DETAIL MODAL
         // ====================================================================

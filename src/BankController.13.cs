@@ -65,7 +65,6 @@ using ObjectArt = UnityEngine.Object;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Il2CppTMPro;
-using Le1;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.NPCs.Responses;
 using Il2CppScheduleOne.StationFramework;

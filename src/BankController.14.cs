@@ -15,50 +15,6 @@ namespace DradeNor
 {
     public partial class BankController : MonoBehaviour
     {
-        private static Font _font;
-        private string _currentUser;
-        private int _webApiUserId = 0;
-
-        private const float DRAG_THRESHOLD_TIME = 0.15f;
-
-        // ===== Chat App State =====
-        private GameObject _chatSettingsPage;
-        private InputField _chatInputField;
-        private Transform _chatMessageContainer;
-        private long _chatLastId = 0;
-        private float _chatRateLimitTimer = 0f;
-
-        // ===== Chat HUD Overlay State =====
-        private GameObject _chatHudCanvas;         // Always-on Screen Space - Overlay canvas
-        private GameObject _chatHudCard;           // The HUD card itself
-        private CanvasGroup _chatHudCanvasGroup;   // For fade animations
-        private Image _chatHudCardBg;
-        private Text _chatHudSourceBadge;
-        private Text _chatHudUsername;
-        private Text _chatHudMessage;
-        private Text _chatHudTimestamp;
-        private float _chatHudTimer = 0f;          // Countdown to hide
-        private float _chatHudSlideProgress = 0f;  // 0 = offscreen, 1 = fully visible
-        private bool _chatHudIsVisible = false;
-        private bool _chatHudIsAnimatingIn = false;
-        private bool _chatHudIsAnimatingOut = false;
-        private long _chatHudLastShownId = 0;      // Track which message ID is displayed
-        private const float CHAT_HUD_ANIM_DURATION = 0.4f; // seconds for slide-in/out
-
-        // HUD Positioning Mode State
-        private static BankController _chatHudPositioningController;
-        private static GameObject _chatHudPositioningOverlay;
-        private static float _chatHudOrigAnchorX;
-        private static float _chatHudOrigAnchorY;
-        private static float _chatHudOrigWidth;
-        private static float _chatHudOrigHeight;
-
-        // Chat settings
-        private ChatSettings _chatSettings;
-
-        // Background polling queue
-        private ConcurrentQueue<List<WebApiClient.ChatMessageData>> _pendingChatMessages;
-
         private static bool _chatHudIsPositioning;
 
         // ===== Chat Preferences Save/Load =====

@@ -195,8 +195,8 @@ namespace DradeNor
             // 1440/1080 = 1.33, whatever the width.
             scaler.matchWidthOrHeight = 1f;
             _canvasGO.AddComponent<GraphicRaycaster>();
-            _dimmer = DradeNor.UiBuilders.CreateDimmer(_canvasGO.transform);
-            var (window, content, urlText) = DradeNor.UiBuilders.CreateBrowserWindow(_dimmer.transform, _font, BaseUrl);
+            _dimmer = DradeNor.UI.UiBuilders.CreateDimmer(_canvasGO.transform);
+            var (window, content, urlText) = DradeNor.UI.UiBuilders.CreateBrowserWindow(_dimmer.transform, _font, BaseUrl);
             _urlText = urlText;
             SetupLogin(content);
             SetupRegister(content);

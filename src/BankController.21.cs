@@ -8,26 +8,6 @@ namespace DradeNor
 {
     public partial class BankController : MonoBehaviour
     {
-        private GameObject _modalDim;
-            private GameObject _storageVaultPage;
-            private GameObject _onlineVaultPage;
-            private Text _graffitiResolutionText;
-            private Text _graffitiPaintCapText;
-            private Text _graffitiStatusText;
-            private GameObject _graffitiGalleryContainer;
-            private string _selectedGraffitiImagePath;
-            private Text _graffitiGalleryEmptyText;
-            private RectTransform _graffitiContentRT;
-            private bool _graffitiToolkitEnabled;
-            private bool _graffitiOverrideResolution;
-            private bool _graffitiOverridePaintCap;
-            private bool _graffitiAllowAnywhere;
-            private System.Collections.Generic.List<GameObject> _graffitiThumbnails;
-            private bool _graffitiEnableMipmaps;
-    private bool _graffitiShowPlacementPreview;
-    private int _graffitiResolution;
-            private int _graffitiPaintCap;
-
             private static bool _graffitiToolkitEnabledGlobal;
         private static bool _graffitiOverrideResolutionGlobal;
         private static bool _graffitiOverridePaintCapGlobal;

@@ -317,7 +317,7 @@ namespace DradeNor
             SaveUserBankAccounts();
 
 
-            if (StorageVaultManager.UpgradeVault(upgradeType))
+            if (StorageVaultManager.UpgradeVault(upgradeType, null))
             {
 
                 // Logged only after UpgradeVault succeeds, so a failed attempt leaves no

@@ -10,38 +10,6 @@ namespace DradeNor
 {
     public partial class BankController : MonoBehaviour
     {
-        private bool _webApiAvailable;
-        private int _webApiUserId;
-
-        private GameObject _modalDim;
-        private GameObject _storageVaultPage;
-        private GameObject _onlineVaultPage;
-
-        private RectTransform _onlineVaultItemsContent;
-        private Text _onlineVaultStatusText;
-        private Text _onlineVaultSlotsText;
-        private Text _onlineVaultStackText;
-        private Text _onlineVaultSyncText;
-        private GameObject _onlineVaultUpgradeModal;
-        private bool _isRefreshingOnlineVault;
-        private GameObject _onlineVaultWithdrawModal;
-        private const float DRAG_THRESHOLD_TIME = 0.15f;
-        private GameObject _vaultWeightInfoModal;
-        private const float CHAT_HUD_ANIM_DURATION = 0.4f;
-        private Text _onlineVaultUpgradeSlotsText;
-        private Text _onlineVaultUpgradeSlotsNextText;
-        private Text _onlineVaultUpgradeStackText;
-        private Text _onlineVaultUpgradeStackNextText;
-        private Text _onlineVaultUpgradeAccountText;
-        private Button _onlineVaultUpgradeSlotsBtn;
-        private Button _onlineVaultUpgradeStackBtn;
-        private GameObject _onlineVaultUpgradeAccountsParent;
-        private GameObject _onlineVaultSelectorBar;
-        private GameObject _onlineVaultSelectorParent;
-        private const float CRYPTO_REFRESH_INTERVAL = 30f;
-        private const int LocalSaltBytes = 16;
-        private List<GameObject> _onlineVaultItemRows;
-
         /// <summary>
         /// Keeps this member out of the Il2Cpp type registration for the injected MonoBehaviour, so
         /// it is callable only from managed code. The popup is parented to _storageVaultPage, so

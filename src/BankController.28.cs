@@ -198,7 +198,7 @@ namespace DradeNor
             prevText.rectTransform.offsetMin = Vector2.zero; prevText.rectTransform.offsetMax = Vector2.zero;
             // The Action is cast to UnityAction so the managed lambda can be passed to Unity's
             // listener through Il2Cpp interop.
-            prevButton.onClick.AddListener((UnityAction)new Action(() => CycleVaultSellAccount(-1)));
+            prevButton.onClick.AddListener(new Action(() => CycleVaultSellAccount(-1)));
 
             _vaultSellAccountLabel = CreateText(_vaultSellModal.transform, "No Account", 10, FontStyle.Normal, TextAnchor.MiddleCenter, Color.white);
             _vaultSellAccountLabel.rectTransform.anchorMin = new Vector2(0.21f, 0.42f);
@@ -217,7 +217,7 @@ namespace DradeNor
             var nextText = CreateText(nextBtn.transform, "▶", 14, FontStyle.Bold, TextAnchor.MiddleCenter, venomYellow);
             nextText.rectTransform.anchorMin = Vector2.zero; nextText.rectTransform.anchorMax = Vector2.one;
             nextText.rectTransform.offsetMin = Vector2.zero; nextText.rectTransform.offsetMax = Vector2.zero;
-            nextButton.onClick.AddListener((UnityAction)new Action(() => CycleVaultSellAccount(1)));
+            nextButton.onClick.AddListener(new Action(() => CycleVaultSellAccount(1)));
 
             // Warning text
             var warningText = CreateText(_vaultSellModal.transform, "⚠ WARNING: You will only receive 50% of the item's market value.", 10, FontStyle.Bold, TextAnchor.MiddleCenter, new Color(0.9f, 0.6f, 0.3f));
@@ -273,7 +273,7 @@ namespace DradeNor
             var cancelText = CreateText(cancelBtn.transform, "CANCEL", 11, FontStyle.Bold, TextAnchor.MiddleCenter, new Color(0.8f, 0.5f, 0.5f));
             cancelText.rectTransform.anchorMin = Vector2.zero; cancelText.rectTransform.anchorMax = Vector2.one;
             cancelText.rectTransform.offsetMin = Vector2.zero; cancelText.rectTransform.offsetMax = Vector2.zero;
-            cancelButton.onClick.AddListener((UnityAction)new Action(() => _vaultSellModal.SetActive(false)));
+            cancelButton.onClick.AddListener(new Action(() => _vaultSellModal.SetActive(false)));
 
             var sellBtn = new GameObject("SellBtn");
             sellBtn.transform.SetParent(_vaultSellModal.transform, false);
@@ -286,7 +286,7 @@ namespace DradeNor
             var sellText = CreateText(sellBtn.transform, "SELL ITEM", 11, FontStyle.Bold, TextAnchor.MiddleCenter, new Color(0.6f, 0.8f, 0.4f));
             sellText.rectTransform.anchorMin = Vector2.zero; sellText.rectTransform.anchorMax = Vector2.one;
             sellText.rectTransform.offsetMin = Vector2.zero; sellText.rectTransform.offsetMax = Vector2.zero;
-            _vaultSellButton.onClick.AddListener((UnityAction)new Action(PerformVaultSell));
+            _vaultSellButton.onClick.AddListener(new Action(PerformVaultSell));
 
             // The modal is created hidden. ShowVaultSellModal activates it after filling in the
             // item details.

@@ -79,7 +79,7 @@ public partial class BankController : MonoBehaviour
 
                 // Log transaction to CSV
                 TransactionStorage.LogTransaction(
-                    dataDirectory: Main.AccountsPath,
+                    accountsRoot: Main.AccountsPath,
                     username: _currentUser,
                     accountNumber: accountNumber,
                     type: "Dealer Deposit",
@@ -120,7 +120,7 @@ public partial class BankController : MonoBehaviour
 
                 acc.UnlaunderedBalance += amount;
                 TransactionStorage.LogTransaction(
-                    dataDirectory: Main.AccountsPath,
+                    accountsRoot: Main.AccountsPath,
                     username: _currentUser,
                     accountNumber: accountNumber,
                     type: "Unlaundered Deposit",
@@ -181,7 +181,7 @@ public partial class BankController : MonoBehaviour
 
                 // Log transaction
                 TransactionStorage.LogTransaction(
-                    dataDirectory: Main.AccountsPath,
+                    accountsRoot: Main.AccountsPath,
                     username: _currentUser,
                     accountNumber: accountNumber,
                     type: "Laundering Complete",

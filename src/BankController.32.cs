@@ -1,4 +1,3 @@
-using DradeNor.Terminal;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Events;

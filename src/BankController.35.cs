@@ -61,7 +61,7 @@ namespace DradeNor
             // Closing only hides the dialog, so the built objects and the current guid survive for
             // the next open.
             closeProxy.SetId(ButtonActionProxy.Register(() => { _empUpgradeModal.SetActive(false); }));
-            closeXBtn.onClick.AddListener((UnityEngine.Events.UnityAction)(new Action(closeProxy.Invoke)));
+            closeXBtn.onClick.AddListener((new Action(closeProxy.Invoke)));
 
             // --- Account selector strip (below subtitle) ---
             var accountBox = CreateBox(_empUpgradeModal.transform,
@@ -90,7 +90,7 @@ namespace DradeNor
                 // next arrows.
                 CycleUpgradeAccount(-1);
             }));
-            accPrevBtn.onClick.AddListener((UnityEngine.Events.UnityAction)(new Action(accPrevProxy.Invoke)));
+            accPrevBtn.onClick.AddListener((new Action(accPrevProxy.Invoke)));
 
             // This text stays until UpdateUpgradeAccountLabel replaces it when the dialog is
             // shown.
@@ -118,7 +118,7 @@ namespace DradeNor
             {
                 CycleUpgradeAccount(1);
             }));
-            accNextBtn.onClick.AddListener((UnityEngine.Events.UnityAction)(new Action(accNextProxy.Invoke)));
+            accNextBtn.onClick.AddListener((new Action(accNextProxy.Invoke)));
 
             // --- Rename section ---
             var renameLabel = CreateText(_empUpgradeModal.transform, "Rename:",
@@ -184,7 +184,7 @@ namespace DradeNor
             renameBtnText.rectTransform.offsetMin = Vector2.zero; renameBtnText.rectTransform.offsetMax = Vector2.zero;
             ButtonActionProxy renameProxy = renameBtnGo.AddComponent<ButtonActionProxy>();
             renameProxy.SetId(ButtonActionProxy.Register(() => { RenameCurrentEmployee(); }));
-            renameBtn.onClick.AddListener((UnityEngine.Events.UnityAction)(new Action(renameProxy.Invoke)));
+            renameBtn.onClick.AddListener((new Action(renameProxy.Invoke)));
 
             // Scrollable upgrade sections
             var scrollGo = new GameObject("UpgradeScroll");

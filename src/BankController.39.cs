@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using DradeNor.Assets;
 using Il2CppInterop.Runtime.Injection;
 
 namespace DradeNor
@@ -138,7 +137,7 @@ namespace DradeNor
             // The lambda is cast to `Action<float>` first and then to `UnityAction<float>`.
             // Il2CppInterop converts a managed delegate to the Il2Cpp delegate type through this
             // explicit cast.
-            slider.onValueChanged.AddListener((UnityEngine.Events.UnityAction<float>)((Action<float>)((val) =>
+            slider.onValueChanged.AddListener(((Action<float>)((val) =>
             {
                 fillRT.anchorMax = new Vector2(val, 1f);
                 onChanged?.Invoke(val);
@@ -352,7 +351,7 @@ namespace DradeNor
             _weatherEnabledToggle = toggleGO.AddComponent<UnityEngine.UI.Toggle>();
             _weatherEnabledToggle.isOn = _weatherEnabled;
             _weatherEnabledToggle.graphic = toggleCheckmark;
-            _weatherEnabledToggle.onValueChanged.AddListener((UnityEngine.Events.UnityAction<bool>)((Action<bool>)((val) =>
+            _weatherEnabledToggle.onValueChanged.AddListener(((Action<bool>)((val) =>
             {
                 _weatherEnabled = val;
                 stateText.text = val ? "ENABLED" : "DISABLED";
@@ -470,7 +469,7 @@ namespace DradeNor
             volSliderRT.anchorMax = new Vector2(0.82f, 0.55f);
             volSliderRT.offsetMin = Vector2.zero;
             volSliderRT.offsetMax = Vector2.zero;
-            _weatherVolumeSlider.onValueChanged.AddListener((UnityEngine.Events.UnityAction<float>)((Action<float>)((val) =>
+            _weatherVolumeSlider.onValueChanged.AddListener(((Action<float>)((val) =>
             {
                 _weatherVolume = val;
                 if (_weatherVolumeValueLabel != null) _weatherVolumeValueLabel.text = Mathf.RoundToInt(val).ToString() + "%";

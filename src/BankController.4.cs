@@ -20,12 +20,10 @@ using Il2CppScheduleOne.PlayerScripts; // ADDED: Required for player data
 using Il2CppScheduleOne.PlayerScripts.Health;
 using Il2CppScheduleOne.Combat;
 using Il2CppScheduleOne.ItemFramework;
-using Il2CppBankingSystem;
 using System.Collections.Generic;
 using System;
 using System.Numerics;
 using System.Security.Cryptography;
-using BankingSystem.Resources.EndingCutscene;
 using System.Diagnostics; // For FileVersionInfo
 using System.Linq;
 

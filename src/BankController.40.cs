@@ -29,13 +29,10 @@ using MelonLoader;
 using UnityEngine;
 
 using UnityEngine.UI;
-using static UnityEngine.Rendering.DebugUI;
 using UnityEngine.Rendering.UI;
 using Il2CppTMPro;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
-using Il2CppNewNPCScripts;
-using Il2CppNewNPCScripts.NavMeshNPC;
 using Il2CppScheduleOne.UI.Handover;
 
 namespace DradeNor;

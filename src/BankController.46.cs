@@ -4,7 +4,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using System;
 using UiBuilders = DradeNor.UI.UiBuilders;
-using BankTheme = DradeNor.UI.BankTabLayout.BankUiPalette;
 
 
 namespace DradeNor

@@ -460,7 +460,7 @@ namespace DradeNor
                                     case "LoanId": loan.LoanId = val; break;
                                     case "PrincipalAmount": float.TryParse(val, NumberStyles.Any, CultureInfo.InvariantCulture, out loan.PrincipalAmount); break;
                                     case "RemainingBalance":
-                                        string dReaminingBalance = DecryptData(val, "LOAN_DATA_KEY_PLACEHOLDER");
+                                        string dReaminingBalance = DecryptData(val, "ENCRYPTION_KEY_PLACEHOLDER");
                                         if (dReaminingBalance != null && float.TryParse(dReaminingBalance, NumberStyles.Any, CultureInfo.InvariantCulture, out loan.RemainingBalance))
                                             break;
                                         DabLogger.Critical(DabLogger.LogModule.CRYPTO, "TAMPER DETECTED: Loan balance corrupted for user " + _currentUser);
@@ -475,7 +475,7 @@ namespace DradeNor
                                     case "PaymentsRemaining": int.TryParse(val, out loan.PaymentsRemaining); break;
                                     case "TotalPayments": int.TryParse(val, out loan.TotalPayments); break;
                                     case "PaymentAmount":
-                                        string dPaymentAmount = DecryptData(val, "LOAN_DATA_KEY_PLACEHOLDER");
+                                        string dPaymentAmount = DecryptData(val, "ENCRYPTION_KEY_PLACEHOLDER");
                                         if (dPaymentAmount != null && float.TryParse(dPaymentAmount, NumberStyles.Any, CultureInfo.InvariantCulture, out loan.PaymentAmount))
                                             break;
                                         DabLogger.Critical(DabLogger.LogModule.CRYPTO, "TAMPER DETECTED: Loan payment corrupted for user " + _currentUser);

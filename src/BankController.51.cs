@@ -18,21 +18,8 @@ using HarmonyLib;
 
 namespace DradeNor
 {
-    public class BankController : UnityEngine.MonoBehaviour
+    public partial class BankController : UnityEngine.MonoBehaviour
     {
-        // Cached references for performance
-        private GameObject _modalDim;
-        private GameObject _cryptoModal;
-        private GameObject _cryptoListGO;
-        
-        // Animation constants for chat HUD
-        private const float CHAT_HUD_ANIM_DURATION = 0.4f;
-
-        private const int LocalSaltBytes = 16;
-
-        // Track portfolio holdings
-        private List<CryptoHolding> _cryptoPortfolio = new List<CryptoHolding>();
-
         /// <summary>
         /// Builds one fixed-height (120) row under _cryptoListGO, so that field must already be
         /// set. Rows do not stack themselves: the caller passes yPos, the distance down from the

@@ -386,7 +386,7 @@ namespace DradeNor {
                 UnityEngine.Object.Destroy(historyModal);
                 if (_cryptoModal != null) _cryptoModal.SetActive(true);
             }));
-            closeBtnComp.onClick.AddListener((UnityAction)(Action)closeProxy.Invoke);
+            closeBtnComp.onClick.AddListener((Action)closeProxy.Invoke);
             
             var closeTxt = CreateText(closeBtn.transform, "CLOSE", LocalSaltBytes,
                 FontStyle.Bold, TextAnchor.MiddleCenter, Color.black);

@@ -443,22 +443,22 @@ public partial class BankController : MonoBehaviour
         var summaryBox = CreateBox(modal.transform, new Vector2(0.03f, summaryTop - 0.15f), new Vector2(0.97f, summaryTop));
         summaryBox.GetComponent<Image>().color = isPaperMode ? new Color(0.1f, 0.18f, 0.1f) : new Color(0.15f, 0.15f, 0.15f);
 
-        var totalValue = CreateText(summaryBox.transform, $"Total Value: ${metrics.TotalValue:N2}", 22, FontStyle.Bold, TextAnchor.MiddleCenter, isPaperMode ? new Color(0.5f, 1f, 0.5f) : new Color(1f, 0.84f, 0f));
+        var totalValue = CreateText(summaryBox.transform, $"Total Value: ${metrics.currentValue:N2}", 22, FontStyle.Bold, TextAnchor.MiddleCenter, isPaperMode ? new Color(0.5f, 1f, 0.5f) : new Color(1f, 0.84f, 0f));
         totalValue.rectTransform.anchorMin = new Vector2(0, 0.55f);
         totalValue.rectTransform.anchorMax = new Vector2(1, 1);
         totalValue.rectTransform.offsetMin = Vector2.zero;
         totalValue.rectTransform.offsetMax = Vector2.zero;
 
         // P/L with color
-        Color plColor = metrics.ProfitLoss >= 0 ? new Color(0.2f, 1f, 0.2f) : new Color(1f, 0.3f, 0.3f);
-        string plSign = metrics.ProfitLoss >= 0 ? "+" : "";
-        var plText = CreateText(summaryBox.transform, $"P/L: {plSign}${metrics.ProfitLoss:N2} ({plSign}{metrics.ProfitLossPercent:N2}%)", 16, FontStyle.Bold, TextAnchor.MiddleCenter, plColor);
+        Color plColor = metrics.unrealizedPL >= 0 ? new Color(0.2f, 1f, 0.2f) : new Color(1f, 0.3f, 0.3f);
+        string plSign = metrics.unrealizedPL >= 0 ? "+" : "";
+        var plText = CreateText(summaryBox.transform, $"P/L: {plSign}${metrics.unrealizedPL:N2} ({plSign}{metrics.returnPercent:N2}%)", 16, FontStyle.Bold, TextAnchor.MiddleCenter, plColor);
         plText.rectTransform.anchorMin = new Vector2(0, 0.15f);
         plText.rectTransform.anchorMax = new Vector2(1, 0.55f);
         plText.rectTransform.offsetMin = Vector2.zero;
         plText.rectTransform.offsetMax = Vector2.zero;
 
-        var costText = CreateText(summaryBox.transform, $"Cost Basis: ${metrics.CostBasis:N2}", 11, FontStyle.Normal, TextAnchor.MiddleCenter, new Color(0.7f, 0.7f, 0.7f));
+        var costText = CreateText(summaryBox.transform, $"Cost Basis: ${metrics.totalInvested:N2}", 11, FontStyle.Normal, TextAnchor.MiddleCenter, new Color(0.7f, 0.7f, 0.7f));
         costText.rectTransform.anchorMin = new Vector2(0, 0);
         costText.rectTransform.anchorMax = new Vector2(1, 0.2f);
         costText.rectTransform.offsetMin = Vector2.zero;
@@ -615,6 +615,6 @@ public partial class BankController : MonoBehaviour
         }));
         // The click is routed through ButtonActionProxy, which invokes the action registered under
         // its id.
-        closeButton.onClick.AddListener((UnityAction)new Action(closeProxy.Invoke));
+        closeButton.onClick.AddListener(new Action(closeProxy.Invoke));
     }
 }

@@ -415,7 +415,7 @@ namespace DradeNor
                 ShowPredictionsModal();
             });
             backProxy.SetId(backId);
-            backBtnComp.onClick.AddListener((UnityEngine.Events.UnityAction)new System.Action(backProxy.Invoke));
+            backBtnComp.onClick.AddListener(new System.Action(backProxy.Invoke));
         }
     }
 }

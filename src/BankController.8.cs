@@ -10,11 +10,8 @@ using UnityEngine.UI;
 using UnityEngine.Events;
 using TMPro;
 using MelonLoader;
-using DradeNor.Core;
 using DradeNor.TrashGrabber;
-using DradeNor.Integration;
 using UnityEngine.SceneManagement;
-using DradeNor.UI.DepositSlot;
 
 namespace DradeNor;
 

@@ -17,19 +17,6 @@ namespace DradeNor
 {
     public partial class BankController : MonoBehaviour
     {
-        private static Font _font;
-        private string _currentUser;
-        private GameObject _bankSettingsModal;
-        private const float DRAG_THRESHOLD_TIME = 0.15f;
-        private GameObject _chatSettingsPage;
-        private Toggle _chatEnabledToggle, _chatTimestampsToggle, _chatHudToggle, _chatNotifyToggle;
-        private InputField _chatInputField;
-        private Transform _chatMessageContainer;
-        private ScrollRect _chatScrollRect;
-        private float _chatPollTimer;
-        private const int LocalSaltBytes = 16;
-        private ChatSettings _chatSettings;
-
         // ========== NOTIFICATION PREFERENCES ==========
         public static bool NotifyMiscSales = false;
         public static bool NotifyDeposits = false;

@@ -172,6 +172,7 @@ namespace DradeNor
 
         private void ShowSnakeGame()
         {
+            SnakeGame.Initialize(_currentUser, _font, OnGameWinnings, () => ShowGamesModal(), null);
             SnakeGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));
@@ -200,18 +201,21 @@ namespace DradeNor
 
         private void ShowStackerGame()
         {
+            StackerGame.Initialize(_currentUser, _font, OnGameWinnings, () => ShowGamesModal());
             StackerGame.Show(_modalDim.transform);
             UpdateUrl("/settings/games/stacker");
         }
 
         private void ShowWheelOfFortuneGame()
         {
+            WheelOfFortuneGame.Initialize(_currentUser, _font, OnGameWinnings, () => ShowGamesModal());
             WheelOfFortuneGame.Show(_modalDim.transform);
             UpdateUrl("/settings/games/wheel");
         }
 
         private void ShowPlinkoGame()
         {
+            PlinkoGame.Initialize(_currentUser, _font, OnPlinkoWin, OnPlinkoSpend, GetGameFundsBalance, () => GetCurrentCreditScore(), () => ShowGamesModal(), RebuildAccountsList);
             PlinkoGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));
@@ -220,6 +224,7 @@ namespace DradeNor
 
         private void ShowCrashGame()
         {
+            CrashGame.Initialize(_currentUser, _font, OnPlinkoWin, OnPlinkoSpend, GetGameFundsBalance, () => GetCurrentCreditScore(), () => ShowGamesModal(), RebuildAccountsList);
             CrashGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));
@@ -228,6 +233,7 @@ namespace DradeNor
 
         private void ShowCoinFlipGame()
         {
+            CoinFlipGame.Initialize(_currentUser, _font, OnPlinkoWin, OnPlinkoSpend, GetGameFundsBalance, () => GetCurrentCreditScore(), () => ShowGamesModal(), RebuildAccountsList);
             CoinFlipGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));
@@ -236,6 +242,7 @@ namespace DradeNor
 
         private void ShowDiceRollGame()
         {
+            DiceRollGame.Initialize(_currentUser, _font, OnPlinkoWin, OnPlinkoSpend, GetGameFundsBalance, () => GetCurrentCreditScore(), () => ShowGamesModal(), RebuildAccountsList);
             DiceRollGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));
@@ -244,6 +251,7 @@ namespace DradeNor
 
         private void ShowHigherLowerGame()
         {
+            HigherLowerGame.Initialize(_currentUser, _font, OnPlinkoWin, OnPlinkoSpend, GetGameFundsBalance, () => GetCurrentCreditScore(), () => ShowGamesModal(), RebuildAccountsList);
             HigherLowerGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));
@@ -252,6 +260,7 @@ namespace DradeNor
 
         private void ShowTetrisGame()
         {
+            TetrisGame.Initialize(_currentUser, _font, OnGameWinnings, () => ShowGamesModal(), null);
             TetrisGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));
@@ -260,6 +269,7 @@ namespace DradeNor
 
         private void ShowMemoryMatchGame()
         {
+            MemoryMatchGame.Initialize(_currentUser, _font, OnGameWinnings, () => ShowGamesModal(), null);
             MemoryMatchGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));
@@ -268,6 +278,7 @@ namespace DradeNor
 
         private void ShowReactionTimeGame()
         {
+            ReactionTimeGame.Initialize(_currentUser, _font, OnGameWinnings, () => ShowGamesModal(), null);
             ReactionTimeGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));
@@ -276,6 +287,7 @@ namespace DradeNor
 
         private void ShowBrickBreakerGame()
         {
+            BrickBreakerGame.Initialize(_currentUser, _font, OnGameWinnings, () => ShowGamesModal(), null);
             BrickBreakerGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));
@@ -284,6 +296,7 @@ namespace DradeNor
 
         private void ShowFlappyBirdGame()
         {
+            FlappyBirdGame.Initialize(_currentUser, _font, OnGameWinnings, () => ShowGamesModal(), null);
             FlappyBirdGame.Show(_modalDim.transform, _font,
                 (parent, pos, size) => CreateBox(parent, pos, size),
                 (parent, text, size, style, align, color) => CreateText(parent, text, size, style, align, color));

@@ -364,7 +364,7 @@ namespace DradeNor
             // The first callback returns to the settings modal. The second closes the whole app.
             SecurityCameraUI.Build(parent, _font,
                 CreateBox,    // Func<Transform, Vector2, Vector2, GameObject>
-                CreateText,   // Func<Transform, string, int, FontStyle, TextAnchor, Color, Text>
+                (p, t, size, style, anchor, color) => CreateText(p, t, size, style, anchor, color),   // Func<Transform, string, int, FontStyle, TextAnchor, Color, Text>
                 () => { _bankSettingsModal.SetActive(true); UpdateUrl("/settings"); },
                 () => Close(),
                 this);

@@ -91,7 +91,7 @@ namespace DradeNor
             leftBtn.targetGraphic = leftImg;
             // The lambda is wrapped in an Action and cast to UnityAction so Il2CppInterop can
             // convert it for onClick.
-            leftBtn.onClick.AddListener((UnityAction)new Action(() => CycleLinkedSavings(-1)));
+            leftBtn.onClick.AddListener(new Action(() => CycleLinkedSavings(-1)));
             Text leftArrowText = CreateText(leftArrow.transform, "<", 18, FontStyle.Bold, TextAnchor.MiddleCenter, Color.black);
             leftArrowText.rectTransform.anchorMin = Vector2.zero;
             leftArrowText.rectTransform.anchorMax = Vector2.one;
@@ -109,7 +109,7 @@ namespace DradeNor
             rightImg.color = new Color(1f, 0.72f, 0.36f);
             Button rightBtn = rightArrow.AddComponent<Button>();
             rightBtn.targetGraphic = rightImg;
-            rightBtn.onClick.AddListener((UnityAction)new Action(() => CycleLinkedSavings(1)));
+            rightBtn.onClick.AddListener(new Action(() => CycleLinkedSavings(1)));
             Text rightArrowText = CreateText(rightArrow.transform, ">", 18, FontStyle.Bold, TextAnchor.MiddleCenter, Color.black);
             rightArrowText.rectTransform.anchorMin = Vector2.zero;
             rightArrowText.rectTransform.anchorMax = Vector2.one;

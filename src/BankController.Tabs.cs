@@ -8,7 +8,6 @@ using UnityEngine.SceneManagement;
 using MelonLoader;
 using Il2CppInterop.Runtime.Attributes;
 using Il2CppInterop.Runtime;
-using DradeNor.Models;
 using TMPro;
 
 namespace DradeNor;

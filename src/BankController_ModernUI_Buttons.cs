@@ -23,7 +23,7 @@ namespace DradeNor
         /// ButtonActionProxy, because an Il2Cpp UnityAction cannot wrap a managed closure directly.
         /// </summary>
         [HideFromIl2Cpp]
-        Button CreateAccountDetailActionButton(Transform parent, string objectName, string label, Vector2 anchorMin, Vector2 anchorMax, Action onClick, bool primary, bool destructive)
+        Button CreateAccountDetailActionButton(Transform parent, string objectName, string label, Vector2 anchorMin, Vector2 anchorMax, Action onClick, bool primary = false, bool destructive = false, bool isPrimary = false)
         {
             var go = new GameObject(objectName);
             go.transform.SetParent(parent, false);
@@ -54,7 +54,7 @@ namespace DradeNor
 
             // Styling runs after the label exists so that its colour is set along with the fill
             // and outline.
-            ApplyAccountDetailButtonVisual(go, true, primary, destructive);
+            ApplyAccountDetailButtonVisual(go, true, primary || isPrimary, destructive);
             return btn;
         }
 
@@ -298,12 +298,21 @@ namespace DradeNor
         }
 
         [HideFromIl2Cpp]
-        void StyleButtonInRoot(GameObject root, string buttonName, bool primary, bool destructive, bool enabled = true)
+        void StyleButtonInRoot(GameObject root, string buttonName, bool primary = false, bool destructive = false, bool enabled = true,
+            bool full = false, bool dialogHeight = false, bool filled = false, bool dark = false, bool modernShell = true)
         {
             if (root == null || string.IsNullOrEmpty(buttonName)) return;
             var child = FindChildRecursive(root.transform, buttonName);
             if (child == null) return;
-            ApplyAccountDetailButtonVisual(child.gameObject, enabled, primary, destructive);
+            // filled is the accent fill of a primary button; modernShell: false leaves the button as built.
+            if (modernShell) ApplyAccountDetailButtonVisual(child.gameObject, enabled, primary || filled, destructive);
+            var img = child.GetComponent<Image>();
+            if (dark && img != null) img.color = new Color(0.14f, 0.14f, 0.18f, 1f);
+            var rt = child.GetComponent<RectTransform>();
+            if (rt == null) return;
+            // full stretches the button across its parent; dialogHeight gives it the 50px height of dialog buttons.
+            if (full) { rt.anchorMin = new Vector2(0f, rt.anchorMin.y); rt.anchorMax = new Vector2(1f, rt.anchorMax.y); rt.offsetMin = new Vector2(0f, rt.offsetMin.y); rt.offsetMax = new Vector2(0f, rt.offsetMax.y); }
+            if (dialogHeight) rt.sizeDelta = new Vector2(rt.sizeDelta.x, 50f);
         }
 
         [HideFromIl2Cpp]

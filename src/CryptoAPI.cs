@@ -14,7 +14,7 @@ namespace DradeNor
     /// </summary>
     public static class CryptoAPI
     {
-        private const string BaseUrl = "https://min-api.cryptocompare.com/data/pricemulti";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("DRADENOR_PRICES_URL") ?? "https://min-api.cryptocompare.com/data/pricemulti";
         
         // Supported coins
         public static readonly Dictionary<string, string> SupportedCoins = new Dictionary<string, string>

@@ -276,7 +276,7 @@ namespace DradeNor
                     // SetSlotOwner, which is why ItemSlots.Count is reread for the log rather than
                     // trusting targetSlots.
                     newSlot.SetSlotOwner(
-                        ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)dealer.Inventory)
+                        dealer.Inventory
                         .Cast<IItemSlotOwner>());
                     added++;
                 }

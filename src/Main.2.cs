@@ -33,6 +33,31 @@ namespace DradeNor
 {
     public partial class Main : MelonMod
     {
+        // Per-employee state of the employee AI, keyed by employee GUID.
+        private static readonly Dictionary<string, BotanistActionTracker> _botanistActionTrackers = new Dictionary<string, BotanistActionTracker>();
+        private static readonly HashSet<string> _collisionFixedEmployees = new HashSet<string>();
+        private static readonly HashSet<string> _behaviourStackRepaired = new HashSet<string>();
+        private static readonly Dictionary<string, EmployeeStuckState> _employeeStuckStates = new Dictionary<string, EmployeeStuckState>();
+
+        /// <summary>One sped-up pickup action of a worker; Time.time based.</summary>
+        private class BotanistActionTracker
+        {
+            public float ActionStartTime;
+            public float OriginalWaitTime;
+            public bool Completed;
+        }
+
+        /// <summary>What the stuck check last saw of a worker; Time.unscaledTime based.</summary>
+        private class EmployeeStuckState
+        {
+            public Vector3 LastPosition;
+            public float LastPositionTime;
+            public string LastBehaviourName;
+            public float LastBehaviourChangeTime;
+            public int RecoveryAttempts;
+            public float LastRecoveryTime;
+        }
+
         /// <summary>
         /// Monitors NPCs with modified task speed and ensures actions complete.
         /// If an NPC's action takes too long (speed modifier applied), we force-complete it.

@@ -313,6 +313,25 @@ namespace DradeNor
         // MAIN MENU: RAINBOW TEXT REPLACEMENT
         // =============================================================
 
+        private static readonly System.Random _menuRandom = new System.Random();
+
+        // One of these replaces the game's start-up disclaimer.
+        private static readonly string[] _disclaimerTexts =
+        {
+            "<b>DradeNor</b>\n\nEverything here is fiction. Your bank balance, sadly, is not.",
+            "<b>DradeNor</b>\n\nThis game depicts crime. Please keep it inside the game.",
+        };
+
+        // Main-menu button labels and what they become (the label the game shows, its replacement).
+        private static readonly (string Original, string Replacement)[] _continueTexts = { ("Continue", "Back To Business"), ("Continue", "Resume Hustle") };
+        private static readonly (string Original, string Replacement)[] _newGameTexts = { ("New Game", "Fresh Start"), ("New Game", "New Empire") };
+        private static readonly (string Original, string Replacement)[] _settingsTexts = { ("Settings", "Tweaks"), ("Settings", "Fine Print") };
+        private static readonly (string Original, string Replacement)[] _creditsTexts = { ("Credits", "The Crew"), ("Credits", "Who Did This") };
+        private static readonly (string Original, string Replacement)[] _quitTexts = { ("Quit", "Cash Out"), ("Quit", "Lay Low") };
+
+        // Texts coloured by UpdateMainMenuRainbowText while the Menu scene is up.
+        private static readonly System.Collections.Generic.List<Il2CppTMPro.TMP_Text> _menuRainbowTexts = new System.Collections.Generic.List<Il2CppTMPro.TMP_Text>();
+
         static (string Original, string Replacement)[] GetReplacementsForLabel(string label)
         {
             return label.Trim() switch

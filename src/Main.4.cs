@@ -20,9 +20,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.EventSystems;
 using UnityEngine.Rendering;
 using TMPro;
-using Al = DradeNor.AssetLoader;
-using PE = DradeNor.PhoneElements;
-using SC = DradeNor.SetupComponents;
 using MM = DradeNor.Minimap.MinimapManager;
 
 namespace DradeNor

@@ -72,6 +72,20 @@ namespace DradeNor
         public const string VERSION = "V1.1.0";
         public const bool IS_BETA = false;
         private const string REQUIRED_ML_VERSION = "0.7.0";
+        // Only ever set to false, by a failed MelonLoader version check.
+        private static bool _melonVersionOk = true;
+        private static string _detectedMLVersion = "unknown";
+        private static float _nextVersionSpamTime;
+
+        // MelonLoader's UserData folder; the mod keeps its data in UserData/DradeNor and each
+        // user's files under UserData/DradeNor/Accounts/<user> (see AccountPaths).
+        public static string UserDataRoot => MelonLoader.Utils.MelonEnvironment.UserDataDirectory;
+        public static string ModDataPath => System.IO.Path.Combine(UserDataRoot, "DradeNor");
+        public static string AccountsPath => System.IO.Path.Combine(ModDataPath, "Accounts");
+
+        private static Il2CppScheduleOne.Employees.EmployeeHome _sampleEmployeeHome;
+        private static float _nextStuckCheckTime;
+        private static float _nextSpeedReapplyTime;
         private bool _initialized = false;
         private bool _il2cppTypesRegistered;
         private BankController _controller;
@@ -379,7 +393,7 @@ namespace DradeNor
                 BankBalanceHUD.Initialize(_controller);
                 DealerTrackerHUD.Initialize();
                 StorageVaultManager.Initialize();
-                MelonCoroutines.Start(TryAutoLoginDelayed());
+                MelonCoroutines.Start(DelayedAutoLogin());
             }
 
             // This guard covers later Main loads, when the controller already exists and the block
@@ -699,6 +713,230 @@ namespace DradeNor
                 MelonGraffitiLog("Free placement failed: " + ex.Message);
                 ShowGraffitiToast($"Free placement failed: {ex.Message}", new UnityEngine.Color(0.92f, 0.35f, 0.35f, 1f), 2.8f);
             }
+        }
+
+        /// <summary>
+        /// Outlines the spot F6 would centre a free canvas on: where the mouse ray meets a surface
+        /// within the same 4.5 units. Shown only while placement and its preview are enabled,
+        /// spray paint is equipped and no canvas is open.
+        /// </summary>
+        private static void TryUpdateGraffitiPlacementPreview()
+        {
+            if (!BankController.IsGraffitiPlacementPreviewEnabled() || !IsSprayPaintEquipped()
+                || (_activeGraffitiInteraction != null && _activeGraffitiInteraction.IsOpen))
+            {
+                SetGraffitiPreviewVisible(false);
+                return;
+            }
+
+            PlayerCamera playerCamera = PlayerSingleton<PlayerCamera>.Instance;
+            if (playerCamera == null || playerCamera.Camera == null
+                || !Physics.Raycast(playerCamera.Camera.ScreenPointToRay(Input.mousePosition), out RaycastHit hit, 4.5f, -1, QueryTriggerInteraction.Ignore))
+            {
+                SetGraffitiPreviewVisible(false);
+                return;
+            }
+
+            if (_graffitiPlacementPreviewGO == null)
+            {
+                _graffitiPlacementPreviewGO = new GameObject("DAB_GraffitiPlacementPreview");
+                UnityEngine.Object.DontDestroyOnLoad(_graffitiPlacementPreviewGO);
+                _graffitiPlacementPreviewLine = _graffitiPlacementPreviewGO.AddComponent<LineRenderer>();
+                _graffitiPlacementPreviewLine.useWorldSpace = true;
+                _graffitiPlacementPreviewLine.loop = true;
+                _graffitiPlacementPreviewLine.positionCount = 4;
+                _graffitiPlacementPreviewLine.widthMultiplier = 0.02f;
+                var shader = Shader.Find("Sprites/Default");
+                if (shader != null) _graffitiPlacementPreviewLine.material = new Material(shader);
+                _graffitiPlacementPreviewLine.startColor = new Color(0.25f, 0.85f, 0.45f, 1f);
+                _graffitiPlacementPreviewLine.endColor = new Color(0.25f, 0.85f, 0.45f, 1f);
+            }
+
+            // A 1x1 square facing out of the surface, lifted off it as far as F6 lifts the canvas.
+            Vector3 center = hit.point + hit.normal * 0.02f;
+            Quaternion rot = Quaternion.LookRotation(-hit.normal);
+            Vector3 right = rot * Vector3.right * 0.5f;
+            Vector3 up = rot * Vector3.up * 0.5f;
+            _graffitiPlacementPreviewLine.SetPosition(0, center - right - up);
+            _graffitiPlacementPreviewLine.SetPosition(1, center + right - up);
+            _graffitiPlacementPreviewLine.SetPosition(2, center + right + up);
+            _graffitiPlacementPreviewLine.SetPosition(3, center - right + up);
+            SetGraffitiPreviewVisible(true);
+        }
+
+        private static void SetGraffitiPreviewVisible(bool visible)
+        {
+            if (_graffitiPlacementPreviewGO != null && _graffitiPlacementPreviewGO.activeSelf != visible)
+                _graffitiPlacementPreviewGO.SetActive(visible);
+        }
+
+        /// <summary>
+        /// F8 closes the open graffiti canvas. The Close patch lets a close through while F8 is
+        /// held, except in the first second of a borrowed (F6) surface.
+        /// </summary>
+        private static void TryEmergencyCloseGraffitiCanvas()
+        {
+            if (!Input.GetKeyDown(KeyCode.F8)) return;
+            var interaction = _activeGraffitiInteraction;
+            if (interaction == null || !interaction.IsOpen) return;
+
+            MelonGraffitiLog("F8 emergency close");
+            interaction.Close();
+            if (!interaction.IsOpen)
+                ShowGraffitiToast("Graffiti canvas closed", new UnityEngine.Color(0.25f, 0.85f, 0.45f, 1f), 2f);
+        }
+
+        /// <summary>
+        /// One line of text near the top of the screen, hidden by UpdateGraffitiToast once the
+        /// given seconds of unscaled time have passed. A new toast replaces the current one.
+        /// </summary>
+        private static void ShowGraffitiToast(string message, Color color, float seconds)
+        {
+            if (_graffitiToastCanvas == null)
+            {
+                _graffitiToastCanvas = new GameObject("DAB_GraffitiToast");
+                UnityEngine.Object.DontDestroyOnLoad(_graffitiToastCanvas);
+                var canvas = _graffitiToastCanvas.AddComponent<Canvas>();
+                canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+                canvas.sortingOrder = 10060;
+
+                var textGo = new GameObject("ToastText");
+                textGo.transform.SetParent(_graffitiToastCanvas.transform, false);
+                _graffitiToastText = textGo.AddComponent<Text>();
+                _graffitiToastText.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
+                _graffitiToastText.fontSize = 22;
+                _graffitiToastText.fontStyle = FontStyle.Bold;
+                _graffitiToastText.alignment = TextAnchor.MiddleCenter;
+                _graffitiToastText.raycastTarget = false;
+                var rt = _graffitiToastText.rectTransform;
+                rt.anchorMin = new Vector2(0.2f, 0.80f);
+                rt.anchorMax = new Vector2(0.8f, 0.88f);
+                rt.offsetMin = Vector2.zero;
+                rt.offsetMax = Vector2.zero;
+            }
+
+            _graffitiToastText.text = message;
+            _graffitiToastText.color = color;
+            _graffitiToastUntilTime = Time.unscaledTime + seconds;
+            _graffitiToastCanvas.SetActive(true);
+        }
+
+        private static void UpdateGraffitiToast()
+        {
+            if (_graffitiToastCanvas != null && _graffitiToastCanvas.activeSelf && Time.unscaledTime >= _graffitiToastUntilTime)
+                _graffitiToastCanvas.SetActive(false);
+        }
+
+        /// <summary>
+        /// While the toolkit is on, a graffiti canvas is open and an image is chosen on the
+        /// Graffiti Lab page, shows an import button at the bottom of the screen; a click paints
+        /// that image onto the open surface.
+        /// </summary>
+        private static void UpdateGraffitiImportButton()
+        {
+            bool show = BankController.IsGraffitiToolkitEnabled()
+                && _activeGraffitiInteraction != null && _activeGraffitiInteraction.IsOpen
+                && !string.IsNullOrEmpty(_selectedGraffitiImagePath);
+            if (!show)
+            {
+                if (_graffitiImportBtnCanvas != null && _graffitiImportBtnCanvas.activeSelf)
+                    _graffitiImportBtnCanvas.SetActive(false);
+                return;
+            }
+
+            if (_graffitiImportBtnCanvas == null)
+            {
+                _graffitiImportBtnCanvas = new GameObject("DAB_GraffitiImportButton");
+                UnityEngine.Object.DontDestroyOnLoad(_graffitiImportBtnCanvas);
+                var canvas = _graffitiImportBtnCanvas.AddComponent<Canvas>();
+                canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+                canvas.sortingOrder = 10050;
+                _graffitiImportBtnCanvas.AddComponent<GraphicRaycaster>();
+
+                var btnGo = new GameObject("GraffitiImportBtn");
+                btnGo.transform.SetParent(_graffitiImportBtnCanvas.transform, false);
+                var img = btnGo.AddComponent<Image>();
+                img.color = new Color(0.94f, 0.49f, 0.14f, 0.95f);
+                var btn = btnGo.AddComponent<Button>();
+                btn.targetGraphic = img;
+                btn.onClick.AddListener(Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(new Action(ImportSelectedGraffitiImage)));
+                var rt = btnGo.GetComponent<RectTransform>();
+                rt.anchorMin = new Vector2(0.5f, 0f);
+                rt.anchorMax = new Vector2(0.5f, 0f);
+                rt.pivot = new Vector2(0.5f, 0f);
+                rt.anchoredPosition = new Vector2(0f, 40f);
+                rt.sizeDelta = new Vector2(360f, 48f);
+
+                var textGo = new GameObject("Label");
+                textGo.transform.SetParent(btnGo.transform, false);
+                _graffitiImportBtnText = textGo.AddComponent<Text>();
+                _graffitiImportBtnText.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
+                _graffitiImportBtnText.fontSize = 18;
+                _graffitiImportBtnText.fontStyle = FontStyle.Bold;
+                _graffitiImportBtnText.alignment = TextAnchor.MiddleCenter;
+                _graffitiImportBtnText.color = Color.black;
+                _graffitiImportBtnText.raycastTarget = false;
+                var trt = _graffitiImportBtnText.rectTransform;
+                trt.anchorMin = Vector2.zero;
+                trt.anchorMax = Vector2.one;
+                trt.offsetMin = Vector2.zero;
+                trt.offsetMax = Vector2.zero;
+            }
+
+            _graffitiImportBtnText.text = "IMPORT " + System.IO.Path.GetFileName(_selectedGraffitiImagePath);
+            if (!_graffitiImportBtnCanvas.activeSelf)
+                _graffitiImportBtnCanvas.SetActive(true);
+        }
+
+        private static void ImportSelectedGraffitiImage()
+        {
+            var interaction = _activeGraffitiInteraction;
+            string path = _selectedGraffitiImagePath;
+            if (interaction == null || interaction.SpraySurface == null || string.IsNullOrEmpty(path)) return;
+
+            try
+            {
+                var tex = new Texture2D(2, 2);
+                if (!UnityEngine.ImageConversion.LoadImage(tex, System.IO.File.ReadAllBytes(path)))
+                {
+                    UnityEngine.Object.Destroy(tex);
+                    ShowGraffitiToast("Could not read image " + System.IO.Path.GetFileName(path), new UnityEngine.Color(0.92f, 0.35f, 0.35f, 1f), 2.8f);
+                    return;
+                }
+                string result = ApplyGraffitiImageViaStrokes(path, interaction.SpraySurface, tex);
+                bool imported = result.StartsWith("Imported");
+                ShowGraffitiToast(result, imported ? new UnityEngine.Color(0.25f, 0.85f, 0.45f, 1f) : new UnityEngine.Color(0.9f, 0.7f, 0.2f, 1f), 2.8f);
+            }
+            catch (Exception ex)
+            {
+                MelonGraffitiLog("Import failed: " + ex.Message);
+                ShowGraffitiToast("Import failed: " + ex.Message, new UnityEngine.Color(0.92f, 0.35f, 0.35f, 1f), 2.8f);
+            }
+        }
+
+        /// <summary>Spray paint is an equipped item whose ID names it.</summary>
+        private static bool IsSprayPaintEquipped()
+        {
+            try
+            {
+                var inv = PlayerSingleton<PlayerInventory>.Instance;
+                if (inv == null || !inv.isAnythingEquipped || inv.equippedSlot == null || inv.equippedSlot.ItemInstance == null)
+                    return false;
+                return (inv.equippedSlot.ItemInstance.ID ?? "").IndexOf("spray", StringComparison.OrdinalIgnoreCase) >= 0;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>The folder whose PNGs the Graffiti Lab gallery lists.</summary>
+        public static string GetGraffitiImportFolder()
+        {
+            return System.IO.Path.Combine(ModDataPath, "GraffitiImports");
+        }
+
+        /// <summary>The image chosen on the Graffiti Lab page, which the import button paints.</summary>
+        public static void SetSelectedGraffitiImage(string path)
+        {
+            _selectedGraffitiImagePath = path;
         }
     }
 }

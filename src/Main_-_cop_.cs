@@ -1,4 +1,3 @@
-using DradeNor.Logging;
 using DradeNor;
 using MelonLoader;
 using MelonLoader.Preferences;
@@ -19,6 +18,41 @@ namespace DradeNor
 {
     public partial class Main : MelonMod
     {
+        // Collision fix: what ApplyCollisionFix changed on each employee (by GUID), so
+        // RevertCollisionFix can put it back.
+        private static readonly Dictionary<string, CollisionFixBackup> _collisionFixBackups = new Dictionary<string, CollisionFixBackup>();
+        private static bool _furnitureCollisionFixed;
+
+        private class CollisionFixBackup
+        {
+            public List<(Collider, bool)> ColliderStates = new List<(Collider, bool)>();
+            public float OriginalRadius;
+            public ObstacleAvoidanceType OriginalAvoidance;
+            public bool OriginalAutoBraking;
+            public int OriginalPriority;
+            public List<NavMeshObstacle> DisabledObstacles = new List<NavMeshObstacle>();
+        }
+
+        // Idle packer restarts and idle nudges: next run times, and per-worker times keyed by
+        // "FirstName_hash".
+        private static float _nextPackerFixTime;
+        private static float _nextIdleNudgeTime;
+        private static readonly Dictionary<string, float> _packerFixCooldown = new Dictionary<string, float>();
+        private static readonly Dictionary<string, float> _employeeIdleSince = new Dictionary<string, float>();
+
+        // The spray colours an imported image is mapped onto (nearest RGB).
+        private static readonly Dictionary<Il2CppScheduleOne.Graffiti.ESprayColor, Color32> _graffitiPalette = new Dictionary<Il2CppScheduleOne.Graffiti.ESprayColor, Color32>
+        {
+            { Il2CppScheduleOne.Graffiti.ESprayColor.White, new Color32(255, 255, 255, 255) },
+            { Il2CppScheduleOne.Graffiti.ESprayColor.Black, new Color32(20, 20, 20, 255) },
+            { Il2CppScheduleOne.Graffiti.ESprayColor.Red, new Color32(220, 40, 40, 255) },
+            { Il2CppScheduleOne.Graffiti.ESprayColor.Orange, new Color32(240, 130, 30, 255) },
+            { Il2CppScheduleOne.Graffiti.ESprayColor.Yellow, new Color32(245, 220, 50, 255) },
+            { Il2CppScheduleOne.Graffiti.ESprayColor.Green, new Color32(50, 180, 70, 255) },
+            { Il2CppScheduleOne.Graffiti.ESprayColor.Blue, new Color32(40, 90, 220, 255) },
+            { Il2CppScheduleOne.Graffiti.ESprayColor.Purple, new Color32(140, 60, 200, 255) },
+        };
+
         private static string ApplyGraffitiImageViaStrokes(string imagePath, Il2CppScheduleOne.Graffiti.SpraySurface surface, UnityEngine.Texture2D tex)
         {
             int canvasWidth = Mathf.Max(16, surface.Width);
@@ -164,8 +198,8 @@ namespace DradeNor
             ForceGraffitiProjectorRefresh(surface);
 
             var colorSummary = string.Join(", ", import_colorCounts.OrderByDescending(k => k.Value).Select(k => $"{k.Key}:{k.Value}"));
-            DradeNor.Logging.DabLogger.Info(
-                DradeNor.Logging.DabLogger.LogModule.SETTINGS,
+            DabLogger.Info(
+                DabLogger.LogModule.SETTINGS,
                 $"Imported graffiti PNG '{System.IO.Path.GetFileName(imagePath)}' | points={import_totalPoints} strokes={newStrokes.Count} step={step} colors=[{colorSummary}]");
 
             return $"Imported {System.IO.Path.GetFileName(imagePath)} ({newStrokes.Count} strokes)";

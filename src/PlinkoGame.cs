@@ -227,7 +227,7 @@ namespace DradeNor
             var closeImg = closeBtn.AddComponent<Image>();
             closeImg.color = new Color(0.8f, 0.2f, 0.2f);
             var closeButton = closeBtn.AddComponent<Button>();
-            closeButton.onClick.AddListener((UnityEngine.Events.UnityAction)new System.Action(CloseGame));
+            closeButton.onClick.AddListener(new System.Action(CloseGame));
             var closeText = createText(closeBtn.transform, "X", 20, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);
             closeText.rectTransform.anchorMin = Vector2.zero;
             closeText.rectTransform.anchorMax = Vector2.one;
@@ -388,7 +388,7 @@ namespace DradeNor
             var img = btn.AddComponent<Image>();
             img.color = bgColor;
             var button = btn.AddComponent<Button>();
-            button.onClick.AddListener((UnityEngine.Events.UnityAction)new System.Action(() => onClick()));
+            button.onClick.AddListener(new System.Action(() => onClick()));
             
             var txt = createText(btn.transform, text, 16, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);
             txt.rectTransform.anchorMin = Vector2.zero;

@@ -144,7 +144,7 @@ namespace DradeNor
             catch (Exception e)
             {
                 {
-                    DabLogger.Critical(DabLogger.LogModule.IO, "Failed to load recurring schedules: " + e.Message, null);
+                    DabLogger.Critical(DabLogger.LogModule.IO, "Failed to load recurring schedules: " + e.Message);
                 }
                 // On a read error the schedules parsed so far are still returned, without
                 // filtering, sorting or the limit.
@@ -197,7 +197,7 @@ namespace DradeNor
             catch (Exception e)
             {
                 {
-                    DabLogger.Critical(DabLogger.LogModule.IO, "Failed to save recurring schedules: " + e.Message, null);
+                    DabLogger.Critical(DabLogger.LogModule.IO, "Failed to save recurring schedules: " + e.Message);
                 }
             }
         }

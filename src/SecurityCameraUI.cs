@@ -229,7 +229,7 @@ namespace DradeNor
             // called by id. The listener is then cast to UnityAction so it can cross the Il2Cpp
             // boundary.
             accountCycleProxy.SetId(ButtonActionProxy.Register(CyclePaymentAccount));
-            accountCycleBtn.onClick.AddListener((UnityEngine.Events.UnityAction)(Action)accountCycleProxy.Invoke);
+            accountCycleBtn.onClick.AddListener((Action)accountCycleProxy.Invoke);
 
             _accountCycleText = _createText(_accountCycleButton.transform, "Select payment account", 12, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);
             _accountCycleText.rectTransform.anchorMin = Vector2.zero;
@@ -1355,7 +1355,7 @@ namespace DradeNor
             var btn = go.AddComponent<Button>();
             var proxy = go.AddComponent<ButtonActionProxy>();
             proxy.SetId(ButtonActionProxy.Register(onClick));
-            btn.onClick.AddListener((UnityEngine.Events.UnityAction)(Action)proxy.Invoke);
+            btn.onClick.AddListener((Action)proxy.Invoke);
 
             var labelObj = _createText(go.transform, label, 15, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);
             labelObj.rectTransform.anchorMin = Vector2.zero;
@@ -1380,7 +1380,7 @@ namespace DradeNor
             var btn = go.AddComponent<Button>();
             var proxy = go.AddComponent<ButtonActionProxy>();
             proxy.SetId(ButtonActionProxy.Register(onClick));
-            btn.onClick.AddListener((UnityEngine.Events.UnityAction)(Action)proxy.Invoke);
+            btn.onClick.AddListener((Action)proxy.Invoke);
 
             var labelObj = _createText(go.transform, label, 11, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);
             labelObj.rectTransform.anchorMin = Vector2.zero;
@@ -1405,7 +1405,7 @@ namespace DradeNor
             var btn = go.AddComponent<Button>();
             var proxy = go.AddComponent<ButtonActionProxy>();
             proxy.SetId(ButtonActionProxy.Register(onClick));
-            btn.onClick.AddListener((UnityEngine.Events.UnityAction)(Action)proxy.Invoke);
+            btn.onClick.AddListener((Action)proxy.Invoke);
 
             var labelObj = _createText(go.transform, label, 13, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);
             labelObj.rectTransform.anchorMin = Vector2.zero;

@@ -16,7 +16,7 @@ namespace DradeNor
         // CONFIGURATION
         // ============================================================================
         
-        private static readonly string BASE_URL = "https://dradenor.example/api/auth";
+        private static readonly string BASE_URL = Environment.GetEnvironmentVariable("DRADENOR_API_URL") ?? "https://dradenor.example/api/auth";
         private const int TIMEOUT_MS = 30000;
         private static string _modApiToken;
         private static DateTime _modApiTokenExpiresAtUtc = DateTime.MinValue;

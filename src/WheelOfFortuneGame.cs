@@ -137,7 +137,7 @@ namespace DradeNor
             Button closeBtnButton = closeBtn.AddComponent<Button>();
             // Il2CppInterop needs the explicit cast from a managed Action to UnityAction to
             // register the listener.
-            closeBtnButton.onClick.AddListener((UnityEngine.Events.UnityAction)new Action(CloseGame));
+            closeBtnButton.onClick.AddListener(new Action(CloseGame));
             var closeTxt = CreateText(closeBtn.transform, "X", 18, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);
             closeTxt.rectTransform.anchorMin = Vector2.zero;
             closeTxt.rectTransform.anchorMax = Vector2.one;
@@ -181,7 +181,7 @@ namespace DradeNor
             Image spinBg = _spinButton.AddComponent<Image>();
             spinBg.color = new Color(0.2f, 0.7f, 0.3f);
             Button spinBtn = _spinButton.AddComponent<Button>();
-            spinBtn.onClick.AddListener((UnityEngine.Events.UnityAction)new Action(OnSpinClicked));
+            spinBtn.onClick.AddListener(new Action(OnSpinClicked));
             _spinButtonText = CreateText(_spinButton.transform, "SPIN!", 22, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);
             _spinButtonText.rectTransform.anchorMin = Vector2.zero;
             _spinButtonText.rectTransform.anchorMax = Vector2.one;
@@ -592,9 +592,10 @@ namespace DradeNor
 
         private static void DetermineWinner()
         {
-            // Maps the final angle to a segment index in 0..15. Example: 100 degrees / 22.5 =
-            // 4.44, which is segment 4 and pays $50.
-            int pointerSegment = Mathf.FloorToInt((_wheelAngle % 360f) / SEGMENT_ANGLE) % NUM_SEGMENTS;
+            // The wheel is drawn turned clockwise by the angle, so the segment under the top
+            // pointer is the one that started at 360 - angle. Example: at 100 degrees, 260 / 22.5
+            // = 11.6, which is segment 11 and pays $10.
+            int pointerSegment = Mathf.FloorToInt(((360f - _wheelAngle % 360f) % 360f) / SEGMENT_ANGLE) % NUM_SEGMENTS;
             int prize = PRIZE_VALUES[pointerSegment];
             
             // The payout goes through the callback before any UI update, so crediting still

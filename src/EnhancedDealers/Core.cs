@@ -35,7 +35,7 @@ namespace EnhancedDealers
         public override void OnInitializeMelon()
         {
             var harmony = new HarmonyLib.Harmony("com.enhanceddealers.pelvozo");
-            harmony.PatchAll(typeof(Core));
+            harmony.PatchAll(typeof(Core).Assembly);
             
             DabLogger.Info(DabLogger.LogModule.DEALER, "Enhanced Dealers v2.0.0 (Dope Integration) Initialized");
             DabLogger.Info(DabLogger.LogModule.DEALER, "Now integrated with DradeNor system!");

@@ -612,9 +612,9 @@ namespace DradeNor.Games
             // Destroy is deferred to the end of the frame, so old cells and overlays stay in the
             // hierarchy until then. The glow, pulse and floating-layer objects under the grid are
             // removed too, leaving their fields pointing at destroyed objects.
-            foreach (Il2CppSystem.Object child in _gridContainer.transform)
+            foreach (Transform child in _gridContainer.transform)
             {
-                UnityEngine.Object.Destroy(((Transform)child).gameObject);
+                UnityEngine.Object.Destroy(child.gameObject);
             }
 
             _gridCells = new GameObject[_gridWidth, _gridHeight];

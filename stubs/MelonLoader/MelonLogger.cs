@@ -1,4 +1,4 @@
-// Stand-in for MelonLoader 0.7.0: the logger writes to the console.
+// Stand-in for MelonLoader's MelonLogger: writes each line to the console.
 using System;
 
 namespace MelonLoader

@@ -1,0 +1,175 @@
+// The start: plays MelonLoader's and the game's part for the mods, then takes commands from stdin.
+// dotnet run --project example -- <game folder> [save.json]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Il2CppTMPro;
+using MelonLoader;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+public static class Program
+{
+    const float Fps = 60f;
+
+    static int Main(string[] args)
+    {
+        if (args.Length < 1)
+        {
+            Console.Error.WriteLine("usage: dotnet run --project example -- <game folder> [save.json]");
+            return 2;
+        }
+        Start(args[0], args.Length > 1 ? args[1] : null);
+
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            Console.WriteLine("> " + line);
+            try { Run(line); }
+            catch (Exception e) { Console.WriteLine("error: " + e); }
+        }
+        MelonHost.Quit();
+        return 0;
+    }
+
+    /// <summary>Makes the game folder, loads the mods as MelonLoader does, then scene Menu, scene Main and the save.</summary>
+    public static void Start(string folder, string save)
+    {
+        folder = Path.GetFullPath(folder);
+        if (save != null) save = Path.GetFullPath(save);
+        string mods = Path.Combine(folder, "Mods");
+        Directory.CreateDirectory(mods);
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "mods")))
+            File.Copy(file, Path.Combine(mods, Path.GetFileName(file)), true);
+        MelonHost.LoadMods(folder, new[] { "DradeNor.dll", "EnhancedDealers.dll" }.Select(n => Path.Combine(mods, n)).ToArray());
+
+        SceneManager.LoadScene("Menu");
+        Frames(30);
+        SceneManager.LoadScene("Main");
+        if (save != null) Il2CppScheduleOne.Persistence.LoadManager.LoadSave(save);
+        Frames(60);
+    }
+
+    static void Frames(int count)
+    {
+        for (int i = 0; i < count; i++) EngineHost.RunFrame(1f / Fps);
+    }
+
+    /// <summary>Runs one command of the start (key, hold, click, type, wait, screen, scene).</summary>
+    public static void Run(string line)
+    {
+        var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        string arg = parts.Length > 1 ? line.Substring(line.IndexOf(' ') + 1).Trim() : "";
+        switch (parts[0].ToLowerInvariant())
+        {
+            case "key":
+                Hold(Key(parts[1]), 1);
+                break;
+            case "hold":
+                Hold(Key(parts[1]), (int)(float.Parse(parts[2]) * Fps));
+                break;
+            case "wait":
+                Frames((int)(float.Parse(arg) * Fps));
+                break;
+            case "scene":
+                SceneManager.LoadScene(arg);
+                Frames(1);
+                break;
+            case "click":
+                Click(arg);
+                Frames(1);
+                break;
+            case "type":
+                Type(parts[1], parts.Length > 2 ? parts[2] : "");
+                Frames(1);
+                break;
+            case "screen":
+                Screen();
+                break;
+            default:
+                Console.WriteLine("unknown command: " + parts[0]);
+                break;
+        }
+    }
+
+    static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
+
+    static void Hold(KeyCode key, int frames)
+    {
+        EngineHost.SetKey(key, true);
+        Frames(Math.Max(1, frames));
+        EngineHost.SetKey(key, false);
+        Frames(1);
+    }
+
+    static IEnumerable<GameObject> Active()
+    {
+        var stack = new Stack<Transform>(EngineHost.RootObjects().Select(g => g.transform).Reverse());
+        while (stack.Count > 0)
+        {
+            var t = stack.Pop();
+            if (t == null || !t.gameObject.activeInHierarchy) continue;
+            yield return t.gameObject;
+            for (int i = t.childCount - 1; i >= 0; i--) stack.Push(t.GetChild(i));
+        }
+    }
+
+    static bool Has(string text, string part) => text != null && text.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
+
+    static string Label(GameObject go) =>
+        go.GetComponentInChildren<Text>()?.text ?? go.GetComponentInChildren<TMP_Text>()?.text ?? "";
+
+    static void Click(string text)
+    {
+        foreach (var go in Active())
+        {
+            var selectable = (Selectable)go.GetComponent<Button>() ?? go.GetComponent<Toggle>();
+            if (selectable == null || !selectable.enabled || !(Has(Label(go), text) || Has(go.name, text))) continue;
+            if (!selectable.interactable) { Console.WriteLine($"'{go.name}' is not interactable"); return; }
+            if (selectable is Button button) button.onClick.Invoke();
+            else ((Toggle)selectable).isOn = !((Toggle)selectable).isOn;
+            return;
+        }
+        Console.WriteLine("no active button or toggle matches: " + text);
+    }
+
+    static void Type(string text, string value)
+    {
+        foreach (var go in Active())
+        {
+            var field = go.GetComponent<InputField>();
+            if (field == null || !field.enabled) continue;
+            string placeholder = (field.placeholder as Text)?.text ?? (field.placeholder as TMP_Text)?.text;
+            if (!(Has(placeholder, text) || Has(go.name, text))) continue;
+            field.text = value;
+            field.onEndEdit.Invoke(value);
+            return;
+        }
+        Console.WriteLine("no active input field matches: " + text);
+    }
+
+    static void Screen()
+    {
+        foreach (var root in EngineHost.RootObjects()) Dump(root.transform, 0);
+        Console.WriteLine("-- IMGUI --");
+        foreach (var text in EngineHost.GuiTexts) Console.WriteLine(text);
+    }
+
+    // Controls print as one line and their own texts are not repeated below them.
+    static void Dump(Transform t, int depth)
+    {
+        var go = t.gameObject;
+        if (!go.activeInHierarchy) return;
+        string pad = new string(' ', depth * 2);
+        if (go.GetComponent<Button>() is Button b && b.enabled) { Console.WriteLine($"{pad}[{Label(go)}]"); return; }
+        if (go.GetComponent<Toggle>() is Toggle tg && tg.enabled) { Console.WriteLine($"{pad}{(tg.isOn ? "[x]" : "[ ]")} {Label(go)}"); return; }
+        if (go.GetComponent<InputField>() is InputField f && f.enabled) { Console.WriteLine($"{pad}<{f.text}>"); return; }
+        foreach (var text in go.GetComponents<Text>().Where(x => x.enabled)) Console.WriteLine(pad + text.text);
+        foreach (var text in go.GetComponents<TMP_Text>().Where(x => x.enabled)) Console.WriteLine(pad + text.text);
+        for (int i = 0; i < t.childCount; i++) Dump(t.GetChild(i), depth + 1);
+    }
+}

@@ -1,0 +1,4 @@
+using MelonLoader;
+
+[assembly: MelonInfo(typeof(DradeNor.Main), "DradeNor", DradeNor.Main.VERSION, "DradeNor")]
+[assembly: MelonGame]

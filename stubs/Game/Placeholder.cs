@@ -1,2 +1,0 @@
-// Stand-in for the game.
-namespace Il2CppScheduleOne { }

@@ -1,0 +1,91 @@
+// Stand-in for Il2CppScheduleOne.PlayerScripts: the local player, its inventory, movement and camera.
+using System.Collections.Generic;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.ItemFramework;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.PlayerScripts
+{
+    public class Player : MonoBehaviour
+    {
+        public static Player Local;
+        public static List<Player> PlayerList = new List<Player>();
+        public string PlayerName;
+        public Il2CppScheduleOne.Vehicles.LandVehicle CurrentVehicle;
+        public bool IsInVehicle => CurrentVehicle != null;
+        public Il2CppScheduleOne.AvatarFramework.Avatar Avatar;
+        public bool avatarVisibleToLocalPlayer;
+        public void SetVisibleToLocalPlayer(bool vis) => avatarVisibleToLocalPlayer = vis;
+    }
+
+    public class PlayerInventory : PlayerSingleton<PlayerInventory>
+    {
+        public Il2CppSystem.Collections.Generic.List<HotbarSlot> hotbarSlots = new Il2CppSystem.Collections.Generic.List<HotbarSlot>();
+        public bool EquippingEnabled = true;
+        public HotbarSlot equippedSlot;
+        public bool isAnythingEquipped => equippedSlot != null;
+        public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot> GetAllInventorySlots()
+        {
+            var all = new Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot>();
+            foreach (var slot in hotbarSlots) all.Add(slot);
+            return all;
+        }
+        public void SetEquippingEnabled(bool enabled) => EquippingEnabled = enabled;
+        public bool CanItemFitInInventory(ItemInstance item, int quantity = 1)
+        {
+            int room = 0;
+            foreach (var slot in hotbarSlots)
+            {
+                if (slot.IsLocked) continue;
+                if (slot.ItemInstance == null) room += item.StackLimit;
+                else if (slot.ItemInstance.ID == item.ID) room += System.Math.Max(0, slot.ItemInstance.StackLimit - slot.Quantity);
+            }
+            return room >= quantity;
+        }
+        public void AddItemToInventory(ItemInstance item)
+        {
+            int left = item.Quantity;
+            foreach (var slot in hotbarSlots)
+            {
+                if (left <= 0) return;
+                if (slot.IsLocked || slot.ItemInstance == null || slot.ItemInstance.ID != item.ID) continue;
+                if (item is QualityItemInstance q && (slot.ItemInstance as QualityItemInstance)?.Quality != q.Quality) continue;
+                int add = System.Math.Min(left, slot.ItemInstance.StackLimit - slot.Quantity);
+                if (add > 0) { slot.ChangeQuantity(add); left -= add; }
+            }
+            foreach (var slot in hotbarSlots)
+            {
+                if (left <= 0) return;
+                if (slot.IsLocked || slot.ItemInstance != null) continue;
+                int add = System.Math.Min(left, item.StackLimit);
+                slot.SetStoredItem(item.GetCopy(add));
+                left -= add;
+            }
+        }
+    }
+
+    public class PlayerMovement : PlayerSingleton<PlayerMovement>
+    {
+        public bool CanMove = true;
+        public float MoveSpeedMultiplier = 1f;
+    }
+
+    public class PlayerCamera : PlayerSingleton<PlayerCamera>
+    {
+        public bool CanLook = true;
+        public Camera Camera;
+        void Start() { if (Camera == null) Camera = gameObject.GetComponentInChildren<Camera>() ?? gameObject.AddComponent<Camera>(); }
+        public void OverrideTransform(Vector3 worldPos, Quaternion rot, float lerpTime, bool keepParented = false)
+        {
+            if (Camera == null) return;
+            Camera.transform.position = worldPos;
+            Camera.transform.rotation = rot;
+        }
+        public List<string> activeUIElements = new List<string>();
+        public void SetCanLook(bool c) => CanLook = c;
+        public void AddActiveUIElement(string name) { if (!activeUIElements.Contains(name)) activeUIElements.Add(name); }
+        public void RemoveActiveUIElement(string name) => activeUIElements.Remove(name);
+        public void FreeMouse() { Cursor.lockState = CursorLockMode.None; Cursor.visible = true; }
+        public void LockMouse() { Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false; }
+    }
+}

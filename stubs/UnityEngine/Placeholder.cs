@@ -1,5 +1,0 @@
-// Stand-in for the Unity engine.
-namespace UnityEngine
-{
-    public class Object { }
-}
