@@ -123,18 +123,17 @@ public static class Program
     static string Label(GameObject go) =>
         go.GetComponentInChildren<Text>()?.text ?? go.GetComponentInChildren<TMP_Text>()?.text ?? "";
 
+    // A control whose label is exactly TEXT wins over one whose label or name only contains it.
     static void Click(string text)
     {
-        foreach (var go in Active())
-        {
-            var selectable = (Selectable)go.GetComponent<Button>() ?? go.GetComponent<Toggle>();
-            if (selectable == null || !selectable.enabled || !(Has(Label(go), text) || Has(go.name, text))) continue;
-            if (!selectable.interactable) { Console.WriteLine($"'{go.name}' is not interactable"); return; }
-            if (selectable is Button button) button.onClick.Invoke();
-            else ((Toggle)selectable).isOn = !((Toggle)selectable).isOn;
-            return;
-        }
-        Console.WriteLine("no active button or toggle matches: " + text);
+        var matches = Active().Where(go => (go.GetComponent<Button>() ?? (Selectable)go.GetComponent<Toggle>()) is Selectable s && s.enabled
+                                           && (Has(Label(go), text) || Has(go.name, text))).ToList();
+        var go = matches.FirstOrDefault(g => string.Equals(Label(g).Trim(), text, StringComparison.OrdinalIgnoreCase)) ?? matches.FirstOrDefault();
+        if (go == null) { Console.WriteLine("no active button or toggle matches: " + text); return; }
+        var selectable = (Selectable)go.GetComponent<Button>() ?? go.GetComponent<Toggle>();
+        if (!selectable.interactable) { Console.WriteLine($"'{go.name}' is not interactable"); return; }
+        if (selectable is Button button) button.onClick.Invoke();
+        else ((Toggle)selectable).isOn = !((Toggle)selectable).isOn;
     }
 
     static void Type(string text, string value)
