@@ -13,6 +13,8 @@ using UnityEngine.UI;
 public static class Program
 {
     const float Fps = 60f;
+    // The program's own folder (the loader points the app's base directory at the game folder).
+    static readonly string Home = AppContext.BaseDirectory;
 
     static int Main(string[] args)
     {
@@ -43,8 +45,12 @@ public static class Program
         if (save != null) save = Path.GetFullPath(save);
         string mods = Path.Combine(folder, "Mods");
         Directory.CreateDirectory(mods);
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "mods")))
+        foreach (var file in Directory.GetFiles(Path.Combine(Home, "mods")))
             File.Copy(file, Path.Combine(mods, Path.GetFileName(file)), true);
+        // What a player installs beside the mod: S1MAPI in UserLibs, and the furniture and camera
+        // models (blank placeholders for the art) in the mod's Furniture folder.
+        Copy(Path.Combine(Home, "userlibs"), Path.Combine(folder, "UserLibs"));
+        Copy(Path.Combine(Home, "Furniture"), Path.Combine(folder, "UserData", "DradeNor", "Furniture"));
         MelonHost.LoadMods(folder, new[] { "DradeNor.dll", "EnhancedDealers.dll" }.Select(n => Path.Combine(mods, n)).ToArray());
 
         SceneManager.LoadScene("Menu");
@@ -52,6 +58,16 @@ public static class Program
         SceneManager.LoadScene("Main");
         if (save != null) Il2CppScheduleOne.Persistence.LoadManager.LoadSave(save);
         Frames(60);
+    }
+
+    static void Copy(string from, string to)
+    {
+        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(to, Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            if (!File.Exists(target)) File.Copy(file, target);
+        }
     }
 
     static void Frames(int count)

@@ -26,6 +26,9 @@ namespace MelonLoader
             Directory.SetCurrentDirectory(gameFolder);
             foreach (var dir in new[] { MelonEnvironment.UserDataDirectory, MelonEnvironment.ModsDirectory, MelonEnvironment.UserLibsDirectory })
                 Directory.CreateDirectory(dir);
+            // As in the game, the app's base directory is the game folder, and UserLibs load before the mods.
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", gameFolder + Path.DirectorySeparatorChar);
+            foreach (var lib in Directory.GetFiles(MelonEnvironment.UserLibsDirectory, "*.dll")) Assembly.LoadFrom(lib);
             HookEngine();
 
             var loaded = new List<MelonBase>();
@@ -69,6 +72,7 @@ namespace MelonLoader
         {
             if (hooked) return;
             hooked = true;
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == new AssemblyName(e.Name).Name);
             SceneManager.sceneLoaded += (scene, mode) =>
             {
                 foreach (var mod in MelonBase.registered.OfType<MelonMod>().ToArray()) Call(mod, m => m.OnSceneWasLoaded(scene.buildIndex, scene.name));

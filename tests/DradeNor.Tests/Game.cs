@@ -43,14 +43,14 @@ namespace DradeNor.Tests
             Frames(60);
         }
 
-        public static string Repo
+        // Found before the loader points the app's base directory at the game folder.
+        public static readonly string Repo = FindRepo();
+
+        static string FindRepo()
         {
-            get
-            {
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (!File.Exists(Path.Combine(dir.FullName, "README.md"))) dir = dir.Parent;
-                return dir.FullName;
-            }
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "README.md"))) dir = dir.Parent;
+            return dir.FullName;
         }
 
         public static void Frames(int count)
