@@ -48,10 +48,11 @@ public static class Program
         foreach (var file in Directory.GetFiles(Path.Combine(Home, "mods")))
             File.Copy(file, Path.Combine(mods, Path.GetFileName(file)), true);
         // What a player installs beside the mod: S1MAPI in UserLibs, and the furniture and camera
-        // models (blank placeholders for the art) in the mod's Furniture folder.
+        // models (blank placeholders for the art) in the mod's Furniture folder, copied once the mod
+        // has started so that its move of an old data folder still finds no new one.
         Copy(Path.Combine(Home, "userlibs"), Path.Combine(folder, "UserLibs"));
-        Copy(Path.Combine(Home, "Furniture"), Path.Combine(folder, "UserData", "DradeNor", "Furniture"));
         MelonHost.LoadMods(folder, new[] { "DradeNor.dll", "EnhancedDealers.dll" }.Select(n => Path.Combine(mods, n)).ToArray());
+        Copy(Path.Combine(Home, "Furniture"), Path.Combine(folder, "UserData", "DradeNor", "Furniture"));
 
         SceneManager.LoadScene("Menu");
         Frames(30);

@@ -222,6 +222,11 @@ namespace DradeNor
                         $"Wage payment: {empName} (${wage:N0}/day)");
                     RebuildAccountsList();
                     RefreshDashboardHeader();
+                    // RefreshDashboardHeader reloads _subAccounts, so the eligible list is rebuilt
+                    // on the new instances, keeping the chosen account.
+                    int wageIdx = _wageSelectedAccountIndex;
+                    RefreshWageEligibleAccounts();
+                    if (wageIdx < _wageEligibleAccounts.Count) _wageSelectedAccountIndex = wageIdx;
                     UpdateWageAccountLabel();
                 }
                 // The game is saved after every single payment, so paying N employees triggers N

@@ -90,6 +90,7 @@ namespace DradeNor
             if (_currentViewedAccount == null) return;
 
             LoadUserBankAccounts();
+            _currentViewedAccount = _subAccounts?.Find(a => a.AccountNumber == _currentViewedAccount.AccountNumber) ?? _currentViewedAccount;
             // The first sub-account other than the one being viewed becomes the default target, so
             // a new transfer does not start pointed at its own source.
             if (_subAccounts != null && _subAccounts.Count > 1)

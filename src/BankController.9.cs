@@ -621,6 +621,8 @@ private bool DepositToGameAccount(float amount, string payloadJson)
                 // to find the user's files.
                 SaveGameFunds(); // Save game balance to file before logout
                 SaveGameFundsWithdrawalState(); // Persist count before clearing
+                _gameFundsBalance = 0; // the next user's LoadGameFunds keeps it when they have no file
+                _withdrawnThisPeriod = 0f;
                 SaveWeatherSettings(); // Persist weather controls before clearing
                 LaunderingSystem.Clear(); // Save and clear laundering state
                 DabLogger.AuthLogout(_currentUser);

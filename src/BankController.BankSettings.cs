@@ -86,6 +86,7 @@ namespace DradeNor
             CreateSettingsLinkCard(list, "Chat", "Chat preferences and HUD", "<color=#1de9b6>#</color>", new Color(0.11f, 0.91f, 0.71f), 0, OnChatSettingsClicked);
             CreateSettingsLinkCard(list, "Minimap", "Minimap layers and position", "<color=#66bb6a>M</color>", new Color(0.4f, 0.73f, 0.42f), 0, OnMinimapSettingsClicked);
             CreateSettingsLinkCard(list, "Weather", "Weather events and forecast", "<color=#4fc3f7>W</color>", new Color(0.31f, 0.76f, 0.97f), 0, OnWeatherSettingsClicked);
+            CreateSettingsLinkCard(list, "Games", "Mini-games paid from Game Funds", "<color=#ffb85c>G</color>", new Color(1f, 0.72f, 0.36f), 0, ShowGamesModal);
             // 1: security
             CreateSettingsLinkCard(list, "Security", "Two-factor PIN and transfer threshold", "<color=#e83b3b>S</color>", new Color(0.91f, 0.23f, 0.23f), 1, OnSecuritySettingsClicked);
             CreateSettingsLinkCard(list, "Security Cameras", "Place and watch your cameras", "<color=#90a4ae>C</color>", new Color(0.56f, 0.64f, 0.68f), 1, OnSecurityCamerasClicked);
@@ -554,10 +555,10 @@ namespace DradeNor
             var info = StorageVaultManager.GetItemDisplayInfo(item.ItemID);
             string name = info.name ?? item.ItemID;
             var row = CreateVaultRowBase(_storageVaultItemsContent, $"VDRAG_{item.StackId}_{item.Quantity}_{name.Replace(' ', '_')}_x",
-                info.icon, $"{(item.IsFavorite ? "★ " : "")}{name}", $"x{item.Quantity}  {info.quality ?? ""}  ${item.EstimatedValue:N0}", info.quality);
+                info.icon, $"{(item.IsFavorite ? "★ " : "")}{name}", $"x{item.Quantity}  {info.quality ?? ""}  ${item.EstimatedValue * item.Quantity:N0}", info.quality);
 
             string stackId = item.StackId;
-            float sellValue = item.EstimatedValue * 0.5f;
+            float sellValue = item.EstimatedValue * item.Quantity * 0.5f;
             AddVaultRowButton(row, "TAKE", 0.52f, 0.63f, () =>
             {
                 bool ok = StorageVaultManager.WithdrawFromStack(stackId);

@@ -145,6 +145,7 @@ namespace DradeNor
             {
                 // Reopen the phone UI on the page positioning was started from
                 c.Toggle();
+                if (c._modalDim != null) c._modalDim.SetActive(true);
                 if (c._minimapSettingsPage != null) c._minimapSettingsPage.SetActive(true);
             }
 

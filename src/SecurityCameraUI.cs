@@ -275,7 +275,7 @@ namespace DradeNor
             CreateAnchoredButton(_viewerModal.transform, "◄ BACK",
                 new Color(0.25f, 0.25f, 0.3f),
                 new Vector2(0.02f, 0.92f), new Vector2(0.2f, 0.98f),
-                () => HideViewer());
+                () => Show());
 
             // ── Feed display area ──
             GameObject feedBg = new GameObject("FeedBg");

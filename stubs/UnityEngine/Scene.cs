@@ -1,7 +1,34 @@
-// Stand-in for UnityEngine.SceneManagement: scene names, sceneLoaded, and destroying the old scene's objects.
+// Stand-in for UnityEngine.SceneManagement: scene names, sceneLoaded, and destroying the old scene's objects;
+// and RuntimeInitializeOnLoadMethod, whose methods run once before the first scene loads.
 using System;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
+
+namespace UnityEngine
+{
+    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class RuntimeInitializeOnLoadMethodAttribute : Attribute
+    {
+        public RuntimeInitializeOnLoadMethodAttribute() { }
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
+
+        static bool ran;
+        // The static methods marked with this attribute in the loaded assemblies that use the engine.
+        internal static void RunOnce()
+        {
+            if (ran) return;
+            ran = true;
+            string engine = typeof(GameObject).Assembly.GetName().Name;
+            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetReferencedAssemblies().Any(r => r.Name == engine)))
+                foreach (var type in asm.GetTypes())
+                    foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false)) method.Invoke(null, null);
+        }
+    }
+}
 
 namespace UnityEngine.SceneManagement
 {
@@ -37,6 +64,7 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
+            RuntimeInitializeOnLoadMethodAttribute.RunOnce();
             var old = GetActiveScene();
             if (mode == LoadSceneMode.Single)
             {

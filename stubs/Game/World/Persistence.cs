@@ -63,6 +63,7 @@ namespace Il2CppScheduleOne.Persistence
         public int Quantity { get; set; }
         public string Quality { get; set; }
         public string Packaging { get; set; }
+        public Dictionary<string, int> Trash { get; set; }
     }
 
     public class DealerRecord
@@ -88,6 +89,7 @@ namespace Il2CppScheduleOne.Persistence
         public List<SlotRecord> Products { get; set; } = new List<SlotRecord>();
         public int WindowStart { get; set; }
         public int WindowEnd { get; set; }
+        public float[] Position { get; set; }
     }
 
     public class PropertyRecord
@@ -204,6 +206,7 @@ namespace Il2CppScheduleOne.Persistence
             sky.weatherController.lightningController = world.AddComponent<Il2CppFunly.SkyStudio.LightningController>();
 
             foreach (var rec in save.Items) registry.AddToRegistry(CreateDefinition(rec));
+            GamePrefabs.AddTo(registry);
 
             var playerGo = new GameObject("Player_Local");
             var player = playerGo.AddComponent<Player>();
@@ -226,9 +229,10 @@ namespace Il2CppScheduleOne.Persistence
 
             foreach (var rec in save.Dealers)
             {
-                var go = new GameObject(rec.Name);
+                var go = new GameObject();
                 var dealer = go.AddComponent<Dealer>();
                 SetNames(dealer, rec.Name);
+                go.name = dealer.FirstName; // the game names NPC objects by first name
                 dealer.IsRecruited = rec.Recruited;
                 dealer.Cash = rec.Cash;
                 dealer.SigningFee = rec.SigningFee;
@@ -255,9 +259,15 @@ namespace Il2CppScheduleOne.Persistence
                     contract.ProductList.entries.Add(new ProductList.Entry { ProductID = p.Id, Quantity = p.Quantity, Quality = ParseQuality(p.Quality) });
                 if (rec.Customer != null && !customers.TryGetValue(rec.Customer, out contract.Customer)) customers[rec.Customer] = contract.Customer = CreateCustomer(rec.Customer);
                 if (contract.Customer != null) contract.Customer.CurrentContract = contract;
+                if (rec.Position == null) continue;
+                // The game marks a contract's delivery location with a POI object under the quest.
+                var poi = new GameObject("ContractPoI(Clone)").AddComponent<Il2CppScheduleOne.Map.POI>();
+                poi.MainText = contract.title;
+                poi.transform.SetParent(go.transform, false);
+                poi.transform.position = ToVector(rec.Position);
             }
 
-            var properties = new Dictionary<string, Il2CppScheduleOne.Property.Property>();
+            var properties = new Dictionary<string, Il2CppScheduleOne.Property.Property>(StringComparer.OrdinalIgnoreCase);
             foreach (var rec in save.Properties)
             {
                 var go = new GameObject(rec.Name);
@@ -451,6 +461,8 @@ namespace Il2CppScheduleOne.Persistence
             var instance = def.GetDefaultInstance(rec.Quantity);
             if (instance is QualityItemInstance quality && rec.Quality != null) quality.Quality = ParseQuality(rec.Quality);
             if (instance is ProductItemInstance product && rec.Packaging != null) product.AppliedPackaging = Registry.GetItem(rec.Packaging) as PackagingDefinition;
+            if (instance is Il2CppScheduleOne.ObjectScripts.WateringCan.TrashGrabberInstance grabber && rec.Trash != null)
+                foreach (var trash in rec.Trash) grabber.AddTrash(trash.Key, trash.Value);
             return instance;
         }
 

@@ -1,0 +1,86 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Il2CppScheduleOne.Persistence;
+using Il2CppTMPro;
+using UnityEngine;
+using Xunit;
+
+namespace DradeNor.Tests
+{
+    [Collection("game")]
+    public class StartupTests
+    {
+        readonly Game _game;
+        public StartupTests(Game game) { _game = game; }
+
+        [Fact]
+        public void TheLoaderStartsTheModWithItsDataFoldersAndLogger()
+        {
+            string data = Path.Combine(_game.Folder, "UserData", "DradeNor");
+            Assert.True(Directory.Exists(Path.Combine(data, "Accounts")));
+            Assert.Equal(Path.Combine(data, "Logs"), Path.GetDirectoryName(DabLogger.GetCurrentLogFile()));
+            Assert.True(Directory.Exists(Path.Combine(data, "Logs")));
+            // The types registered, so scene Main set the bank up.
+            Assert.NotNull(GameObject.Find("DradeNorLogic").GetComponent<BankController>());
+        }
+
+        // Runs the start on a game folder of its own and returns what it printed.
+        static string Start(string folder)
+        {
+            string exe = Path.Combine(Game.Repo, "example", "bin", "Debug", "net10.0", "example.dll");
+            var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{exe}\" \"{folder}\"") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+
+        [Fact]
+        public void AnOldDataFolderMovesToTheNewOneOnlyWhileTheNewIsMissing()
+        {
+            string folder = Path.Combine(_game.Folder, "migration");
+            string old = Path.Combine(folder, "UserData", "DopeAdvancedBanking");
+            Directory.CreateDirectory(Path.Combine(old, "Accounts", "old_user"));
+            File.WriteAllText(Path.Combine(old, "debug_settings.txt"), "DebugEnabled=true\n");
+
+            Start(folder);
+            string data = Path.Combine(folder, "UserData", "DradeNor");
+            Assert.False(Directory.Exists(old));
+            Assert.True(Directory.Exists(Path.Combine(data, "Accounts", "old_user")));
+            // The moved debug settings were read, so the logger wrote its session file.
+            string log = File.ReadAllText(Directory.GetFiles(Path.Combine(data, "Logs")).Single());
+            Assert.Contains("DabLogger initialized (global)", log);
+            Assert.Contains("Main initialized", log);
+
+            Directory.CreateDirectory(old);
+            Assert.Contains("Both old (DopeAdvancedBanking) and new (DradeNor) data folders exist", Start(folder));
+            Assert.True(Directory.Exists(old));
+        }
+
+        [Fact]
+        public void TheMainMenuGetsItsBackgroundNewLabelsAndAClickToDismissDisclaimer()
+        {
+            _game.Do("scene Menu", "wait 5");
+            string screen = _game.Screen();
+            Assert.Contains("[Back To Business]", screen.Replace("[Resume Hustle]", "[Back To Business]"));
+            Assert.Contains("[Cash Out]", screen.Replace("[Lay Low]", "[Cash Out]"));
+            Assert.DoesNotContain("[Continue]", screen);
+            var background = GameObject.Find("Camera").transform.Find("DAB_CustomMainMenuWorldBackground");
+            Assert.Equal(16, background.GetComponent<MeshRenderer>().material.mainTexture.width);
+            Assert.False(GameObject.Find("Scene").transform.Find("RV").gameObject.activeSelf);
+            Assert.NotNull(GameObject.Find("DAB_CustomMainMenuAvatarClone"));
+
+            // The game's disclaimer would have faded by now; the mod's waits for a click.
+            var disclaimer = GameObject.Find("Disclaimer");
+            Assert.True(disclaimer.activeSelf);
+            Assert.StartsWith("<b>DradeNor</b>", disclaimer.GetComponentInChildren<TMP_Text>().text);
+            _game.Do("key Mouse0", "wait 0.5");
+            Assert.False(disclaimer.activeSelf);
+
+            _game.Do("scene Main");
+            LoadManager.LoadSave(Path.Combine(_game.Folder, "save.json"));
+            Game.Frames(60);
+        }
+    }
+}

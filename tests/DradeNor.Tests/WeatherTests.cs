@@ -1,0 +1,91 @@
+using System.IO;
+using System.Linq;
+using Il2CppFunly.SkyStudio;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.PlayerScripts;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace DradeNor.Tests
+{
+    [Collection("game")]
+    public class WeatherTests
+    {
+        readonly Game _game;
+        public WeatherTests(Game game) { _game = game; }
+
+        // The weather page's CURRENT WEATHER line, read after reopening the page (it is drawn on open).
+        string Current()
+        {
+            _game.Do("click ✕", "click Weather");
+            var lines = _game.Screen().Split('\n').Select(l => l.Trim()).ToList();
+            return lines[lines.IndexOf("CURRENT WEATHER") + 1];
+        }
+
+        static (float, float) Sky()
+        {
+            var sky = TimeOfDayController.instance.m_SkyMaterialController;
+            return (sky.CloudDensity, sky.CloudSpeed);
+        }
+
+        [Fact]
+        public void EnabledWeatherHasAForecastChangesOverTimeDrivesTheSkyAndIsSaved()
+        {
+            _game.Register("wx_sky");
+            _game.Login("wx_sky");
+            _game.Do("click SETTINGS", "click Weather", "click WeatherEnabledToggle", "wait 1");
+            Assert.Contains("ENABLED", _game.Screen());
+            _game.Do("click VIEW WEATHER FORECAST");
+            string forecast = _game.Screen();
+            Assert.Contains("NOW", forecast);
+            Assert.Contains("Lasts ", forecast);
+            _game.Do("click ✕");
+            Assert.Equal("☀ Clear Skies", Current());
+            var clearSky = Sky();
+
+            // The first event starts within six minutes and lasts at least one.
+            for (int i = 0; i < 40 && Current() == "☀ Clear Skies"; i++) _game.Do("wait 10");
+            _game.Do("wait 10");
+            string weather = Current();
+            Assert.NotEqual("☀ Clear Skies", weather);
+            Assert.NotEqual(clearSky, Sky());
+
+            _game.Do("click SAVE");
+            string file = File.ReadAllText(AccountPaths.WeatherSettings(_game.UserDir("wx_sky")));
+            Assert.Contains("Enabled=True", file);
+            Assert.Contains("EventType=", file);
+
+            _game.Login("wx_sky");
+            _game.Do("click SETTINGS", "click Weather");
+            Assert.Contains("ENABLED", _game.Screen());
+            Assert.Equal(weather, Current());
+
+            _game.Do("click WeatherEnabledToggle", "click SAVE");
+            Assert.Contains("Enabled=False", File.ReadAllText(AccountPaths.WeatherSettings(_game.UserDir("wx_sky"))));
+            _game.LogOut();
+        }
+
+        [Fact]
+        public void AHeavyVaultSlowsThePlayerOnlyWhileWeightAffectsSpeed()
+        {
+            // 40 of the basic vault's 50 lbs: 80% full. The vault is read when the user first logs in.
+            string vault = AccountPaths.StorageVault(_game.UserDir("wx_weight"));
+            Directory.CreateDirectory(Path.GetDirectoryName(vault));
+            File.WriteAllText(vault, "{\"Items\":[{\"StackId\":\"s1\",\"ItemID\":\"ogkush\",\"Quantity\":80,\"Weight\":40}]}");
+            _game.Register("wx_weight");
+            _game.Login("wx_weight");
+            _game.Do("wait 1");
+            var movement = PlayerSingleton<PlayerMovement>.Instance;
+            Assert.Equal(0.42f, movement.MoveSpeedMultiplier, 0.01f);
+
+            _game.Do("click SETTINGS", "click Notifications");
+            var row = Object.FindObjectsOfType<Transform>().First(t => t.name == "Weight Affects SpeedContainer");
+            var toggle = row.GetComponentInChildren<Toggle>();
+            toggle.isOn = false;
+            _game.Do("click SAVE PREFERENCES", "wait 1");
+            Assert.Equal(1f, movement.MoveSpeedMultiplier, 0.01f);
+            _game.LogOut();
+        }
+    }
+}

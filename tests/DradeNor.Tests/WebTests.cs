@@ -1,0 +1,259 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+
+namespace DradeNor.Tests
+{
+    /// <summary>
+    /// The start in its own process. The mod tests the web service once, when its UI is built, so
+    /// a game that should talk to the replacement has to start while it runs; the shared game
+    /// starts without it.
+    /// </summary>
+    sealed class Start : IDisposable
+    {
+        readonly Process _p;
+        readonly StringBuilder _out = new StringBuilder();
+        int _syncs;
+        public readonly string Folder;
+
+        public Start(Game game, string name, int cash = 5000)
+        {
+            Folder = Path.Combine(game.Folder, "start-" + name);
+            Directory.CreateDirectory(Folder);
+            string save = Path.Combine(Folder, "save.json");
+            var json = JsonNode.Parse(File.ReadAllText(Path.Combine(Game.Repo, "example", "save.json")));
+            json["cash"] = cash;
+            File.WriteAllText(save, json.ToJsonString());
+            string dll = Path.Combine(Game.Repo, "example", "bin", "Debug", "net10.0", "example.dll");
+            var info = new ProcessStartInfo("dotnet", $"\"{dll}\" \"{Folder}\" \"{save}\"")
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            _p = Process.Start(info);
+            _p.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
+            _p.BeginOutputReadLine();
+        }
+
+        /// <summary>Runs the start's commands and returns what they printed.</summary>
+        public string Do(params string[] commands)
+        {
+            int from;
+            lock (_out) from = _out.Length;
+            foreach (var c in commands) _p.StandardInput.WriteLine(c);
+            _p.StandardInput.WriteLine("sync");
+            _syncs++;
+            for (int i = 0; i < 300; i++)
+            {
+                lock (_out)
+                {
+                    var s = _out.ToString();
+                    if (CountOf(s, "unknown command: sync") >= _syncs) return s.Substring(from);
+                }
+                Thread.Sleep(50);
+            }
+            throw new TimeoutException("the start did not answer: " + string.Join(", ", commands));
+        }
+
+        static int CountOf(string s, string part)
+        {
+            int n = 0;
+            for (int i = s.IndexOf(part); i >= 0; i = s.IndexOf(part, i + 1)) n++;
+            return n;
+        }
+
+        /// <summary>Runs frames and real time (web calls run off the main thread) until the screen holds TEXT.</summary>
+        public string Until(string text, int seconds = 15)
+        {
+            string screen = "";
+            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(200))
+                if ((screen = Do("wait 0.2", "screen")).Contains(text)) return screen;
+            return screen;
+        }
+
+        /// <summary>Logs out whoever is logged in and leaves the app open on its login page.</summary>
+        public void LogOut()
+        {
+            if (Do("screen").Contains("[LOGOUT]")) Do("click LOGOUT", "wait 0.5");
+            if (!Do("screen").Contains("[CREATE NEW ACCOUNT]")) Do("key F9", "wait 0.5");
+        }
+
+        public void Register(string user, string password = "secret1")
+        {
+            LogOut();
+            Do("click CREATE NEW ACCOUNT", "type USERNAME " + user, "type PASSWORD " + password, "type NICK " + user, "click CREATE ACCOUNT", "wait 1");
+        }
+
+        public string Login(string user, string password = "secret1")
+        {
+            LogOut();
+            return Do("type USERNAME " + user, "type PASSWORD " + password, "click LoginSubmitBtn", "wait 1", "screen");
+        }
+
+        public void Dispose()
+        {
+            try { _p.StandardInput.Close(); if (!_p.WaitForExit(5000)) _p.Kill(true); } catch { }
+        }
+    }
+
+    [Collection("game")]
+    public class WebTests
+    {
+        readonly Game _game;
+        public WebTests(Game game) { _game = game; }
+
+        string DataFile => Path.Combine(_game.Folder, "web.json");
+        JsonObject Data() => JsonNode.Parse(File.ReadAllText(DataFile)).AsObject();
+        JsonObject User(string name) => Data()["users"].AsArray().OfType<JsonObject>().FirstOrDefault(u => (string)u["username"] == name);
+
+        void Edit(Action<JsonObject> change)
+        {
+            var d = Data();
+            change(d);
+            File.WriteAllText(DataFile, d.ToJsonString());
+        }
+
+        [Fact]
+        public void RegisterAndLoginGoThroughTheServiceAndChatReachesAnotherUser()
+        {
+            _game.StartWeb();
+            try
+            {
+                using var s = new Start(_game, "chat");
+                s.Register("web_chat1");
+                Assert.NotNull(User("web_chat1"));
+                Assert.Contains("Login failed: Invalid username or password", s.Login("web_chat1", "wrongpw"));
+                Assert.Contains("Welcome back, web_chat1", s.Login("web_chat1"));
+                s.Do("click BANK SETTINGS", "click Chat", "type ChatInput hello-from-one", "click SEND");
+                Thread.Sleep(500);
+                s.Register("web_chat2");
+                s.Login("web_chat2");
+                s.Do("click BANK SETTINGS", "click Chat");
+                Assert.Contains("<b>web_chat1</b>", s.Until("hello-from-one"));
+                Assert.Contains("hello-from-one", s.Until("hello-from-one"));
+            }
+            finally { _game.StopWeb(); }
+        }
+
+        /// <summary>Registers USER on the service, logs in and opens a checking account "Main" paid from cash.</summary>
+        static void WithAccount(Start s, string user, string deposit)
+        {
+            s.Register(user);
+            s.Login(user);
+            s.Until("Cash: <color");
+            s.Do("click OPEN ACCOUNT", "type Bills Main", "type 1000 " + deposit, "click CREATE", "wait 1");
+        }
+
+        bool UntilData(Func<bool> done, Start s)
+        {
+            for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end; Thread.Sleep(200))
+            {
+                if (done()) return true;
+                s.Do("wait 1");
+            }
+            return false;
+        }
+
+        [Fact]
+        public void AccountsReachTheServiceAndAQueuedCashOutBecomesAGameBalanceDeposit()
+        {
+            _game.StartWeb();
+            try
+            {
+                using var s = new Start(_game, "sync");
+                WithAccount(s, "web_sync", "500");
+                Assert.True(UntilData(() => User("web_sync")["accounts"] is JsonArray a && a.Any(x => (string)x["name"] == "Main" && (double)x["balance"] == 500), s));
+
+                int id = (int)User("web_sync")["id"];
+                Edit(d => d["pending_actions"].AsArray().Add(new JsonObject
+                {
+                    ["id"] = 9001, ["user_id"] = id, ["action_type"] = "cash_out", ["amount"] = 250.0,
+                    ["payload"] = new JsonObject(), ["status"] = "pending", ["created_at"] = "2025-01-01 12:00:00"
+                }));
+                JsonNode Action() => Data()["pending_actions"].AsArray().First(a => (int)a["id"] == 9001);
+                Assert.True(UntilData(() => (string)Action()["status"] != "pending", s));
+                Assert.Equal("completed", (string)Action()["status"]);
+                Assert.Contains("[Online - Game Balance]", s.Do("screen"));
+                Assert.True(UntilData(() => User("web_sync")["accounts"].AsArray().Any(x => (string)x["name"] == "Online - Game Balance" && (double)x["balance"] == 250), s));
+            }
+            finally { _game.StopWeb(); }
+        }
+
+        [Fact]
+        public void ARequiredVersionOtherThanOursShowsUpdateRequiredAndStopsTheSubsystems()
+        {
+            _game.StartWeb();
+            try
+            {
+                Edit(d => d["required_version"] = "V9.9.9");
+                using (var s = new Start(_game, "version"))
+                {
+                    var screen = s.Do("wait 1", "key F9", "wait 0.5", "screen");
+                    Assert.Contains("UPDATE REQUIRED", screen);
+                    Assert.Contains("V9.9.9", screen);
+                    Assert.False(File.Exists(Path.Combine(s.Folder, "UserData", "DealerTracker.cfg")));   // the HUDs never started
+                    Assert.DoesNotContain("CREATE NEW ACCOUNT", s.Do("key F9", "wait 0.5", "screen"));
+                    // the same version in other letter case does not lock: the app opens again
+                    Edit(d => d["required_version"] = "v1.1.0");
+                    screen = s.Do("key F9", "wait 0.5", "screen");
+                    Assert.DoesNotContain("UPDATE REQUIRED", screen);
+                    Assert.Contains("[CREATE NEW ACCOUNT]", screen);
+                }
+                Edit(d => d["required_version"] = "");
+                using (var s = new Start(_game, "version2"))
+                {
+                    Assert.Contains("[CREATE NEW ACCOUNT]", s.Do("wait 1", "key F9", "wait 0.5", "screen"));
+                    Assert.True(File.Exists(Path.Combine(s.Folder, "UserData", "DealerTracker.cfg")));
+                }
+            }
+            finally
+            {
+                Edit(d => d["required_version"] = "");
+                _game.StopWeb();
+            }
+        }
+
+        [Fact]
+        public void WithTheServiceStoppedLoginFallsBackToTheLocalAccount()
+        {
+            _game.StartWeb();
+            try
+            {
+                using var s = new Start(_game, "fallback");
+                s.Register("web_fallback");
+                _game.StopWeb();
+                Assert.Contains("Welcome back, web_fallback", s.Login("web_fallback"));
+                Assert.Contains("Incorrect password.", s.Login("web_fallback", "wrongpw"));
+            }
+            finally { _game.StopWeb(); }
+        }
+
+        [Fact]
+        public void TheCryptoExchangeShowsPricesBuysSellsAndPaperTrades()
+        {
+            _game.StartWeb();
+            try
+            {
+                using var s = new Start(_game, "crypto");
+                WithAccount(s, "web_crypto", "2000");
+                var screen = s.Do("click BANK SETTINGS", "click PRODUCTS", "click Crypto Exchange", "wait 1", "screen");
+                Assert.Contains("$65,000.00", screen);
+                Assert.Contains("$3,200.00", screen);
+                screen = s.Do("click BUY", "type 0.00 650", "screen");
+                Assert.Contains("You will receive: 0.01000000 BTC", screen);
+                s.Do("click CONFIRM BUY", "wait 0.5");
+                screen = s.Do("click SELL", "type 0.0000 0.004", "screen");
+                Assert.Contains("Your Holdings: 0.01000000 BTC", screen);
+                Assert.Contains("You will receive: $260.00", screen);
+                s.Do("click CONFIRM SELL", "wait 0.5");
+                screen = s.Do("screen");
+                Assert.Contains("0.00600000", screen);
+                screen = s.Do("click PAPER: OFF", "wait 0.5", "screen");
+                Assert.Contains("PAPER: ON", screen);
+            }
+            finally { _game.StopWeb(); }
+        }
+    }
+}
