@@ -86,7 +86,7 @@ namespace DradeNor.Tests
             Assert.DoesNotContain("Tilt: 0°", screen);
             Assert.DoesNotContain("Zoom: 1.0x", screen);
 
-            _game.Do("click ⚙ SETTINGS", "type Camera Lobby Cam", "type 60 90", "click ►", "click SAVE");
+            _game.Do("click ⚙ SETTINGS", "type Camera Lobby Cam", "type 60 90", "click ►", "click Btn_SAVE");
             screen = _game.Screen();
             Assert.Contains("Lobby Cam  (1/1)", screen);
             Assert.Contains("|  High", screen);

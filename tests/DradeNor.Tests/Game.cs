@@ -83,7 +83,9 @@ namespace DradeNor.Tests
         public void LogOut()
         {
             if (Screen().Contains("[LOGOUT]")) Do("click LOGOUT", "wait 0.5");
-            if (!Screen().Contains("[CREATE NEW ACCOUNT]")) Do("key F9", "wait 0.5");
+            // Escape closes the open pages, then the app; F9 opens it again on the login page.
+            for (int i = 0; i < 4 && Screen().Contains("https://bank-service.example"); i++) Do("key Escape", "wait 0.2");
+            Do("key F9", "wait 0.5");
         }
 
         /// <summary>Logs a registered user in from the login page.</summary>

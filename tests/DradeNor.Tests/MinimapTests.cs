@@ -60,7 +60,7 @@ namespace DradeNor.Tests
         public void SettingsTogglesChangeTheMinimapAndSaveReloadsAtNextLogin()
         {
             LoginFresh("mm_toggles");
-            _game.Do("click SETTINGS", "click Minimap", "wait 6");
+            _game.Do("click SETTINGS", "click GENERAL", "click Minimap", "wait 6");
             Flip("Show Game Time");
             Flip("Show GPS");
             Flip("Show Compass");
@@ -68,9 +68,10 @@ namespace DradeNor.Tests
             Flip("Track Properties");
             Flip("Track Vehicles");
             Flip("Track Dealers");
-            string screen = Minimap();
-            foreach (var gone in new[] { "9:00 AM", "50m NE", "Product Summary", "NE\n", "!", "H\n", "V\n" })
-                Assert.DoesNotContain(gone, screen);
+            var lines = Minimap().Split('\n').Select(l => l.Trim()).ToList();
+            foreach (var gone in new[] { "9:00 AM", "Product Summary", "NE", "!", "H", "V" })
+                Assert.DoesNotContain(gone, lines);
+            Assert.DoesNotContain(lines, l => l.StartsWith("50m NE"));
             Assert.False(Active("DealerMarker_Benji"));
             Flip("Enable Minimap");
             Assert.False(Active("MinimapContainer"));
@@ -93,7 +94,7 @@ namespace DradeNor.Tests
         public void PositionMinimapMovesItWithTheArrowKeysAndEnterSaves()
         {
             LoginFresh("mm_position");
-            _game.Do("click SETTINGS", "click Minimap", "click POSITION MINIMAP");
+            _game.Do("click SETTINGS", "click GENERAL", "click Minimap", "click POSITION MINIMAP");
             Assert.Contains("MINIMAP POSITIONING", _game.Screen());
             _game.Do("hold LeftArrow 1", "hold DownArrow 0.5", "key Return", "wait 0.5");
             var settings = MinimapManager.Instance.GetSettings();

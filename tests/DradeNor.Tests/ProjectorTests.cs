@@ -31,7 +31,20 @@ namespace DradeNor.Tests
             game.LogOut();
         }
 
-        static VideoPlayer Player() => Object.FindObjectsOfType<VideoPlayer>().First();
+        // The web service answers in real time, while frames run faster: pump frames until TEXT shows.
+        string Until(string text)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            string screen;
+            while (!(screen = _game.Screen()).Contains(text) && watch.ElapsedMilliseconds < 10000)
+            {
+                _game.Do("wait 0.1");
+                System.Threading.Thread.Sleep(20);
+            }
+            return screen;
+        }
+
+        static VideoPlayer Player(string file) => Object.FindObjectsOfType<VideoPlayer>().FirstOrDefault(v => v.url?.EndsWith(file) == true);
 
         [Fact]
         public void TheProjectorIsPlacedOnceAndEscapeCancels()
@@ -40,7 +53,6 @@ namespace DradeNor.Tests
             _game.Login("proj_place");
             var floor = Floor();
             _game.Do("click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", "key Escape", "wait 0.2");
-            Assert.False(File.Exists(Path.Combine(_game.UserDir("proj_place"), "Projector", "projector.txt")) && ProjectorStore.HasProjector);
             Assert.False(ProjectorStore.HasProjector);
 
             _game.Do("key F9", "wait 0.5", "click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", "key Mouse0", "wait 0.2");
@@ -64,8 +76,7 @@ namespace DradeNor.Tests
             Assert.Contains("[clip]", _game.Screen());
 
             _game.Do("click clip", "wait 0.5");
-            var player = Player();
-            Assert.EndsWith("clip.mp4", player.url);
+            var player = Player("clip.mp4");
             Assert.True(player.isPlaying);
             _game.Do("click +30s", "wait 0.1");
             Assert.True(player.time >= 30);
@@ -76,8 +87,53 @@ namespace DradeNor.Tests
             _game.Do("click Stop", "wait 0.1");
             Assert.False(player.isPlaying);
             Assert.Equal(0, player.time);
+
+            // The panel's second slider, under "Volume", sets the projector's sound.
+            var volume = Object.FindObjectsOfType<UnityEngine.UI.Slider>().Single(x => x.value == 1f && x.maxValue == 1f);
+            volume.value = 0.3f;
+            Assert.Contains(Object.FindObjectsOfType<AudioSource>(), a => Mathf.Abs(a.volume - 0.3f) < 0.001f);
+            Assert.Equal(0.3f, ProjectorStore.PlacedProjector.Volume, 0.001f);
             _game.Do("click Remove Projector", "wait 0.2");
             End(_game, floor);
+        }
+
+        [Fact]
+        public void BrowseShowsTheCatalogSearchesShowsCastAndPlaysAStream()
+        {
+            _game.StartWeb();
+            try
+            {
+                _game.Register("proj_browse");
+                _game.Login("proj_browse");
+                var floor = Floor();
+                _game.Do("click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", "key Mouse0", "wait 0.2",
+                         "click Browse Movies/TV");
+                string screen = Until("POPULAR MOVIES");
+                Assert.Contains("POPULAR MOVIES", screen);
+                Assert.Contains("[Night Drive]", screen);
+
+                _game.Do("type SearchInput N", "click Search", "wait 1");
+                Assert.Contains("Enter at least 2 characters", _game.Screen());
+                _game.Do("type SearchInput Night", "click Search");
+                screen = Until("result(s)");
+                Assert.Contains("result(s)", screen);
+                Assert.Contains("[Night Drive]", screen);
+
+                _game.Do("click Night Drive");
+                Assert.Contains("Ana Ruiz", Until("Ana Ruiz"));
+                Assert.Contains("Found 2 stream(s)", Until("Found 2 stream(s)"));
+
+                _game.Do("click Stream_0");
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                VideoPlayer stream;
+                while ((stream = Player("sample.mp4")) == null && watch.ElapsedMilliseconds < 10000)
+                { _game.Do("wait 0.1"); System.Threading.Thread.Sleep(20); }
+                Assert.StartsWith($"http://127.0.0.1:{_game.WebPort}/", stream?.url);
+                Assert.True(stream.isPlaying);
+                _game.Do("key F9", "wait 0.5", "click SETTINGS", "click PRODUCTS", "click Projector", "click Remove Projector", "wait 0.2");
+                End(_game, floor);
+            }
+            finally { _game.StopWeb(); }
         }
     }
 }

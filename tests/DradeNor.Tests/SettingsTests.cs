@@ -76,6 +76,8 @@ namespace DradeNor.Tests
         static int Hotbar(string id) =>
             PlayerSingleton<PlayerInventory>.Instance.hotbarSlots.ToList().Where(s => s.ItemInstance?.ID == id).Sum(s => s.Quantity);
 
+        // The Furniture Shop is left to FurnitureTests: the page is built once, on first open, and
+        // those tests install S1MAPI before opening it.
         [Fact]
         public void EverySettingsPageOpensFromTheSettingsPageAndComesBackWithBack()
         {
@@ -87,7 +89,7 @@ namespace DradeNor.Tests
                 ("GENERAL", "Games", "/settings/games", "✕"), ("SECURITY", "e83b3b", "/settings/security", "BACK"),
                 ("SECURITY", "Security Cameras", "/settings/security-cameras", "✕"), ("PRODUCTS", "Loan Management", "/settings/loans", "?"),
                 ("PRODUCTS", "Crypto Exchange", "/crypto", "X"), ("PRODUCTS", "Game Purchases", "/settings/game-purchase", "X"),
-                ("PRODUCTS", "Storage Vault", "/settings/storage-vault", "? BACK"), ("PRODUCTS", "Furniture Shop", "/settings/furniture", "< Back"),
+                ("PRODUCTS", "Storage Vault", "/settings/storage-vault", "? BACK"),
                 ("MOD SECURITY", "Dealer Settings", "/settings/dealers", "X"), ("MOD SECURITY", "Dealer Tracker", "/settings/dealer-tracker", "X"),
                 ("MOD SECURITY", "Enhanced Dealers", "/settings/enhanced-dealers", "X"), ("MOD SECURITY", "Dealer Inventory", "DEALER INVENTORY", "✕ BACK"),
                 ("MOD SECURITY", "Wage Manager", "/wages", "✕"), ("MOD CONFIG", "ff9933", "/settings/mod-config", "< Back"),
@@ -215,7 +217,7 @@ namespace DradeNor.Tests
             Assert.Equal(7000f, Account().Balance);
             Assert.Equal(25, StorageVaultManager.MaxStackSize);
 
-            _game.Do("click MERGE", "wait 0.2");
+            _game.Do("click CloseUpgradeModal", "click MERGE", "wait 0.2");
             Assert.Equal(15, StorageVaultManager.StoredItems.Single().Quantity);
 
             _game.Do("click TAKE", "wait 0.2");
@@ -225,6 +227,7 @@ namespace DradeNor.Tests
             _game.Do("click DEPOSIT", "wait 0.2", "click SELL", "click I understand", "click SELL ITEM", "wait 0.2");
             Assert.Empty(StorageVaultManager.StoredItems);
             Assert.Equal(7000f + 15 * 35 * 0.5f, Account().Balance);
+            _game.Do("click ? BACK");
             End(true);
         }
 
@@ -239,7 +242,7 @@ namespace DradeNor.Tests
             Assert.Contains("STORAGE VAULT", _game.Screen());
             _game.Do("key V", "wait 0.5");
             Assert.DoesNotContain("STORAGE VAULT", _game.Screen());
-            _game.Do("key F9", "wait 0.5", "click BANK SETTINGS", "click PRODUCTS", "click Storage Vault", "wait 0.3", "click HotkeyToggle");
+            _game.Do("key F9", "wait 0.5", "click BANK SETTINGS", "click PRODUCTS", "click Storage Vault", "wait 0.3", "click HotkeyToggle", "click ? BACK");
             End(false);
         }
 
@@ -260,6 +263,7 @@ namespace DradeNor.Tests
             _game.Do("click UPGRADES", "wait 0.2", "click UpgradeSlotsBtn", "wait 0.2");
             Assert.Equal(3000f, Account().Balance);
             Assert.Equal(8, DealerInventoryManager.GetMaxSlots(dealer));
+            _game.Do("click ✕", "click ✕ BACK");
             End(true);
         }
     }

@@ -34,7 +34,7 @@ namespace DradeNor.Tests
         {
             _game.Register("wx_sky");
             _game.Login("wx_sky");
-            _game.Do("click SETTINGS", "click Weather", "click WeatherEnabledToggle", "wait 1");
+            _game.Do("click SETTINGS", "click GENERAL", "click Weather", "click WeatherEnabledToggle", "wait 1");
             Assert.Contains("ENABLED", _game.Screen());
             _game.Do("click VIEW WEATHER FORECAST");
             string forecast = _game.Screen();
@@ -57,7 +57,7 @@ namespace DradeNor.Tests
             Assert.Contains("EventType=", file);
 
             _game.Login("wx_sky");
-            _game.Do("click SETTINGS", "click Weather");
+            _game.Do("click SETTINGS", "click GENERAL", "click Weather");
             Assert.Contains("ENABLED", _game.Screen());
             Assert.Equal(weather, Current());
 
@@ -79,7 +79,7 @@ namespace DradeNor.Tests
             var movement = PlayerSingleton<PlayerMovement>.Instance;
             Assert.Equal(0.42f, movement.MoveSpeedMultiplier, 0.01f);
 
-            _game.Do("click SETTINGS", "click Notifications");
+            _game.Do("click SETTINGS", "click GENERAL", "click Notifications");
             var row = Object.FindObjectsOfType<Transform>().First(t => t.name == "Weight Affects SpeedContainer");
             var toggle = row.GetComponentInChildren<Toggle>();
             toggle.isOn = false;

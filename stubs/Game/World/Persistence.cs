@@ -191,6 +191,7 @@ namespace Il2CppScheduleOne.Persistence
             var money = world.AddComponent<MoneyManager>();
             money.cashBalance = save.Cash;
             money.onlineBalance = save.OnlineBalance;
+            new GameObject("HUD").AddComponent<Il2CppScheduleOne.UI.HUD>();
             var time = world.AddComponent<TimeManager>();
             time.CurrentTime = save.TimeOfDay;
             time.ElapsedDays = save.ElapsedDays;

@@ -1,0 +1,82 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Il2CppScheduleOne.Building;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Storage;
+using UnityEngine;
+using Xunit;
+
+namespace DradeNor.Tests
+{
+    [Collection("game")]
+    public class FurnitureTests
+    {
+        readonly Game _game;
+        public FurnitureTests(Game game) { _game = game; }
+
+        // What a player installs: S1MAPI in UserLibs and the models; the mod picks them up on the next Main load.
+        void Install()
+        {
+            string lib = Path.Combine(_game.Folder, "UserLibs", "S1MAPI_Il2Cpp.dll");
+            if (!File.Exists(lib))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(lib));
+                File.Copy(Path.Combine(Game.Repo, "stubs", "S1MAPI", "bin", "Debug", "net10.0", "S1MAPI.dll"), lib);
+                Assembly.LoadFrom(lib);
+                string models = Path.Combine(Game.Repo, "example", "Furniture");
+                foreach (var file in Directory.GetFiles(models, "*.glb", SearchOption.AllDirectories))
+                {
+                    string target = Path.Combine(_game.Folder, "UserData", "DradeNor", "Furniture", Path.GetRelativePath(models, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target, true);
+                }
+            }
+            // The mod sets furniture up when scene Main follows the menu.
+            _game.Do("scene Menu", "wait 0.1", "scene Main");
+            LoadManager.LoadSave(Path.Combine(_game.Folder, "save.json"));
+            Game.Frames(60);
+        }
+
+        [Fact]
+        public void TheShopSellsBothShelvesFromAnAccountAndAPlacedShelfStoresItems()
+        {
+            Install();
+            _game.Register("fu_buy");
+            _game.Do("click OPEN ACCOUNT", "type Bills Main", "type 1000 1500", "click CREATE", "wait 1",
+                "click BANK SETTINGS", "click PRODUCTS", "click Furniture Shop", "wait 0.5");
+            string screen = _game.Screen();
+            Assert.Contains("Simple Bookshelf", screen);
+            Assert.Contains("Seaford Octagonal", screen);
+
+            _game.Do("click Purchase", "wait 0.5");
+            Assert.Contains("Purchased Simple Bookshelf! Check your hotbar to place it.", _game.Screen());
+            var main = GameObject.Find("DradeNorLogic").GetComponent<BankController>().GetAllAccounts().Single(a => a.FriendlyName == "Main");
+            Assert.Equal(500f, main.Balance);
+            var shelf = PlayerSingleton<PlayerInventory>.Instance.hotbarSlots.ToArray().Select(s => s.ItemInstance).Single(i => i?.ID == "dab_simple_bookshelf");
+
+            // Not enough left for a second one: the shop says so and charges nothing.
+            _game.Do("click Purchase", "wait 0.5");
+            Assert.Contains("Insufficient funds. Need $1,000, have $500.", _game.Screen());
+            Assert.Equal(500f, main.Balance);
+
+            // Placing it builds a five-slot storage shelf that holds items.
+            var build = Singleton<BuildManager>.Instance;
+            build.StartBuilding(shelf);
+            Assert.True(build.currentBuildHandler.transform.GetChild(0).gameObject.activeSelf);
+            build.StopBuilding();
+            var storage = build.CreateGridItem(shelf, null, Vector2.zero, 0).GetComponent<StorageEntity>();
+            Assert.Equal(5, storage.ItemSlots.Count);
+            storage.SetStoredInstance(null, 0, Il2CppScheduleOne.Registry.GetItem("ogkush").GetDefaultInstance(3));
+            Assert.Equal(3, storage.ItemSlots[0].Quantity);
+
+            _game.LogOut();
+            _game.Do("scene Main");
+            LoadManager.LoadSave(Path.Combine(_game.Folder, "save.json"));
+            Game.Frames(60);
+        }
+    }
+}
