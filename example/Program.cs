@@ -42,7 +42,14 @@ public static class Program
     public static void Start(string folder, string save)
     {
         folder = Path.GetFullPath(folder);
-        if (save != null) save = Path.GetFullPath(save);
+        if (save != null)
+        {
+            // The game writes the save back, so it plays a copy kept in the game folder.
+            string copy = Path.Combine(folder, "Saves", Path.GetFileName(save));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            if (!File.Exists(copy)) File.Copy(save, copy);
+            save = copy;
+        }
         string mods = Path.Combine(folder, "Mods");
         Directory.CreateDirectory(mods);
         foreach (var file in Directory.GetFiles(Path.Combine(Home, "mods")))

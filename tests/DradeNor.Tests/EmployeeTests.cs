@@ -43,6 +43,9 @@ namespace DradeNor.Tests
             BankController.EmployeeAIEnabled = true;
             BankController.BedDisablerEnabled = BankController.Work247Enabled = BankController.FixCollisionsEnabled = false;
             BankController.StuckRecoveryEnabled = BankController.SmartPathfindingEnabled = false;
+            // Logging out does not close these two, so the next user would find them open.
+            _game.Do("click CloseUpgradeModal");
+            GameObject.Find("WageManagerPage")?.SetActive(false);
             _game.LogOut();
             _game.Do("scene Main");
             LoadManager.LoadSave(Path.Combine(_game.Folder, "save.json"));
@@ -114,6 +117,7 @@ namespace DradeNor.Tests
                 Assert.True(Emp("Bob").PaidForToday && Emp("Cy").PaidForToday);
                 Assert.Equal(2550f, MainAccount("emp_auto").Balance);
                 Assert.Contains("AutoPayAll=True", Settings("emp_auto"));
+                _game.Do("click AutoPayBtn"); // it would stay on for the next user
             }
             finally { Restore(); }
         }

@@ -73,6 +73,7 @@ namespace DradeNor.Tests
             storage.SetStoredInstance(null, 0, Il2CppScheduleOne.Registry.GetItem("ogkush").GetDefaultInstance(3));
             Assert.Equal(3, storage.ItemSlots[0].Quantity);
 
+            _game.Do("click < Back", "click ✕");
             _game.LogOut();
             _game.Do("scene Main");
             LoadManager.LoadSave(Path.Combine(_game.Folder, "save.json"));
