@@ -454,7 +454,7 @@ private bool DepositToGameAccount(float amount, string payloadJson)
             RectTransform avatarRt = avatarObj.GetComponent<RectTransform>();
             avatarRt.anchorMin = new Vector2(0.03f, 0.42f);
             avatarRt.anchorMax = new Vector2(0.28f, 0.86f);
-            _avatarImage = avatarObj.GetComponentInChildren<RawImage>();
+            _avatarImage = avatarObj.GetComponentInChildren<RawImage>(true);
 
             _welcomeOnPhoto = CreateText(avatarObj.transform, "Welcome back, USER", 18, FontStyle.Bold, TextAnchor.UpperCenter, new Color(0.95f, 0.95f, 0.95f));
             RectTransform wRt = _welcomeOnPhoto.GetComponent<RectTransform>();

@@ -55,9 +55,7 @@ namespace DradeNor
 
             _cashOutButton = new GameObject("CashOutBtn");
             _cashOutButton.transform.SetParent(bar.transform, false);
-            var coRt = _cashOutButton.AddComponent<RectTransform>();
-            coRt.anchorMin = new Vector2(0.68f, 0.15f); coRt.anchorMax = new Vector2(0.97f, 0.85f);
-            coRt.offsetMin = Vector2.zero; coRt.offsetMax = Vector2.zero;
+            UiBuilders.Fill(_cashOutButton.AddComponent<RectTransform>(), new Vector2(0.68f, 0.15f), new Vector2(0.97f, 0.85f));
             var coImg = _cashOutButton.AddComponent<Image>();
             coImg.color = new Color(0.2f, 0.55f, 0.25f);
             var coBtn = _cashOutButton.AddComponent<Button>();
@@ -71,9 +69,7 @@ namespace DradeNor
             // Category tabs
             _gamesCategoryContainer = new GameObject("GamesCategoryTabs");
             _gamesCategoryContainer.transform.SetParent(_gamesModal.transform, false);
-            var tabsRt = _gamesCategoryContainer.AddComponent<RectTransform>();
-            tabsRt.anchorMin = new Vector2(0.04f, 0.72f); tabsRt.anchorMax = new Vector2(0.96f, 0.78f);
-            tabsRt.offsetMin = Vector2.zero; tabsRt.offsetMax = Vector2.zero;
+            UiBuilders.Fill(_gamesCategoryContainer.AddComponent<RectTransform>(), new Vector2(0.04f, 0.72f), new Vector2(0.96f, 0.78f));
             string[] labels = { "PLAY & WIN", "DAILY GAMES", "GAMBLING" };
             var buttons = new Button[3];
             var images = new Image[3];
@@ -101,17 +97,14 @@ namespace DradeNor
             // sets its height.
             var scrollGo = new GameObject("GamesScrollView");
             scrollGo.transform.SetParent(_gamesModal.transform, false);
-            var scrollRt = scrollGo.AddComponent<RectTransform>();
-            scrollRt.anchorMin = new Vector2(0.04f, 0.03f); scrollRt.anchorMax = new Vector2(0.96f, 0.70f);
-            scrollRt.offsetMin = Vector2.zero; scrollRt.offsetMax = Vector2.zero;
+            UiBuilders.Fill(scrollGo.AddComponent<RectTransform>(), new Vector2(0.04f, 0.03f), new Vector2(0.96f, 0.70f));
             var scroll = scrollGo.AddComponent<ScrollRect>();
             scroll.horizontal = false;
             scroll.vertical = true;
             var viewport = new GameObject("Viewport");
             viewport.transform.SetParent(scrollGo.transform, false);
             var viewportRt = viewport.AddComponent<RectTransform>();
-            viewportRt.anchorMin = Vector2.zero; viewportRt.anchorMax = Vector2.one;
-            viewportRt.offsetMin = Vector2.zero; viewportRt.offsetMax = Vector2.zero;
+            UiBuilders.Fill(viewportRt, Vector2.zero, Vector2.one);
             viewport.AddComponent<RectMask2D>();
             _gamesScrollContent = new GameObject("GamesScrollContent");
             _gamesScrollContent.transform.SetParent(viewport.transform, false);
@@ -139,8 +132,7 @@ namespace DradeNor
 
         private static void SetGamesHubRect(RectTransform rt, float minX, float maxX)
         {
-            rt.anchorMin = new Vector2(minX, 0.05f); rt.anchorMax = new Vector2(maxX, 0.95f);
-            rt.offsetMin = Vector2.zero; rt.offsetMax = Vector2.zero;
+            UiBuilders.Fill(rt, new Vector2(minX, 0.05f), new Vector2(maxX, 0.95f));
         }
     }
 }

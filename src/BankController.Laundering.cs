@@ -18,11 +18,7 @@ namespace DradeNor
         {
             var dyn = new GameObject("DynContent");
             dyn.transform.SetParent(_launderingModal.transform, false);
-            var dynRT = dyn.AddComponent<RectTransform>();
-            dynRT.anchorMin = new Vector2(0.02f, 0.02f);
-            dynRT.anchorMax = new Vector2(0.98f, 0.95f);
-            dynRT.offsetMin = Vector2.zero;
-            dynRT.offsetMax = Vector2.zero;
+            UiBuilders.Fill(dyn.AddComponent<RectTransform>(), new Vector2(0.02f, 0.02f), new Vector2(0.98f, 0.95f));
 
             // Source accounts: real accounts holding dirty money.
             _launderEligibleAccounts.Clear();
@@ -58,13 +54,11 @@ namespace DradeNor
             fromLabel.rectTransform.anchorMax = new Vector2(0.2f, 1f);
             if (source != null)
             {
-                var prev = UiBuilders.CreateButton(srcRow.transform, "◄", 0f, 0f, 0f, () => CycleLaunderSourceAccount(-1), _font);
-                SetLaunderAnchors(prev.GetComponent<RectTransform>(), new Vector2(0.2f, 0.1f), new Vector2(0.27f, 0.9f));
+                SettingsRowUi.ButtonAt(srcRow.transform, "◄", new Vector2(0.2f, 0.1f), new Vector2(0.27f, 0.9f), _font, () => CycleLaunderSourceAccount(-1));
                 _launderSourceLabel = CreateText(srcRow.transform, "", 11, FontStyle.Bold, TextAnchor.MiddleCenter, new Color(0.5f, 1f, 0.6f));
                 _launderSourceLabel.rectTransform.anchorMin = new Vector2(0.27f, 0f);
                 _launderSourceLabel.rectTransform.anchorMax = new Vector2(0.91f, 1f);
-                var next = UiBuilders.CreateButton(srcRow.transform, "►", 0f, 0f, 0f, () => CycleLaunderSourceAccount(1), _font);
-                SetLaunderAnchors(next.GetComponent<RectTransform>(), new Vector2(0.91f, 0.1f), new Vector2(0.98f, 0.9f));
+                SettingsRowUi.ButtonAt(srcRow.transform, "►", new Vector2(0.91f, 0.1f), new Vector2(0.98f, 0.9f), _font, () => CycleLaunderSourceAccount(1));
             }
             else
             {
@@ -113,15 +107,6 @@ namespace DradeNor
 
             // Fills the summary, source label and live values.
             UpdateLaunderingValues();
-        }
-
-        private static void SetLaunderAnchors(RectTransform rt, Vector2 min, Vector2 max)
-        {
-            rt.anchorMin = min;
-            rt.anchorMax = max;
-            rt.pivot = new Vector2(0.5f, 0.5f);
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
         }
     }
 }

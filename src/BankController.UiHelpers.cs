@@ -19,24 +19,7 @@ namespace DradeNor
         /// </summary>
         private Text CreateText(Transform parent, string content, int fontSize, FontStyle style, TextAnchor anchor, Color? color = null)
         {
-            var go = new GameObject("Text");
-            go.transform.SetParent(parent, false);
-            var rt = go.AddComponent<RectTransform>();
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
-            var t = go.AddComponent<Text>();
-            t.text = content;
-            t.font = _font ?? UiBuilders.GetFont();
-            t.fontSize = fontSize;
-            t.fontStyle = style;
-            t.alignment = anchor;
-            t.color = color ?? BankTheme.TextPrimary;
-            t.supportRichText = true;
-            // Texts never take clicks, so the button or card under them receives them.
-            t.raycastTarget = false;
-            return t;
+            return UiBuilders.MakeText(parent, content, fontSize, style, anchor, color ?? BankTheme.TextPrimary, _font);
         }
 
         /// <summary>
@@ -46,11 +29,7 @@ namespace DradeNor
         {
             var go = new GameObject("Box");
             go.transform.SetParent(parent, false);
-            var rt = go.AddComponent<RectTransform>();
-            rt.anchorMin = anchorMin;
-            rt.anchorMax = anchorMax;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
+            UiBuilders.Fill(go.AddComponent<RectTransform>(), anchorMin, anchorMax);
             go.AddComponent<Image>().color = BankTheme.CardBg;
             return go;
         }
@@ -63,40 +42,13 @@ namespace DradeNor
         {
             var go = new GameObject(string.IsNullOrEmpty(label) ? "Toggle" : label);
             go.transform.SetParent(parent, false);
-            var rt = go.AddComponent<RectTransform>();
-            rt.anchorMin = anchorMin;
-            rt.anchorMax = anchorMax;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
+            UiBuilders.Fill(go.AddComponent<RectTransform>(), anchorMin, anchorMax);
 
             bool hasLabel = !string.IsNullOrEmpty(label);
-            var box = new GameObject("Box");
-            box.transform.SetParent(go.transform, false);
-            var brt = box.AddComponent<RectTransform>();
-            brt.anchorMin = brt.anchorMax = new Vector2(hasLabel ? 0f : 0.5f, 0.5f);
-            brt.pivot = new Vector2(hasLabel ? 0f : 0.5f, 0.5f);
-            brt.sizeDelta = new Vector2(24f, 24f);
-            brt.anchoredPosition = Vector2.zero;
-            var boxImg = box.AddComponent<Image>();
-            boxImg.color = BankTheme.InputBg;
-            var outline = box.AddComponent<Outline>();
+            var toggle = UiBuilders.AddCheckBox(go, new Vector2(hasLabel ? 0f : 0.5f, 0.5f), Vector2.zero, out var boxImg);
+            var outline = boxImg.gameObject.AddComponent<Outline>();
             outline.effectColor = BankTheme.IsDark ? new Color(0.4f, 0.4f, 0.45f, 1f) : new Color(0.7f, 0.7f, 0.76f, 1f);
             outline.effectDistance = new Vector2(1f, -1f);
-
-            var check = new GameObject("Checkmark");
-            check.transform.SetParent(box.transform, false);
-            var crt = check.AddComponent<RectTransform>();
-            crt.anchorMin = Vector2.zero;
-            crt.anchorMax = Vector2.one;
-            crt.offsetMin = new Vector2(4f, 4f);
-            crt.offsetMax = new Vector2(-4f, -4f);
-            var checkImg = check.AddComponent<Image>();
-            checkImg.color = BankTheme.Accent;
-
-            var toggle = go.AddComponent<Toggle>();
-            toggle.targetGraphic = boxImg;
-            toggle.graphic = checkImg;
-            toggle.isOn = false;
 
             if (hasLabel)
             {
@@ -126,11 +78,7 @@ namespace DradeNor
         {
             var holder = new GameObject(label + "Group");
             holder.transform.SetParent(parent, false);
-            var hrt = holder.AddComponent<RectTransform>();
-            hrt.anchorMin = anchorMin;
-            hrt.anchorMax = anchorMax;
-            hrt.offsetMin = Vector2.zero;
-            hrt.offsetMax = Vector2.zero;
+            UiBuilders.Fill(holder.AddComponent<RectTransform>(), anchorMin, anchorMax);
 
             var caption = CreateText(holder.transform, label, 12, FontStyle.Bold, TextAnchor.LowerLeft, BankTheme.TextSecondary);
             caption.rectTransform.anchorMin = new Vector2(0f, 0.62f);
@@ -158,11 +106,7 @@ namespace DradeNor
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
-            var rt = go.AddComponent<RectTransform>();
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
+            UiBuilders.Fill(go.AddComponent<RectTransform>(), Vector2.zero, Vector2.one);
             var bg = go.AddComponent<Image>();
             bg.color = BankTheme.InputBg;
 

@@ -210,10 +210,7 @@ namespace DradeNor
 
         private static void SetWageRect(RectTransform rt, float minX, float minY, float maxX, float maxY)
         {
-            rt.anchorMin = new Vector2(minX, minY);
-            rt.anchorMax = new Vector2(maxX, maxY);
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
+            UiBuilders.Fill(rt, new Vector2(minX, minY), new Vector2(maxX, maxY));
         }
     }
 }

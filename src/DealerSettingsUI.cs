@@ -79,10 +79,10 @@ namespace DradeNor
             _autoCollectToggle = SettingsRowUi.ToggleRow(c, "Auto-collect dealer cash", Row(0), createText, v => { _dealer.AutoCollectEnabled = v; SaveDealer(); });
             var accRow = createBox(c, Row(1).min, Row(1).max);
             accRow.name = "TargetAccountRow";
-            SetAnchors(createText(accRow.transform, "Deposit to:", 13, FontStyle.Normal, TextAnchor.MiddleLeft, BankTheme.TextSecondary).rectTransform, new Vector2(0.02f, 0f), new Vector2(0.25f, 1f));
+            UiBuilders.Fill(createText(accRow.transform, "Deposit to:", 13, FontStyle.Normal, TextAnchor.MiddleLeft, BankTheme.TextSecondary).rectTransform, new Vector2(0.02f, 0f), new Vector2(0.25f, 1f));
             SettingsRowUi.ButtonAt(accRow.transform, "◄", new Vector2(0.26f, 0.1f), new Vector2(0.34f, 0.9f), font, () => CycleTargetAccount(-1));
             _targetAccountText = createText(accRow.transform, "", 13, FontStyle.Bold, TextAnchor.MiddleCenter, new Color(0.5f, 1f, 0.6f));
-            SetAnchors(_targetAccountText.rectTransform, new Vector2(0.34f, 0f), new Vector2(0.88f, 1f));
+            UiBuilders.Fill(_targetAccountText.rectTransform, new Vector2(0.34f, 0f), new Vector2(0.88f, 1f));
             SettingsRowUi.ButtonAt(accRow.transform, "►", new Vector2(0.88f, 0.1f), new Vector2(0.96f, 0.9f), font, () => CycleTargetAccount(1));
             _intervalInput = SettingsRowUi.InputRow(c, "Collect every (seconds)", "300", Row(2), createText, font, t =>
             {
@@ -145,7 +145,7 @@ namespace DradeNor
             var img = page.GetComponent<Image>();
             if (img != null) img.color = BankTheme.ModalBg;
             var header = _createText(page.transform, title, 22, FontStyle.Bold, TextAnchor.MiddleCenter, new Color(1f, 0.44f, 0.26f));
-            SetAnchors(header.rectTransform, new Vector2(0.05f, 0.9f), new Vector2(0.95f, 0.98f));
+            UiBuilders.Fill(header.rectTransform, new Vector2(0.05f, 0.9f), new Vector2(0.95f, 0.98f));
             // Closing goes back to Bank Settings, which shares this parent.
             var x = UiBuilders.CreateButtonTopRight(page.transform, "X", 40, 40, new Vector2(-10, -10), () =>
             {
@@ -159,7 +159,7 @@ namespace DradeNor
 
             var content = new GameObject("Content");
             content.transform.SetParent(page.transform, false);
-            SetAnchors(content.AddComponent<RectTransform>(), new Vector2(0.05f, 0.04f), new Vector2(0.95f, 0.88f));
+            UiBuilders.Fill(content.AddComponent<RectTransform>(), new Vector2(0.05f, 0.04f), new Vector2(0.95f, 0.88f));
             page.SetActive(false);
             return page;
         }
@@ -172,16 +172,8 @@ namespace DradeNor
         private static Text Status(Transform content, Func<Transform, string, int, FontStyle, TextAnchor, Color, Text> createText)
         {
             var t = createText(content, "", 12, FontStyle.Italic, TextAnchor.MiddleCenter, BankTheme.TextDim);
-            SetAnchors(t.rectTransform, new Vector2(0f, 0f), new Vector2(1f, 0.08f));
+            UiBuilders.Fill(t.rectTransform, new Vector2(0f, 0f), new Vector2(1f, 0.08f));
             return t;
-        }
-
-        private static void SetAnchors(RectTransform rt, Vector2 min, Vector2 max)
-        {
-            rt.anchorMin = min;
-            rt.anchorMax = max;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
         }
 
         private static void SaveDealer()
@@ -340,36 +332,15 @@ namespace DradeNor
         {
             var go = new GameObject(label);
             go.transform.SetParent(parent, false);
-            Fill(go.AddComponent<RectTransform>(), at.min, at.max);
+            UiBuilders.Fill(go.AddComponent<RectTransform>(), at.min, at.max);
             var bg = go.AddComponent<Image>();
             bg.color = BankTheme.CardBg;
 
-            var box = new GameObject("Box");
-            box.transform.SetParent(go.transform, false);
-            var brt = box.AddComponent<RectTransform>();
-            brt.anchorMin = brt.anchorMax = new Vector2(0f, 0.5f);
-            brt.pivot = new Vector2(0f, 0.5f);
-            brt.sizeDelta = new Vector2(24f, 24f);
-            brt.anchoredPosition = new Vector2(10f, 0f);
-            var boxImg = box.AddComponent<Image>();
-            boxImg.color = BankTheme.InputBg;
-            var check = new GameObject("Checkmark");
-            check.transform.SetParent(box.transform, false);
-            var crt = check.AddComponent<RectTransform>();
-            crt.anchorMin = Vector2.zero;
-            crt.anchorMax = Vector2.one;
-            crt.offsetMin = new Vector2(4f, 4f);
-            crt.offsetMax = new Vector2(-4f, -4f);
-            var checkImg = check.AddComponent<Image>();
-            checkImg.color = BankTheme.Accent;
+            var toggle = UiBuilders.AddCheckBox(go, new Vector2(0f, 0.5f), new Vector2(10f, 0f), out _);
 
             var text = createText(go.transform, label, 14, FontStyle.Normal, TextAnchor.MiddleLeft, BankTheme.TextPrimary);
             text.rectTransform.offsetMin = new Vector2(44f, 0f);
 
-            var toggle = go.AddComponent<Toggle>();
-            toggle.targetGraphic = boxImg;
-            toggle.graphic = checkImg;
-            toggle.isOn = false;
             toggle.onValueChanged.AddListener(DelegateSupport.ConvertDelegate<UnityAction<bool>>(new Action<bool>(onChange)));
             return toggle;
         }
@@ -379,14 +350,14 @@ namespace DradeNor
         {
             var row = new GameObject(label + "Row");
             row.transform.SetParent(parent, false);
-            Fill(row.AddComponent<RectTransform>(), at.min, at.max);
+            UiBuilders.Fill(row.AddComponent<RectTransform>(), at.min, at.max);
             row.AddComponent<Image>().color = BankTheme.CardBg;
             var caption = createText(row.transform, label, 14, FontStyle.Normal, TextAnchor.MiddleLeft, BankTheme.TextPrimary);
-            Fill(caption.rectTransform, new Vector2(0.02f, 0f), new Vector2(0.6f, 1f));
+            UiBuilders.Fill(caption.rectTransform, new Vector2(0.02f, 0f), new Vector2(0.6f, 1f));
 
             var go = new GameObject(label + "Input");
             go.transform.SetParent(row.transform, false);
-            Fill(go.AddComponent<RectTransform>(), new Vector2(0.62f, 0.1f), new Vector2(0.98f, 0.9f));
+            UiBuilders.Fill(go.AddComponent<RectTransform>(), new Vector2(0.62f, 0.1f), new Vector2(0.98f, 0.9f));
             var bg = go.AddComponent<Image>();
             bg.color = BankTheme.InputBg;
             var ph = createText(go.transform, placeholder, 13, FontStyle.Italic, TextAnchor.MiddleLeft, BankTheme.TextDim);
@@ -408,34 +379,12 @@ namespace DradeNor
             var btn = UiBuilders.CreateButton(parent, label, 0f, 0f, 0f, onClick, font);
             var rt = btn.GetComponent<RectTransform>();
             rt.pivot = new Vector2(0.5f, 0.5f);
-            Fill(rt, min, max);
+            UiBuilders.Fill(rt, min, max);
             return btn;
         }
 
-        /// <summary>A text like the bank's CreateText, for pages built without a controller helper.</summary>
+        /// <summary>The shared text in the createText shape, for pages built without a controller helper.</summary>
         public static Text MakeText(Transform parent, string content, int size, FontStyle style, TextAnchor anchor, Color color)
-        {
-            var go = new GameObject("Text");
-            go.transform.SetParent(parent, false);
-            Fill(go.AddComponent<RectTransform>(), Vector2.zero, Vector2.one);
-            var t = go.AddComponent<Text>();
-            t.text = content;
-            t.font = UiBuilders.GetFont();
-            t.fontSize = size;
-            t.fontStyle = style;
-            t.alignment = anchor;
-            t.color = color;
-            t.supportRichText = true;
-            t.raycastTarget = false;
-            return t;
-        }
-
-        public static void Fill(RectTransform rt, Vector2 min, Vector2 max)
-        {
-            rt.anchorMin = min;
-            rt.anchorMax = max;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
-        }
+            => UiBuilders.MakeText(parent, content, size, style, anchor, color, null);
     }
 }

@@ -275,8 +275,8 @@ namespace DradeNor
                     {
                         MelonGraffitiLog($"BLOCKED close (hijacked surface, {timeSinceOpen:F2}s since open - too early)");
                         // Returning false skips the game's Close, so the surface stays open;
-                        // Harmony still runs the Postfix below, which checks only the instance and
-                        // not whether the close went through.
+                        // Harmony still runs the Postfix below, which leaves the state alone
+                        // when the close did not go through.
                         return false;
                     }
                     // Regular toolkit surface blocking
@@ -304,8 +304,9 @@ namespace DradeNor
                 return true;
             }
 
-            private static void Postfix(SpraySurfaceInteraction __instance)
+            private static void Postfix(SpraySurfaceInteraction __instance, bool __runOriginal)
             {
+                if (!__runOriginal) return;
                 // Clearing only when the instance matches means closing some other surface does
                 // not drop the tracked active one.
                 if (_activeGraffitiInteraction == __instance)

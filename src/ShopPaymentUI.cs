@@ -37,12 +37,12 @@ namespace DradeNor
             enableToggle.isOn = ShopPaymentIntegration.EnableBankPayments;
 
             var caption = text(content, "Pay from account:", 13, FontStyle.Bold, TextAnchor.MiddleLeft, BankTheme.TextSecondary);
-            SettingsRowUi.Fill(caption.rectTransform, new Vector2(0f, 0.82f), new Vector2(1f, 0.89f));
+            UiBuilders.Fill(caption.rectTransform, new Vector2(0f, 0.82f), new Vector2(1f, 0.89f));
 
             // The "dropdown" is a list of account buttons, rebuilt by RefreshAccountDropdown.
             dropdown = new GameObject("AccountDropdown");
             dropdown.transform.SetParent(content, false);
-            SettingsRowUi.Fill(dropdown.AddComponent<RectTransform>(), new Vector2(0f, 0.4f), new Vector2(1f, 0.81f));
+            UiBuilders.Fill(dropdown.AddComponent<RectTransform>(), new Vector2(0f, 0.4f), new Vector2(1f, 0.81f));
             dropdown.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.15f);
             var layout = dropdown.AddComponent<VerticalLayoutGroup>();
             layout.spacing = 4;
@@ -53,7 +53,7 @@ namespace DradeNor
             layout.childForceExpandHeight = false;
 
             status = text(content, "", 13, FontStyle.Italic, TextAnchor.MiddleCenter, BankTheme.TextSecondary);
-            SettingsRowUi.Fill(status.rectTransform, new Vector2(0f, 0.32f), new Vector2(1f, 0.39f));
+            UiBuilders.Fill(status.rectTransform, new Vector2(0f, 0.32f), new Vector2(1f, 0.39f));
 
             var hudToggle = SettingsRowUi.ToggleRow(content, "Show bank balance HUD", (new Vector2(0f, 0.2f), new Vector2(1f, 0.3f)), text, v =>
             {

@@ -47,11 +47,7 @@ namespace DradeNor.UI
         {
             var window = new GameObject("BrowserWindow");
             window.transform.SetParent(parent, false);
-            var wrt = window.AddComponent<RectTransform>();
-            wrt.anchorMin = new Vector2(0.04f, 0.04f);
-            wrt.anchorMax = new Vector2(0.96f, 0.96f);
-            wrt.offsetMin = Vector2.zero;
-            wrt.offsetMax = Vector2.zero;
+            Fill(window.AddComponent<RectTransform>(), new Vector2(0.04f, 0.04f), new Vector2(0.96f, 0.96f));
             window.AddComponent<Image>().color = BankTheme.FrameBg;
 
             var topBar = new GameObject("TopBar");
@@ -66,11 +62,7 @@ namespace DradeNor.UI
 
             var urlBar = new GameObject("UrlBar");
             urlBar.transform.SetParent(topBar.transform, false);
-            var urt = urlBar.AddComponent<RectTransform>();
-            urt.anchorMin = new Vector2(0.10f, 0.15f);
-            urt.anchorMax = new Vector2(0.90f, 0.85f);
-            urt.offsetMin = Vector2.zero;
-            urt.offsetMax = Vector2.zero;
+            Fill(urlBar.AddComponent<RectTransform>(), new Vector2(0.10f, 0.15f), new Vector2(0.90f, 0.85f));
             urlBar.AddComponent<Image>().color = BankTheme.UrlBar;
 
             var urlText = MakeText(urlBar.transform, url, 14, FontStyle.Normal, TextAnchor.MiddleLeft, BankTheme.UrlTextColor, font);
@@ -180,6 +172,39 @@ namespace DradeNor.UI
         }
 
         /// <summary>
+        /// A 24-unit check box on go, anchored and pivoted at anchor and moved by position, with its
+        /// check mark, and the Toggle on go that shows it, starting off. boxImg is the box.
+        /// </summary>
+        public static Toggle AddCheckBox(GameObject go, Vector2 anchor, Vector2 position, out Image boxImg)
+        {
+            var box = new GameObject("Box");
+            box.transform.SetParent(go.transform, false);
+            var brt = box.AddComponent<RectTransform>();
+            brt.anchorMin = brt.anchorMax = anchor;
+            brt.pivot = anchor;
+            brt.sizeDelta = new Vector2(24f, 24f);
+            brt.anchoredPosition = position;
+            boxImg = box.AddComponent<Image>();
+            boxImg.color = BankTheme.InputBg;
+
+            var check = new GameObject("Checkmark");
+            check.transform.SetParent(box.transform, false);
+            var crt = check.AddComponent<RectTransform>();
+            crt.anchorMin = Vector2.zero;
+            crt.anchorMax = Vector2.one;
+            crt.offsetMin = new Vector2(4f, 4f);
+            crt.offsetMax = new Vector2(-4f, -4f);
+            var checkImg = check.AddComponent<Image>();
+            checkImg.color = BankTheme.Accent;
+
+            var toggle = go.AddComponent<Toggle>();
+            toggle.targetGraphic = boxImg;
+            toggle.graphic = checkImg;
+            toggle.isOn = false;
+            return toggle;
+        }
+
+        /// <summary>
         /// Shows a message in a page's error line; an empty message clears it.
         /// </summary>
         public static void SetError(Text errorText, string message)
@@ -188,7 +213,10 @@ namespace DradeNor.UI
             errorText.text = message ?? "";
         }
 
-        private static Text MakeText(Transform parent, string content, int size, FontStyle style, TextAnchor anchor, Color color, Font font)
+        /// <summary>
+        /// A text that fills its parent and takes no clicks; without a font it takes GetFont's.
+        /// </summary>
+        public static Text MakeText(Transform parent, string content, int size, FontStyle style, TextAnchor anchor, Color color, Font font)
         {
             var go = new GameObject("Text");
             go.transform.SetParent(parent, false);
@@ -206,10 +234,15 @@ namespace DradeNor.UI
             return t;
         }
 
-        private static void Stretch(RectTransform rt)
+        private static void Stretch(RectTransform rt) => Fill(rt, Vector2.zero, Vector2.one);
+
+        /// <summary>
+        /// Spans rt exactly from anchor min to anchor max of its parent.
+        /// </summary>
+        public static void Fill(RectTransform rt, Vector2 min, Vector2 max)
         {
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
+            rt.anchorMin = min;
+            rt.anchorMax = max;
             rt.offsetMin = Vector2.zero;
             rt.offsetMax = Vector2.zero;
         }

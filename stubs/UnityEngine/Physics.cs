@@ -155,8 +155,25 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) => new RaycastHit[0];
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) => new RaycastHit[0];
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => new RaycastHit[0];
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results) => 0;
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => 0;
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q) => 0;
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results) => OverlapSphereNonAlloc(position, radius, results, ~0, QueryTriggerInteraction.UseGlobal);
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => OverlapSphereNonAlloc(position, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
+
+        // Active, enabled colliders on a layer in the mask whose bounds come within the radius, up to
+        // the buffer's length.
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q)
+        {
+            int count = 0;
+            foreach (var go in EngineHost.AllGameObjects())
+            {
+                if (!go.activeInHierarchy || (layerMask & (1 << go.layer)) == 0) continue;
+                foreach (var c in go.GetComponents<Collider>())
+                {
+                    if (count >= results.Length) return count;
+                    if (!c.enabled || (c.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
+                    if ((c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) results[count++] = c;
+                }
+            }
+            return count;
+        }
     }
 }

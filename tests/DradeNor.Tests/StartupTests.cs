@@ -19,7 +19,8 @@ namespace DradeNor.Tests
         {
             string data = Path.Combine(_game.Folder, "UserData", "DradeNor");
             Assert.True(Directory.Exists(Path.Combine(data, "Accounts")));
-            Assert.Equal(Path.Combine(data, "Logs"), Path.GetDirectoryName(DabLogger.GetCurrentLogFile()));
+            // The logger starts in the global Logs folder (a login later moves it to the user's).
+            Assert.EndsWith("Logs", Path.GetDirectoryName(DabLogger.GetCurrentLogFile()));
             Assert.True(Directory.Exists(Path.Combine(data, "Logs")));
             // The types registered, so scene Main set the bank up.
             Assert.NotNull(GameObject.Find("DradeNorLogic").GetComponent<BankController>());

@@ -44,8 +44,9 @@ namespace DradeNor.Tests
             Assert.Equal("☀ Clear Skies", Current());
             var clearSky = Sky();
 
-            // The first event starts within six minutes and lasts at least one.
-            for (int i = 0; i < 40 && Current() == "☀ Clear Skies"; i++) _game.Do("wait 10");
+            // An event starts within six minutes of the last one and lasts at least one; one in
+            // twelve is Clear again, so this waits through several.
+            for (int i = 0; i < 150 && Current() == "☀ Clear Skies"; i++) _game.Do("wait 10");
             _game.Do("wait 10");
             string weather = Current();
             Assert.NotEqual("☀ Clear Skies", weather);

@@ -231,7 +231,7 @@ namespace DradeNor.Tests
         }
 
         [Fact]
-        public void TheCryptoExchangeShowsPricesBuysSellsAndPaperTrades()
+        public void TheCryptoExchangeShowsPricesBuysSellsAndPaperTradesLeaveRealBalancesAlone()
         {
             _game.StartWeb();
             try
@@ -250,8 +250,43 @@ namespace DradeNor.Tests
                 s.Do("click CONFIRM SELL", "wait 0.5");
                 screen = s.Do("screen");
                 Assert.Contains("0.00600000", screen);
-                screen = s.Do("click PAPER: OFF", "wait 0.5", "screen");
-                Assert.Contains("PAPER: ON", screen);
+                screen = s.Do("click PAPER: OFF", "wait 0.5", "click BUY", "type 0.00 650", "screen");
+                Assert.Contains("PAPER Balance: $10,000.00", screen);
+                s.Do("click CONFIRM BUY", "wait 0.5");
+                Assert.Contains("$9,350.00", s.Do("click Paper Trading", "wait 0.5", "screen"));
+                Assert.Contains("$1,610", s.Do("click Main", "wait 0.5", "screen"));   // 2000 - 650 + 260: the paper buy took nothing
+                Assert.Contains("Holdings: 0.00600000 BTC", s.Do("click PAPER: ON", "wait 0.5", "screen"));
+            }
+            finally { _game.StopWeb(); }
+        }
+
+        [Fact]
+        public void APredictionSettlesWhenItExpiresAndItsRefundCashesOut()
+        {
+            _game.StartWeb();
+            try
+            {
+                using var s = new Start(_game, "predict");
+                WithAccount(s, "web_predict", "2000");
+                var screen = s.Do("click BANK SETTINGS", "click PRODUCTS", "click Crypto Exchange", "wait 1", "click PREDICTIONS", "wait 0.5", "click ↑ UP", "wait 0.5", "screen");
+                Assert.Contains("Win: $180", screen);
+                Assert.Contains("[Main ($1,900)]", screen);
+                // Five minutes on: the saved expiry (read back at login) is moved into the past. The
+                // price is unchanged (a new one is fetched 30 real seconds later), so it settles as a draw.
+                s.Do("click CLOSE");
+                s.LogOut();
+                string file = Path.Combine(s.Folder, "UserData", "DradeNor", "Accounts", "web_predict", "Crypto", "crypto_predictions.txt");
+                File.WriteAllLines(file, File.ReadAllLines(file).Select(l =>
+                {
+                    var p = l.Split('|');
+                    p[5] = DateTime.Now.AddMinutes(-1).ToString("O");
+                    return string.Join("|", p);
+                }));
+                s.Login("web_predict");
+                screen = s.Do("click BANK SETTINGS", "click PRODUCTS", "click Crypto Exchange", "wait 1", "click PREDICTIONS", "wait 0.5", "screen");
+                Assert.Contains("No active predictions", screen);
+                Assert.Contains("Winnings Balance: $100.00", screen);
+                Assert.Contains("[Main ($2,000)]", s.Do("click CASH OUT", "wait 0.5", "screen"));
             }
             finally { _game.StopWeb(); }
         }

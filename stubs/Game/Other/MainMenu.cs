@@ -1,6 +1,6 @@
 // Stand-in for the game's Menu scene (Il2CppScheduleOne.UI.MainMenu): the MainMenu canvas with its
 // background and buttons, the start-up disclaimer that fades out by itself, the backdrop props, the
-// avatar rig and the menu camera, made when scene Menu becomes active.
+// avatar rig, the lobby panel and the menu camera, made when scene Menu becomes active.
 using System.Collections;
 using Il2CppTMPro;
 using UnityEngine;
@@ -53,6 +53,31 @@ namespace Il2CppScheduleOne.UI.MainMenu
                 button.transform.SetParent(menu.transform, false);
                 Text(button.transform, "Text", label);
             }
+
+            // The lobby panel: the Lobby, and its interface with a title, four player slots and the
+            // Invite/Leave buttons, filled in before the interface wakes.
+            new GameObject("Lobby").AddComponent<Il2CppScheduleOne.Networking.Lobby>();
+            var panel = new GameObject("LobbyInterface");
+            panel.transform.SetParent(menu.transform, false);
+            panel.SetActive(false);
+            var lobby = panel.AddComponent<Il2CppScheduleOne.UI.Multiplayer.LobbyInterface>();
+            lobby.LobbyTitle = Text(panel.transform, "Title", "Lobby");
+            lobby.PlayerSlots = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<RectTransform>(4);
+            for (int i = 0; i < 4; i++)
+            {
+                var slot = new GameObject("PlayerSlot");
+                slot.transform.SetParent(panel.transform, false);
+                lobby.PlayerSlots[i] = slot.AddComponent<RectTransform>();
+                Text(slot.transform, "Name", "");
+            }
+            foreach (var label in new[] { "Invite", "Leave" })
+            {
+                var button = new GameObject(label).AddComponent<Button>();
+                button.transform.SetParent(panel.transform, false);
+                Text(button.transform, "Text", label);
+                if (label == "Invite") lobby.InviteButton = button; else lobby.LeaveButton = button;
+            }
+            panel.SetActive(true);
 
             var disclaimer = new GameObject("Disclaimer");
             disclaimer.AddComponent<Canvas>();

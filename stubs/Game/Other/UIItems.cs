@@ -16,6 +16,7 @@ namespace Il2CppScheduleOne.UI.Items
         public virtual void Setup(ItemInstance item)
         {
             itemInstance = item;
+            if (item != null) item.onDataChanged += UpdateUI;
             UpdateUI();
         }
 

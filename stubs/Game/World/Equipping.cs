@@ -48,6 +48,9 @@ namespace Il2CppScheduleOne.Equipping
         {
             if (Input.GetKey(KeyCode.G)) currentDropTime += Time.deltaTime;
             else currentDropTime = 0f;
+            // A click picks up the hovered trash.
+            var hovered = Singleton<Il2CppScheduleOne.Interaction.InteractionManager>.Instance?.HoveredValidInteractableObject;
+            if (Input.GetMouseButtonDown(0) && hovered != null) PickupTrash(hovered.GetComponent<TrashItem>());
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -27,6 +27,7 @@ namespace Il2CppScheduleOne.ItemFramework
         public EItemCategory Category;
         public int StackLimit = 10;
         public Il2CppScheduleOne.Equipping.Equippable Equippable;
+        public Il2CppScheduleOne.UI.Items.ItemUI CustomItemUI;
         public virtual ItemInstance GetDefaultInstance(int quantity = 1) => new ItemInstance(this, quantity);
     }
 

@@ -208,6 +208,7 @@ namespace Il2CppScheduleOne.Persistence
 
             foreach (var rec in save.Items) registry.AddToRegistry(CreateDefinition(rec));
             GamePrefabs.AddTo(registry);
+            GraffitiWorld.Build(registry);
 
             var playerGo = new GameObject("Player_Local");
             var player = playerGo.AddComponent<Player>();
@@ -218,6 +219,12 @@ namespace Il2CppScheduleOne.Persistence
             playerGo.AddComponent<PlayerMovement>();
             var playerCamera = playerGo.AddComponent<PlayerCamera>();
             BuildCameraAndPhone(playerGo.transform, playerCamera);
+            // The player's avatar: a body mesh and the head bone that the passport photo frames.
+            var avatar = Child(playerGo.transform, "Avatar", false).gameObject.AddComponent<Il2CppScheduleOne.AvatarFramework.Avatar>();
+            avatar.HeadBone = Child(avatar.transform, "Armature/Head", false);
+            avatar.HeadBone.position = new Vector3(0f, 1.7f, 0f);
+            Child(avatar.transform, "Body", false).gameObject.AddComponent<SkinnedMeshRenderer>();
+            player.Avatar = avatar;
             for (int i = 0; i < Math.Max(8, save.Hotbar.Count); i++)
             {
                 var slot = new HotbarSlot { SlotIndex = i };
@@ -438,7 +445,7 @@ namespace Il2CppScheduleOne.Persistence
                 case "packaging": def = ScriptableObject.CreateInstance<PackagingDefinition>(); break;
                 case "quality": def = ScriptableObject.CreateInstance<QualityItemDefinition>(); break;
                 case "buildable": def = ScriptableObject.CreateInstance<BuildableItemDefinition>(); break;
-                case "trashgrabber": def = ScriptableObject.CreateInstance<TrashGrabberDefinition>(); break;
+                case "trashgrabber": def = ScriptableObject.CreateInstance<TrashGrabberDefinition>(); GamePrefabs.SetUpTrashGrabber(def); break;
                 default: def = ScriptableObject.CreateInstance<StorableItemDefinition>(); break;
             }
             def.ID = rec.Id;

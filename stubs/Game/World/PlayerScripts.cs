@@ -24,6 +24,24 @@ namespace Il2CppScheduleOne.PlayerScripts
         public bool EquippingEnabled = true;
         public HotbarSlot equippedSlot;
         public bool isAnythingEquipped => equippedSlot != null;
+        // The number keys equip the hotbar slot of that number (a copy of its item's Equippable in
+        // hand); the equipped one's key puts it away.
+        void Update()
+        {
+            for (int i = 0; i < hotbarSlots.Count && i < 9; i++)
+                if (Input.GetKeyDown(KeyCode.Alpha1 + i)) Equip(equippedSlot == hotbarSlots[i] ? null : hotbarSlots[i]);
+        }
+        Il2CppScheduleOne.Equipping.Equippable equipped;
+        void Equip(HotbarSlot slot)
+        {
+            if (equipped != null) { equipped.Unequip(); Destroy(equipped.gameObject); equipped = null; }
+            equippedSlot = slot;
+            var prefab = slot?.ItemInstance?.Definition?.Equippable;
+            if (prefab == null) return;
+            equipped = Instantiate(prefab, transform);
+            equipped.gameObject.SetActive(true);
+            equipped.Equip(slot.ItemInstance);
+        }
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot> GetAllInventorySlots()
         {
             var all = new Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot>();

@@ -42,6 +42,7 @@ namespace Il2CppScheduleOne.Trash
             go.transform.position = posiiton;
             go.transform.rotation = rotation;
             var item = go.AddComponent<TrashItem>();
+            go.AddComponent<Il2CppScheduleOne.Interaction.InteractableObject>();
             item.ID = id;
             if (prefab != null) { item.SellValue = prefab.SellValue; item.Size = prefab.Size; item.CanGoInContainer = prefab.CanGoInContainer; }
             if (Guid.TryParse(guid, out var g)) item.GUID = g;
