@@ -41,6 +41,49 @@ namespace DradeNor.Tests
             Game.Frames(60);
         }
 
+        // The shop page is built once, on first open, and keeps what it decided then; drop it the way
+        // RebuildUI does, so the next open builds it again.
+        void DropShopPage()
+        {
+            var bank = GameObject.Find("DradeNorLogic").GetComponent<BankController>();
+            var page = (GameObject)typeof(BankController).GetField("_furnitureShopPage", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bank);
+            if (page != null) Object.Destroy(page);
+            foreach (var f in new[] { "_furnitureShopPage", "_furnitureAccountLabel", "_furnitureStatusText", "_furnitureContentRT" })
+                typeof(BankController).GetField(f, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(bank, null);
+        }
+
+        [Fact]
+        public void WithoutTheUserLibsFileTheShopSaysTheDependencyIsMissing()
+        {
+            string lib = Path.Combine(_game.Folder, "UserLibs", "S1MAPI_Il2Cpp.dll");
+            bool had = File.Exists(lib);
+            if (had) File.Move(lib, lib + ".off");
+            try
+            {
+                // The scene change resets the cached availability, so the mod looks at UserLibs again.
+                _game.Do("scene Menu", "wait 0.1", "scene Main");
+                LoadManager.LoadSave(Path.Combine(_game.Folder, "save.json"));
+                Game.Frames(60);
+                DropShopPage();
+                _game.Register("fu_missing");
+                _game.Do("click BANK SETTINGS", "click PRODUCTS", "click Furniture Shop", "wait 0.5");
+                string screen = _game.Screen();
+                Assert.Contains("MISSING DEPENDENCY", screen);
+                Assert.Contains("The S1MAPI library is required", screen);
+                Assert.DoesNotContain("Simple Bookshelf", screen);
+                _game.Do("click < Back", "click ✕");
+                _game.LogOut();
+            }
+            finally
+            {
+                if (had) File.Move(lib + ".off", lib);
+                _game.Do("scene Menu", "wait 0.1", "scene Main");
+                LoadManager.LoadSave(Path.Combine(_game.Folder, "save.json"));
+                Game.Frames(60);
+                DropShopPage();
+            }
+        }
+
         [Fact]
         public void TheShopSellsBothShelvesFromAnAccountAndAPlacedShelfStoresItems()
         {
