@@ -45,7 +45,7 @@ namespace DradeNor.Tests
             foreach (var c in commands) _p.StandardInput.WriteLine(c);
             _p.StandardInput.WriteLine("sync");
             _syncs++;
-            for (int i = 0; i < 300; i++)
+            for (int i = 0; i < 2400; i++) // up to 2 minutes: long waits run many frames
             {
                 lock (_out)
                 {
