@@ -319,7 +319,8 @@ namespace DradeNor
 
         private static void LoadStats()
         {
-            // A missing or unreadable file leaves the high score as it was.
+            // A missing or unreadable file leaves the high score as it was; a first line that does
+            // not parse sets it to 0, because TryParse writes its default.
             try
             {
                 string path = AccountPaths.GameFile(AccountPaths.UserDir(_currentUser), "tetris_stats.txt");
