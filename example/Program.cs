@@ -4,6 +4,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Economy;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.UI.Handover;
 using Il2CppTMPro;
 using MelonLoader;
 using UnityEngine;
@@ -83,7 +88,7 @@ public static class Program
         for (int i = 0; i < count; i++) EngineHost.RunFrame(1f / Fps);
     }
 
-    /// <summary>Runs one command of the start (key, hold, click, type, wait, screen, scene).</summary>
+    /// <summary>Runs one command of the start (key, hold, click, type, wait, screen, scene, handover).</summary>
     public static void Run(string line)
     {
         var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
@@ -113,6 +118,10 @@ public static class Program
                 break;
             case "screen":
                 Screen();
+                break;
+            case "handover":
+                Handover(arg);
+                Frames(1);
                 break;
             default:
                 Console.WriteLine("unknown command: " + parts[0]);
@@ -173,6 +182,25 @@ public static class Program
             return;
         }
         Console.WriteLine("no active input field matches: " + text);
+    }
+
+    // The game's handover screen: the player gives the customer what their contract asks for, from
+    // the hotbar, and presses Done.
+    static void Handover(string name)
+    {
+        var customer = GameObject.Find(name)?.GetComponent<Customer>();
+        var contract = customer?.CurrentContract;
+        if (contract == null) { Console.WriteLine("no contract for: " + name); return; }
+        var items = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
+        foreach (var entry in contract.ProductList.entries)
+        {
+            var slot = PlayerSingleton<PlayerInventory>.Instance.hotbarSlots.FirstOrDefault(s => s.ItemInstance?.ID == entry.ProductID);
+            if (slot == null) continue;
+            int quantity = Math.Min(entry.Quantity, slot.Quantity);
+            items.Add(slot.ItemInstance.GetCopy(quantity));
+            slot.ChangeQuantity(-quantity);
+        }
+        customer.ProcessHandover(HandoverScreen.EHandoverOutcome.Finalize, contract, items, true);
     }
 
     static void Screen()

@@ -36,11 +36,11 @@ namespace DradeNor
 
         /// <summary>
         /// A check box with its label to the right; with an empty label the box sits centred in
-        /// its area, as the settings rows use it.
+        /// its area, as the settings rows use it, and is named after its row.
         /// </summary>
         private Toggle CreateToggle(Transform parent, string label, Vector2 anchorMin, Vector2 anchorMax)
         {
-            var go = new GameObject(string.IsNullOrEmpty(label) ? "Toggle" : label);
+            var go = new GameObject(string.IsNullOrEmpty(label) ? parent.name + "Toggle" : label);
             go.transform.SetParent(parent, false);
             UiBuilders.Fill(go.AddComponent<RectTransform>(), anchorMin, anchorMax);
 

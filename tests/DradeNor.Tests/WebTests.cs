@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -287,6 +288,57 @@ namespace DradeNor.Tests
                 Assert.Contains("No active predictions", screen);
                 Assert.Contains("Winnings Balance: $100.00", screen);
                 Assert.Contains("[Main ($2,000)]", s.Do("click CASH OUT", "wait 0.5", "screen"));
+            }
+            finally { _game.StopWeb(); }
+        }
+
+        [Fact]
+        public void AHandoverFinishedByTheLoggedInPlayerPostsTheDealToTheActivityFeed()
+        {
+            _game.StartWeb();
+            try
+            {
+                using var s = new Start(_game, "deal");
+                s.Register("web_deal");
+                s.Login("web_deal");
+                int id = (int)User("web_deal")["id"];
+                s.Do("handover Kyle Cooley");
+                JsonNode Deal() => Data()["deal_activity"].AsArray().FirstOrDefault(a => (int)a["user_id"] == id);
+                Assert.True(UntilData(() => Deal() != null, s));
+                Assert.Equal("2x OG Kush", (string)Deal()["drug_type"]);
+                Assert.Equal(120.0, (double)Deal()["amount"]);
+                Assert.Equal(1.0, (double)Deal()["satisfaction"]);
+            }
+            finally { _game.StopWeb(); }
+        }
+
+        [Fact]
+        public void AWebsiteChatMessageReachesTheHudCardOnlyWithTheHudSwitchedOn()
+        {
+            _game.StartWeb();
+            try
+            {
+                using var s = new Start(_game, "chathud");
+                s.Register("web_hud");
+                s.Login("web_hud");
+                s.Do("click BANK SETTINGS", "click Chat");
+                void Post(string text) => Edit(d =>
+                {
+                    var chat = d["chat_messages"].AsArray();
+                    chat.Add(new JsonObject
+                    {
+                        ["id"] = chat.Select(m => (int)m["id"]).DefaultIfEmpty(0).Max() + 1, ["user_id"] = 0, ["username"] = "site_fan",
+                        ["message"] = text, ["source"] = "web", ["created_at"] = "2026-01-01 12:00:00"
+                    });
+                });
+                string Card(string screen) => Regex.Match(screen, @"\n +(GAME|WEB)\n +(.*)\n +.*\n +(.*)\n").Value;
+
+                Post("hud-off");
+                Assert.Matches(@"^\n +GAME\n +\n", Card(s.Until("hud-off")));   // the card stays empty
+                s.Do("click HUD");
+                Post("hud-on");
+                var card = Card(s.Until("hud-on"));
+                Assert.Matches(@"WEB\n +site_fan\n +\d\d:\d\d\n +hud-on", card);
             }
             finally { _game.StopWeb(); }
         }
