@@ -274,9 +274,10 @@ namespace DradeNor
             rt.anchorMin = new Vector2(_chatSettings.HudAnchorX, _chatSettings.HudAnchorY);
             rt.anchorMax = new Vector2(_chatSettings.HudAnchorX + _chatSettings.HudWidth,
                                        _chatSettings.HudAnchorY + _chatSettings.HudHeight);
-            // Offsets are reset only when no slide is running and the card is hidden. Otherwise
-            // this would yank a card that is mid-animation or on screen back to its rest offset.
-            if (!_chatHudIsAnimatingIn && !_chatHudIsAnimatingOut && !_chatHudIsVisible)
+            // Offsets are reset only when no slide is running, the card is hidden and not being
+            // positioned. Otherwise this would yank a card that is mid-animation or on screen back
+            // to its rest offset.
+            if (!_chatHudIsAnimatingIn && !_chatHudIsAnimatingOut && !_chatHudIsVisible && !_chatHudIsPositioning)
             {
                 rt.offsetMin = new Vector2(-400, 0);
                 rt.offsetMax = Vector2.zero;

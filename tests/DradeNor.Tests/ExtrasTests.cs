@@ -179,7 +179,9 @@ namespace DradeNor.Tests
             var card = GameObject.Find("ChatHudCard").GetComponent<RectTransform>();
             Assert.Contains("CHAT HUD POSITIONING", _game.Screen());
             Assert.DoesNotContain("[LOGOUT]", _game.Screen());       // the app closes while placing the card
-            _game.Do("hold RightArrow 0.5", "hold PageUp 0.5", "key Return", "wait 0.2");
+            _game.Do("hold RightArrow 0.5", "hold PageUp 0.5");
+            Assert.Equal(Vector2.zero, card.offsetMin);                // shown on screen while it moves
+            _game.Do("key Return", "wait 0.2");
             Assert.DoesNotContain("CHAT HUD POSITIONING", _game.Screen());
             Assert.Contains("[LOGOUT]", _game.Screen());
             Assert.Equal(new Vector2(-400, 0), card.offsetMin);
