@@ -56,15 +56,18 @@ public static class Program
             save = copy;
         }
         string mods = Path.Combine(folder, "Mods");
+        // What a player installs beside the mod, into a game folder that has no UserLibs yet (a later
+        // start leaves the folder as the player left it): S1MAPI in UserLibs, and the furniture and
+        // camera models (blank placeholders for the art) in the mod's Furniture folder, copied once the
+        // mod has started so that its move of an old data folder still finds no new one.
+        bool install = !Directory.Exists(Path.Combine(folder, "UserLibs"));
         Directory.CreateDirectory(mods);
         foreach (var file in Directory.GetFiles(Path.Combine(Home, "mods")))
             File.Copy(file, Path.Combine(mods, Path.GetFileName(file)), true);
-        // What a player installs beside the mod: S1MAPI in UserLibs, and the furniture and camera
-        // models (blank placeholders for the art) in the mod's Furniture folder, copied once the mod
-        // has started so that its move of an old data folder still finds no new one.
-        Copy(Path.Combine(Home, "userlibs"), Path.Combine(folder, "UserLibs"));
-        MelonHost.LoadMods(folder, new[] { "DradeNor.dll", "EnhancedDealers.dll" }.Select(n => Path.Combine(mods, n)).ToArray());
-        Copy(Path.Combine(Home, "Furniture"), Path.Combine(folder, "UserData", "DradeNor", "Furniture"));
+        if (install) Copy(Path.Combine(Home, "userlibs"), Path.Combine(folder, "UserLibs"));
+        // As MelonLoader does, every mod in Mods/, a player's own among them.
+        MelonHost.LoadMods(folder, Directory.GetFiles(mods, "*.dll").OrderBy(f => f).ToArray());
+        if (install) Copy(Path.Combine(Home, "Furniture"), Path.Combine(folder, "UserData", "DradeNor", "Furniture"));
 
         SceneManager.LoadScene("Menu");
         Frames(30);
@@ -156,17 +159,44 @@ public static class Program
     static string Label(GameObject go) =>
         go.GetComponentInChildren<Text>()?.text ?? go.GetComponentInChildren<TMP_Text>()?.text ?? "";
 
-    // A control whose label is exactly TEXT wins over one whose label or name only contains it.
+    // A control whose label is exactly TEXT wins over one whose label or name only contains it; of
+    // several with that label, the one on the topmost open page, which the app opens inside the page
+    // below it (the one nested deepest). "ROW > TEXT" takes, where labels repeat on a page, the
+    // control nearest below an ancestor whose name or text contains ROW.
     static void Click(string text)
     {
+        int split = text.LastIndexOf(" > ", StringComparison.Ordinal);
+        string row = split > 0 ? text.Substring(0, split).Trim() : null;
+        if (row != null) text = text.Substring(split + 3).Trim();
         var matches = Active().Where(go => (go.GetComponent<Button>() ?? (Selectable)go.GetComponent<Toggle>()) is Selectable s && s.enabled
                                            && (Has(Label(go), text) || Has(go.name, text))).ToList();
-        var go = matches.FirstOrDefault(g => string.Equals(Label(g).Trim(), text, StringComparison.OrdinalIgnoreCase)) ?? matches.FirstOrDefault();
-        if (go == null) { Console.WriteLine("no active button or toggle matches: " + text); return; }
+        if (row != null)
+        {
+            var near = matches.Select(g => (g, d: Below(g.transform, row))).Where(m => m.d > 0).ToList();
+            matches = near.Where(m => m.d == near.Min(n => n.d)).Select(m => m.g).ToList();
+        }
+        var go = matches.Where(g => string.Equals(Label(g).Trim(), text, StringComparison.OrdinalIgnoreCase))
+                        .OrderByDescending(g => Depth(g.transform)).FirstOrDefault() ?? matches.FirstOrDefault();
+        if (go == null) { Console.WriteLine("no active button or toggle matches: " + (row != null ? row + " > " : "") + text); return; }
         var selectable = (Selectable)go.GetComponent<Button>() ?? go.GetComponent<Toggle>();
         if (!selectable.interactable) { Console.WriteLine($"'{go.name}' is not interactable"); return; }
         if (selectable is Button button) button.onClick.Invoke();
         else ((Toggle)selectable).isOn = !((Toggle)selectable).isOn;
+    }
+
+    static int Depth(Transform t) => t.parent == null ? 0 : 1 + Depth(t.parent);
+
+    // How many levels above t the nearest ancestor whose name or texts contain row is (0: none).
+    static int Below(Transform t, string row)
+    {
+        int depth = 0;
+        for (var a = t.parent; a != null; a = a.parent)
+        {
+            depth++;
+            if (Has(a.name, row) || a.GetComponentsInChildren<Text>().Any(x => Has(x.text, row)) || a.GetComponentsInChildren<TMP_Text>().Any(x => Has(x.text, row)))
+                return depth;
+        }
+        return 0;
     }
 
     static void Type(string text, string value)

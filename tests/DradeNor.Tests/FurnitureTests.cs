@@ -95,15 +95,15 @@ namespace DradeNor.Tests
             Assert.Contains("Simple Bookshelf", screen);
             Assert.Contains("Seaford Octagonal", screen);
 
-            _game.Do("click Purchase", "wait 0.5");
+            _game.Do("click Simple Bookshelf > Purchase", "wait 0.5");
             Assert.Contains("Purchased Simple Bookshelf! Check your hotbar to place it.", _game.Screen());
             var main = GameObject.Find("DradeNorLogic").GetComponent<BankController>().GetAllAccounts().Single(a => a.FriendlyName == "Main");
             Assert.Equal(500f, main.Balance);
             var shelf = PlayerSingleton<PlayerInventory>.Instance.hotbarSlots.ToArray().Select(s => s.ItemInstance).Single(i => i?.ID == "dab_simple_bookshelf");
 
-            // Not enough left for a second one: the shop says so and charges nothing.
-            _game.Do("click Purchase", "wait 0.5");
-            Assert.Contains("Insufficient funds. Need $1,000, have $500.", _game.Screen());
+            // Not enough left for the octagonal one: the shop says so and charges nothing.
+            _game.Do("click Seaford Octagonal > Purchase", "wait 0.5");
+            Assert.Contains("Insufficient funds. Need $5,000, have $500.", _game.Screen());
             Assert.Equal(500f, main.Balance);
 
             // Placing it builds a five-slot storage shelf that holds items.

@@ -26,11 +26,12 @@ namespace DradeNor.Tests
             Assert.NotNull(GameObject.Find("DradeNorLogic").GetComponent<BankController>());
         }
 
-        // Runs the start on a game folder of its own and returns what it printed.
-        static string Start(string folder)
+        // Runs the start on a game folder of its own (and a save) with the given commands and returns what it printed.
+        static string Start(string folder, string save = "", params string[] commands)
         {
             string exe = Path.Combine(Game.Repo, "example", "bin", "Debug", "net10.0", "example.dll");
-            var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{exe}\" \"{folder}\"") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
+            var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{exe}\" \"{folder}\" {save}") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
+            foreach (var c in commands) p.StandardInput.WriteLine(c);
             p.StandardInput.Close();
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
@@ -57,6 +58,21 @@ namespace DradeNor.Tests
             Directory.CreateDirectory(old);
             Assert.Contains("Both old (DopeAdvancedBanking) and new (DradeNor) data folders exist", Start(folder));
             Assert.True(Directory.Exists(old));
+        }
+
+        [Fact]
+        public void AnotherModInModsShowsInModConfigAndAValueSavedThereIsReadBackAtTheNextStart()
+        {
+            string folder = Path.Combine(_game.Folder, "othermod");
+            Directory.CreateDirectory(Path.Combine(folder, "Mods"));
+            File.Copy(Path.Combine(Game.Repo, "tests", "OtherMod", "bin", "Debug", "net10.0", "OtherMod.dll"), Path.Combine(folder, "Mods", "OtherMod.dll"));
+
+            string save = Path.Combine(Game.Repo, "example", "save.json");
+            string first = Start(folder, save, "key F9", "click CREATE NEW ACCOUNT", "type USERNAME other", "type PASSWORD secret1", "click CREATE ACCOUNT", "wait 1",
+                "click BANK SETTINGS", "click MOD CONFIG", "click ff9933", "wait 0.5", "screen", "click Loud Mode > OFF", "click SAVE", "wait 0.5");
+            Assert.Contains("Other Mod: Loud Mode = False", first);
+            Assert.Contains("Selected: Other Mod | 1 setting(s)", first);
+            Assert.Contains("Other Mod: Loud Mode = True", Start(folder, save));
         }
 
         [Fact]
