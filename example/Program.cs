@@ -5,10 +5,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.Economy;
+using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Networking;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI.Handover;
+using Il2CppScheduleOne.UI.Shop;
+using Il2CppSteamworks;
 using Il2CppTMPro;
 using MelonLoader;
 using UnityEngine;
@@ -88,7 +93,7 @@ public static class Program
         for (int i = 0; i < count; i++) EngineHost.RunFrame(1f / Fps);
     }
 
-    /// <summary>Runs one command of the start (key, hold, click, type, wait, screen, scene, handover).</summary>
+    /// <summary>Runs one command of the start (key, hold, click, type, wait, screen, scene, handover, join, checkout, choose, use).</summary>
     public static void Run(string line)
     {
         var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
@@ -121,6 +126,22 @@ public static class Program
                 break;
             case "handover":
                 Handover(arg);
+                Frames(1);
+                break;
+            case "join":
+                Join(arg);
+                Frames(1);
+                break;
+            case "checkout":
+                Checkout(arg);
+                Frames(1);
+                break;
+            case "choose":
+                Choose(parts[1], parts[2]);
+                Frames(1);
+                break;
+            case "use":
+                Use(arg);
                 Frames(1);
                 break;
             default:
@@ -201,6 +222,53 @@ public static class Program
             slot.ChangeQuantity(-quantity);
         }
         customer.ProcessHandover(HandoverScreen.EHandoverOutcome.Finalize, contract, items, true);
+    }
+
+    // Another player accepts the invite: Steam adds them to the lobby and calls the game back.
+    static ulong _nextPlayer = SteamUser.LocalUser.m_SteamID + 1;
+
+    static void Join(string name)
+    {
+        var lobby = UnityEngine.Object.FindObjectOfType<Lobby>();
+        if (lobby == null || !lobby.IsInLobby) { Console.WriteLine("no lobby to join"); return; }
+        var player = new CSteamID(_nextPlayer++);
+        SteamFriends.Names[player] = name;
+        if (!SteamMatchmaking.JoinLobby(lobby.LobbySteamID, player)) Console.WriteLine("the lobby is full");
+    }
+
+    // "ITEM COUNT": the player fills the cart of the shop that lists ITEM with COUNT of it and
+    // presses checkout, which works only while the cart can be checked out.
+    static void Checkout(string arg)
+    {
+        string item = arg.Substring(0, arg.LastIndexOf(' '));
+        int count = int.Parse(arg.Substring(arg.LastIndexOf(' ') + 1));
+        var cart = UnityEngine.Object.FindObjectsOfType<Cart>().FirstOrDefault(c => c.Shop.Listings.Any(l => Has(l.name, item)));
+        if (cart == null) { Console.WriteLine("no shop sells: " + item); return; }
+        cart.cartDictionary.Clear();
+        cart.cartDictionary[cart.Shop.Listings.First(l => Has(l.name, item))] = count;
+        if (cart.CanCheckout(out string reason)) cart.Buy();
+        else Console.WriteLine("checkout refused: " + reason);
+    }
+
+    // The player picks choice LABEL in the dialogue with NPC; an invalid choice shows its reason.
+    static void Choose(string npc, string label)
+    {
+        var dialogue = GameObject.Find(npc)?.GetComponentInChildren<DialogueController>();
+        if (dialogue == null) { Console.WriteLine("no dialogue with: " + npc); return; }
+        if (dialogue.CheckChoice(label, out string reason)) dialogue.ChoiceCallback(label);
+        else Console.WriteLine("choice refused: " + reason);
+    }
+
+    // The player looks at the object (its message shows) and presses interact, which works only
+    // while it is in its default state.
+    static void Use(string name)
+    {
+        var target = GameObject.Find(name)?.GetComponentInChildren<InteractableObject>();
+        if (target == null) { Console.WriteLine("nothing to use: " + name); return; }
+        target.onHovered.Invoke();
+        if (target._interactionState == InteractableObject.EInteractableState.Disabled) { Console.WriteLine(name + " cannot be used now"); return; }
+        Console.WriteLine($"{name}: {target.message}");
+        if (target._interactionState == InteractableObject.EInteractableState.Default) target.onInteractStart.Invoke();
     }
 
     static void Screen()

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.UI.Phone.Messages;
@@ -91,6 +92,9 @@ namespace DradeNor.Tests
             Assert.Equal(850f, main.Balance);
             Assert.Equal(0f, DealerNamed("Benji").Cash);
             Assert.Equal(400f, DealerNamed("Jane").Cash);
+            var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(_game.Folder, "dealers.json")))["dealers"];
+            Assert.Equal(0f, (float)saved[0]["cash"]);              // the game's save holds what was collected
+            Assert.Equal(400f, (float)saved[1]["cash"]);
             var tx = TransactionStorage.LoadTransactions(Main.AccountsPath, "dl_collect", main.AccountNumber);
             Assert.Contains(tx, t => t.Type == "Dealer Deposit" && t.Amount == 750f && t.Description == "Auto-collected from Benji");
             Assert.Contains(BankContact.BankConversation.messageHistory.ToArray(), m => m.text.Contains("DEPOSIT (Main)") && m.text.Contains("+$750.00"));

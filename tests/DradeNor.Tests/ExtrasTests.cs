@@ -1,10 +1,8 @@
 using System.IO;
 using System.Linq;
 using Il2CppScheduleOne.Economy;
-using Il2CppScheduleOne.Networking;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.UI.Multiplayer;
-using Il2CppSteamworks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -206,16 +204,17 @@ namespace DradeNor.Tests
                 Assert.Equal(20, ui.PlayerSlots.Length);
                 Assert.Equal("Lobby (1/20)", ui.LobbyTitle.text);
                 _game.Do("click Invite", "wait 0.1");
-                var lobby = Object.FindObjectOfType<Lobby>();
-                Assert.True(lobby.IsInLobby);
-                for (ulong i = 2; i <= 6; i++) Assert.True(SteamMatchmaking.JoinLobby(lobby.LobbySteamID, new CSteamID(76561190000000000UL + i)));
-                lobby.UpdateLobbyMembers();                         // as the game's Steam member-change callback does
-                lobby.onLobbyChange?.Invoke();
-                Game.Frames(1);
+                _game.Do(Enumerable.Range(2, 5).Select(i => "join Friend" + i).ToArray());
                 Assert.Equal("Lobby (6/20)", ui.LobbyTitle.text);
                 Assert.True(ui.PlayerSlots[5].gameObject.activeSelf);
-                Assert.Equal("Friend 76561190000000006", ui.PlayerSlots[5].GetComponentInChildren<Il2CppTMPro.TextMeshProUGUI>().text);
+                Assert.Equal("Friend6", ui.PlayerSlots[5].GetComponentInChildren<Il2CppTMPro.TextMeshProUGUI>().text);
                 Assert.False(ui.PlayerSlots[6].gameObject.activeSelf);
+                _game.Do(Enumerable.Range(7, 14).Select(i => "join Friend" + i).ToArray());
+                string screen = _game.Screen();
+                Assert.Contains("Lobby (20/20)", screen);
+                Assert.Contains("Friend20", screen);
+                Assert.DoesNotContain("[Invite]", screen);          // a full lobby invites no more
+                Assert.Contains("the lobby is full", _game.Do("join Friend21"));
             }
             finally
             {

@@ -29,7 +29,7 @@ namespace DradeNor.Tests
             _game.StartWeb();
             try
             {
-                using var s = new Start(_game, "vault");
+                using var s = new Start(_game, "vault", quality: "Premium");
                 SendOnline(s, "vault_send");
                 Assert.Equal(10, (int)Vault("vault_send")["items"][0]["quantity"]);
                 s.Do("click ONLINE");
@@ -40,7 +40,7 @@ namespace DradeNor.Tests
                 Assert.Contains("No items in online vault", s.Until("No items in online vault"));
                 Assert.Empty(Vault("vault_send")["items"].AsArray());
                 s.Do("click BACK", "wait 0.5");
-                Assert.Contains("x10  Standard", s.Do("click Refresh", "screen").Split("YOUR INVENTORY")[1]);
+                Assert.Contains("x10  Premium", s.Do("click Refresh", "screen").Split("YOUR INVENTORY")[1]);
             }
             finally { _game.StopWeb(); }
         }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Persistence;
@@ -17,7 +18,7 @@ namespace DradeNor.Tests
         readonly Game _game;
         public SettingsTests(Game game) { _game = game; }
 
-        // A save with two OG Kush stacks, a trash grabber holding 4 trash bags (worth $3 each),
+        // A save with two Premium OG Kush stacks, a trash grabber holding 4 trash bags (worth $3 each),
         // a dealer with 5 OG Kush, and $20,000 cash.
         const string Save = @"{
   ""cash"": 20000, ""onlineBalance"": 0, ""timeOfDay"": 900,
@@ -26,7 +27,7 @@ namespace DradeNor.Tests
     { ""id"": ""trashbag"", ""name"": ""Trash Bag"", ""price"": 2 },
     { ""id"": ""grabber"", ""name"": ""Trash Grabber"", ""kind"": ""trashgrabber"", ""stackLimit"": 1 }
   ],
-  ""hotbar"": [ { ""id"": ""ogkush"", ""quantity"": 10, ""quality"": ""Standard"" }, { ""id"": ""ogkush"", ""quantity"": 5, ""quality"": ""Standard"" },
+  ""hotbar"": [ { ""id"": ""ogkush"", ""quantity"": 10, ""quality"": ""Premium"" }, { ""id"": ""ogkush"", ""quantity"": 5, ""quality"": ""Premium"" },
                { ""id"": ""grabber"", ""quantity"": 1, ""trash"": { ""trashbag"": 4 } } ],
   ""dealers"": [ { ""name"": ""Benji Coleman"", ""recruited"": true, ""cash"": 750, ""slots"": [ { ""id"": ""ogkush"", ""quantity"": 5, ""quality"": ""Standard"" } ] } ],
   ""trashTypes"": [ { ""id"": ""trashbag"", ""sellValue"": 3 } ]
@@ -223,6 +224,7 @@ namespace DradeNor.Tests
             _game.Do("click TAKE", "wait 0.2");
             Assert.Empty(StorageVaultManager.StoredItems);
             Assert.Equal(15, Hotbar("ogkush"));
+            Assert.Contains("x15  Premium", _game.Screen());   // taken out at the quality put in
 
             _game.Do("click DEPOSIT", "wait 0.2", "click SELL", "click I understand", "click SELL ITEM", "wait 0.2");
             Assert.Empty(StorageVaultManager.StoredItems);
@@ -263,6 +265,8 @@ namespace DradeNor.Tests
             _game.Do("click UPGRADES", "wait 0.2", "click UpgradeSlotsBtn", "wait 0.2");
             Assert.Equal(3000f, Account().Balance);
             Assert.Equal(8, DealerInventoryManager.GetMaxSlots(dealer));
+            var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(_game.Folder, "settings-save.json")))["dealers"][0]["slots"].AsArray();
+            Assert.Equal(6, saved.Sum(slot => (int?)slot?["quantity"] ?? 0));   // the paid upgrade saved the game with the new stock
             _game.Do("click ✕", "click ✕ BACK");
             End(true);
         }

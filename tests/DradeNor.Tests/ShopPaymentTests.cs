@@ -1,10 +1,7 @@
 using System.IO;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Persistence;
-using Il2CppScheduleOne.UI.Shop;
-using UnityEngine;
 using Xunit;
 
 namespace DradeNor.Tests
@@ -33,7 +30,6 @@ namespace DradeNor.Tests
             Game.Frames(60);
             const string user = "shop_pay";
             _game.Register(user);
-            var ming = new GameObject("Ming").AddComponent<DialogueController_Ming>();
             try
             {
                 _game.Do("click OPEN ACCOUNT", "type Bills Spend", "type 1000 300", "click CREATE", "wait 1",
@@ -45,37 +41,26 @@ namespace DradeNor.Tests
                 _game.Do("key F9", "wait 1");
                 Assert.Contains("$300", _game.Screen());
 
-                // Shop checkout: $80 is more than the $50 of cash, but Spend covers it.
-                var cart = Object.FindObjectOfType<Cart>();
-                cart.cartDictionary[cart.Shop.Listings[0]] = 2;
-                Assert.True(cart.CanCheckout(out string reason), reason);
-                cart.Buy();
-                Assert.Equal(220f, Spend(user));
-                Assert.Equal(50f, Cash);
-
-                // NPC dialogue purchase: Ming's $100 room.
-                ming.Price = 100f;
-                Assert.True(ming.CheckChoice("CHOICE_CONFIRM", out reason), reason);
-                ming.ChoiceCallback("CHOICE_CONFIRM");
-                Assert.Equal(120f, Spend(user));
+                // Shop checkout: $120 is more than the $50 of cash, but Spend covers it; then
+                // Ming's $100 room and a $5 pull of the slot machine.
+                Assert.Equal("", _game.Do("checkout Trash Bag 3"));
+                Assert.Equal(180f, Spend(user));
+                Assert.Equal("", _game.Do("choose Ming CHOICE_CONFIRM"));
+                Assert.Equal(80f, Spend(user));
+                Assert.Contains("SlotMachine: Pull handle", _game.Do("use SlotMachine"));
+                Assert.Equal(75f, Spend(user));
                 Assert.Equal(50f, Cash);
                 _game.Do("wait 1");
-                Assert.Contains("$120", _game.Screen());
+                Assert.Contains("$75", _game.Screen());
 
                 // Above the account's balance both are refused and nothing is taken.
-                cart.cartDictionary[cart.Shop.Listings[0]] = 4;
-                Assert.False(cart.CanCheckout(out reason));
-                Assert.Equal("Insufficient bank balance. Need $160.00 (have $120.00). Deposit via DAB.", reason);
-                cart.Buy();
-                ming.Price = 500f;
-                Assert.False(ming.CheckChoice("CHOICE_CONFIRM", out reason));
-                Assert.Equal("Insufficient bank balance. Need $500.00 (have $120.00). Deposit via DAB.", reason);
-                Assert.Equal(120f, Spend(user));
+                Assert.Contains("checkout refused: Insufficient bank balance. Need $80.00 (have $75.00). Deposit via DAB.", _game.Do("checkout Trash Bag 2"));
+                Assert.Contains("choice refused: Insufficient bank balance. Need $100.00 (have $75.00). Deposit via DAB.", _game.Do("choose Ming CHOICE_CONFIRM"));
+                Assert.Equal(75f, Spend(user));
                 Assert.Equal(50f, Cash);
             }
             finally
             {
-                Object.Destroy(ming.gameObject);
                 _game.Do("key F9", "wait 0.5", "click BANK SETTINGS", "click PRODUCTS", "click Game Purchases", "wait 0.5");
                 if (_game.Screen().Contains("[x] Pay game purchases")) _game.Do("click Pay game purchases");
                 _game.Do("click X");

@@ -22,13 +22,15 @@ namespace DradeNor.Tests
         int _syncs;
         public readonly string Folder;
 
-        public Start(Game game, string name, int cash = 5000)
+        /// <summary>Starts on example/save.json with CASH and, when given, the hotbar's first stack at QUALITY.</summary>
+        public Start(Game game, string name, int cash = 5000, string quality = null)
         {
             Folder = Path.Combine(game.Folder, "start-" + name);
             Directory.CreateDirectory(Folder);
             string save = Path.Combine(Folder, "save.json");
             var json = JsonNode.Parse(File.ReadAllText(Path.Combine(Game.Repo, "example", "save.json")));
             json["cash"] = cash;
+            if (quality != null) json["hotbar"][0]["quality"] = quality;
             File.WriteAllText(save, json.ToJsonString());
             string dll = Path.Combine(Game.Repo, "example", "bin", "Debug", "net10.0", "example.dll");
             var info = new ProcessStartInfo("dotnet", $"\"{dll}\" \"{Folder}\" \"{save}\"")

@@ -1,5 +1,5 @@
 // Stand-in for the game's Steam lobby (Il2CppScheduleOne.Networking): a four-seat Players array filled
-// from the local Steam stand-in's lobby members.
+// from the local Steam stand-in's lobby members when Steam calls back (lobby made, member joined).
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -35,6 +35,7 @@ namespace Il2CppScheduleOne.Networking
         {
             LocalPlayerID = SteamUser.GetSteamID();
             SteamMatchmaking.LobbyCreated += OnLobbyCreated;
+            SteamMatchmaking.LobbyChatUpdate += OnLobbyChatUpdate;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -46,6 +47,7 @@ namespace Il2CppScheduleOne.Networking
         public void OnDestroy()
         {
             SteamMatchmaking.LobbyCreated -= OnLobbyCreated;
+            SteamMatchmaking.LobbyChatUpdate -= OnLobbyChatUpdate;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -73,13 +75,21 @@ namespace Il2CppScheduleOne.Networking
                 int count = Math.Min(SteamMatchmaking.GetNumLobbyMembers(LobbySteamID), Players.Length);
                 for (int i = 0; i < count; i++) Players[i] = SteamMatchmaking.GetLobbyMemberByIndex(LobbySteamID, i);
             }
-            onLobbyChange?.Invoke();
         }
 
+        // Steam's callbacks read the members again, then raise the lobby change.
         private void OnLobbyCreated(CSteamID lobby)
         {
             LobbySteamID = lobby;
             UpdateLobbyMembers();
+            onLobbyChange?.Invoke();
+        }
+
+        private void OnLobbyChatUpdate(CSteamID lobby)
+        {
+            if (lobby != LobbySteamID) return;
+            UpdateLobbyMembers();
+            onLobbyChange?.Invoke();
         }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for Steamworks.NET as the IL2CPP game exposes it (Il2CppSteamworks): one local user and
-// lobbies kept in memory; no Steam client is reached.
+// Stand-in for Steamworks.NET as the IL2CPP game exposes it (Il2CppSteamworks): one local user, other users who join
+// through JoinLobby, and lobbies kept in memory; no Steam client is reached.
 using System;
 using System.Collections.Generic;
 
@@ -40,8 +40,11 @@ namespace Il2CppSteamworks
         public static string PersonaName = "Player";
         /// <summary>The lobby whose invite dialog was opened last.</summary>
         public static CSteamID LastInviteDialogLobby;
+        /// <summary>Other users' names, as their profiles give them.</summary>
+        public static readonly Dictionary<CSteamID, string> Names = new Dictionary<CSteamID, string>();
 
-        public static string GetFriendPersonaName(CSteamID id) => id == SteamUser.GetSteamID() ? PersonaName : "Friend " + id;
+        public static string GetFriendPersonaName(CSteamID id) =>
+            id == SteamUser.GetSteamID() ? PersonaName : Names.TryGetValue(id, out var name) ? name : "Friend " + id;
 
         public static void ActivateGameOverlayInviteDialog(CSteamID lobby) { LastInviteDialogLobby = lobby; }
     }
@@ -59,6 +62,8 @@ namespace Il2CppSteamworks
 
         /// <summary>Raised when a lobby made by CreateLobby exists, as Steam's LobbyCreated callback.</summary>
         public static event Action<CSteamID> LobbyCreated;
+        /// <summary>Raised when a member joins a lobby, as Steam's LobbyChatUpdate callback.</summary>
+        public static event Action<CSteamID> LobbyChatUpdate;
 
         public static CSteamID CreateLobby(ELobbyType type, int maxMembers)
         {
@@ -75,6 +80,7 @@ namespace Il2CppSteamworks
         {
             if (!Lobbies.TryGetValue(lobby, out var record) || record.Members.Count >= record.MaxMembers) return false;
             if (!record.Members.Contains(member)) record.Members.Add(member);
+            LobbyChatUpdate?.Invoke(lobby);
             return true;
         }
 

@@ -1,4 +1,5 @@
-// Stand-in for Il2CppScheduleOne.Casino: the slot machine; pulling its handle takes the bet in cash.
+// Stand-in for Il2CppScheduleOne.Casino: the slot machine; pulling its handle (hover, then interact) takes the bet in
+// cash and spins the reels for two seconds, which stop on a loss.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Interaction;
@@ -15,7 +16,16 @@ namespace Il2CppScheduleOne.Casino
         public bool IsSpinning;
         public int currentBetAmount => BetAmounts[currentBetIndex];
 
-        void Awake() { if (HandleIntObj == null) HandleIntObj = gameObject.AddComponent<InteractableObject>(); }
+        float _spinLeft;
+
+        void Awake()
+        {
+            if (HandleIntObj == null) HandleIntObj = gameObject.AddComponent<InteractableObject>();
+            HandleIntObj.onHovered.AddListener(HandleHovered);
+            HandleIntObj.onInteractStart.AddListener(HandleInteracted);
+        }
+
+        void Update() { if (IsSpinning && (_spinLeft -= Time.deltaTime) <= 0f) IsSpinning = false; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void HandleHovered()
@@ -41,6 +51,7 @@ namespace Il2CppScheduleOne.Casino
             if (money.cashBalance < currentBetAmount) return;
             money.ChangeCashBalance(-currentBetAmount, true, true);
             IsSpinning = true;
+            _spinLeft = 2f;
         }
     }
 }

@@ -1,6 +1,8 @@
-// Stand-in for Il2CppScheduleOne.Interaction: objects the player can hover and interact with.
+// Stand-in for Il2CppScheduleOne.Interaction: objects the player can hover and interact with; hovering raises onHovered,
+// interacting raises onInteractStart.
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace Il2CppScheduleOne.Interaction
 {
@@ -9,6 +11,8 @@ namespace Il2CppScheduleOne.Interaction
         public enum EInteractableState { Default, Invalid, Disabled, Label }
         public string message = "<Message>";
         public EInteractableState _interactionState;
+        public UnityEvent onHovered = new UnityEvent();
+        public UnityEvent onInteractStart = new UnityEvent();
         public void SetMessage(string _message) => message = _message;
         public void SetInteractableState(EInteractableState state) => _interactionState = state;
     }

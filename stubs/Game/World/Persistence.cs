@@ -361,6 +361,10 @@ namespace Il2CppScheduleOne.Persistence
                 }
                 go.AddComponent<Cart>().Shop = shop;
             }
+
+            // As on the map: Ming, who sells a room for $100, and a slot machine.
+            new GameObject("Ming").AddComponent<Il2CppScheduleOne.Dialogue.DialogueController_Ming>().Price = 100f;
+            new GameObject("SlotMachine").AddComponent<Il2CppScheduleOne.Casino.SlotMachine>();
         }
 
         // Player_Local/CameraContainer/Camera (the main camera) and, under it, the phone's
@@ -527,7 +531,7 @@ namespace Il2CppScheduleOne.Persistence
                 }
                 foreach (var rec in save.Dealers)
                 {
-                    var dealer = Dealer.AllPlayerDealers.Find(d => d != null && d.gameObject.name == rec.Name);
+                    var dealer = Dealer.AllPlayerDealers.Find(d => d != null && d.fullName == rec.Name);
                     if (dealer == null) continue;
                     rec.Recruited = dealer.IsRecruited;
                     rec.Cash = dealer.Cash;

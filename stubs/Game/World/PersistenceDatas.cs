@@ -13,7 +13,9 @@ namespace Il2CppScheduleOne.Persistence.Datas
         public string PackagingID { get; set; }
         public ItemData() { }
         public ItemData(string id, int quantity) { ID = id; Quantity = quantity; }
-        public string GetJson(bool prettyPrint = true) => JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = prettyPrint });
+        // The data fields only: the object's IL2CPP Pointer is no data.
+        public string GetJson(bool prettyPrint = true) =>
+            JsonSerializer.Serialize(new { ID, Quantity, Quality, PackagingID }, new JsonSerializerOptions { WriteIndented = prettyPrint });
     }
 
     public class DeserializedItemSet : Il2CppSystem.Object
