@@ -101,6 +101,10 @@ public static class Program
             case "hold":
                 Hold(Key(parts[1]), (int)(float.Parse(parts[2]) * Fps));
                 break;
+            case "look":
+                EngineHost.MouseDelta = new Vector2(float.Parse(parts[1]), float.Parse(parts[2]));
+                Frames(1);
+                break;
             case "wait":
                 Frames((int)(float.Parse(arg) * Fps));
                 break;

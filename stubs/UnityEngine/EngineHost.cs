@@ -18,8 +18,8 @@ namespace UnityEngine
 
         // ---- input fed by the host
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
-        internal static Vector3 lastMouse;
         public static Vector3 MousePosition { get; set; }
+        public static Vector2 MouseDelta { get; set; }
         public static float ScrollDelta { get; set; }
         public static string InputString { get; set; } = "";
         public static void SetKey(KeyCode key, bool isHeld)
@@ -397,7 +397,7 @@ namespace UnityEngine
             Time.unscaledTime += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
             Time.frameCount++;
-            lastMouse = MousePosition;
+            MouseDelta = Vector2.zero;
             down.Clear(); up.Clear();
             ScrollDelta = 0f;
             InputString = "";

@@ -38,7 +38,8 @@ namespace UnityEngine
         public static bool GetButton(string name) => GetKey(ButtonKey(name));
         public static bool anyKeyDown => EngineHost.down.Count > 0;
         public static string inputString => EngineHost.InputString ?? "";
-        public static Vector3 mousePosition => EngineHost.MousePosition;
+        // A locked cursor sits in the middle of the screen.
+        public static Vector3 mousePosition => Cursor.lockState == CursorLockMode.Locked ? new Vector3(Screen.width / 2f, Screen.height / 2f) : EngineHost.MousePosition;
 
         public static float GetAxis(string axisName) => GetAxisRaw(axisName);
         public static float GetAxisRaw(string axisName)
@@ -48,8 +49,8 @@ namespace UnityEngine
                 case "Mouse ScrollWheel": return EngineHost.ScrollDelta;
                 case "Horizontal": return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f);
                 case "Vertical": return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f);
-                case "Mouse X": return EngineHost.MousePosition.x - EngineHost.lastMouse.x;
-                case "Mouse Y": return EngineHost.MousePosition.y - EngineHost.lastMouse.y;
+                case "Mouse X": return EngineHost.MouseDelta.x;
+                case "Mouse Y": return EngineHost.MouseDelta.y;
                 default: return 0f;
             }
         }

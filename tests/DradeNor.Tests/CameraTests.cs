@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Money;
-using UnityEngine;
 using Xunit;
 
 namespace DradeNor.Tests
@@ -24,21 +23,15 @@ namespace DradeNor.Tests
                      "click SETTINGS", "click SECURITY", "click Security Cameras");
         }
 
-        // Buys and places one camera on a wall in front of the player and returns to the page.
-        GameObject PlaceOne()
+        // Buys one camera and places it on the wall 3 m east of the start, then turns back and returns to the page.
+        void PlaceOne()
         {
-            var cam = Camera.main.transform;
-            var wall = new GameObject("TestWall");
-            wall.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.2f);
-            wall.transform.position = cam.position + cam.forward * 3f;
-            _game.Do("click BUY + PLACE", "wait 0.2", "key Mouse0", "wait 0.2",
+            _game.Do("click BUY + PLACE", "wait 0.2", "look 90 0", "key Mouse0", "wait 0.2", "look -90 0",
                      "key F9", "wait 0.5", "click SETTINGS", "click SECURITY", "click Security Cameras");
-            return wall;
         }
 
-        void End(GameObject wall)
+        void End()
         {
-            if (wall != null) Object.Destroy(wall);
             NetworkSingleton<MoneyManager>.Instance.cashBalance += 1500f;
             if (!_game.Screen().Contains("[LOGOUT]")) _game.Do("key F9", "wait 0.5");
             _game.LogOut();
@@ -50,13 +43,13 @@ namespace DradeNor.Tests
             OpenCameraPage("cam_buy");
             Assert.Equal(1500f, Balance());
 
-            // Escape cancels placement and charges nothing.
-            _game.Do("click BUY + PLACE", "wait 0.2", "key Escape", "wait 0.2");
+            // Facing north there is no surface in view, so a click places nothing; Escape cancels
+            // placement and charges nothing.
+            _game.Do("click BUY + PLACE", "wait 0.2", "key Mouse0", "wait 0.2", "key Escape", "wait 0.2");
             Assert.Equal(1500f, Balance());
 
-            // Placement needs a surface where the player looks: a wall in front of the camera.
             _game.Do("key F9", "wait 0.5", "click SETTINGS", "click SECURITY", "click Security Cameras");
-            var wall = PlaceOne();
+            PlaceOne();
             Assert.Equal(500f, Balance());
             Assert.Single(File.ReadAllLines(Path.Combine(_game.UserDir("cam_buy"), "Security", "cameras.txt")));
             string screen = _game.Screen();
@@ -66,14 +59,14 @@ namespace DradeNor.Tests
             // With $500 left the next purchase is refused before placement.
             _game.Do("click BUY + PLACE");
             Assert.Contains("Insufficient funds in Main", _game.Screen());
-            End(wall);
+            End();
         }
 
         [Fact]
         public void ViewSettingsAndRemoveActOnThePlacedCamera()
         {
             OpenCameraPage("cam_view");
-            var wall = PlaceOne();
+            PlaceOne();
             string file = Path.Combine(_game.UserDir("cam_view"), "Security", "cameras.txt");
 
             _game.Do("click VIEW");
@@ -95,7 +88,7 @@ namespace DradeNor.Tests
             _game.Do("click ◄ BACK", "click REMOVE");
             Assert.Contains("Cameras: 0/20", _game.Screen());
             Assert.Empty(File.ReadAllLines(file));
-            End(wall);
+            End();
         }
     }
 }

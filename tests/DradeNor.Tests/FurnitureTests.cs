@@ -99,24 +99,26 @@ namespace DradeNor.Tests
             Assert.Contains("Purchased Simple Bookshelf! Check your hotbar to place it.", _game.Screen());
             var main = GameObject.Find("DradeNorLogic").GetComponent<BankController>().GetAllAccounts().Single(a => a.FriendlyName == "Main");
             Assert.Equal(500f, main.Balance);
-            var shelf = PlayerSingleton<PlayerInventory>.Instance.hotbarSlots.ToArray().Select(s => s.ItemInstance).Single(i => i?.ID == "dab_simple_bookshelf");
+            var hotbar = PlayerSingleton<PlayerInventory>.Instance.hotbarSlots.ToList();
+            int slot = hotbar.FindIndex(s => s.ItemInstance?.ID == "dab_simple_bookshelf") + 1;
 
             // Not enough left for a second one: the shop says so and charges nothing.
             _game.Do("click Purchase", "wait 0.5");
             Assert.Contains("Insufficient funds. Need $1,000, have $500.", _game.Screen());
             Assert.Equal(500f, main.Balance);
 
-            // Placing it builds a five-slot storage shelf that holds items.
+            // Equipping it starts building; looking down, a click places it on the ground as a
+            // five-slot storage shelf that holds items.
+            _game.Do("key F9", "wait 0.5", "key Alpha" + slot, "wait 0.2");
             var build = Singleton<BuildManager>.Instance;
-            build.StartBuilding(shelf);
             Assert.True(build.currentBuildHandler.transform.GetChild(0).gameObject.activeSelf);
-            build.StopBuilding();
-            var storage = build.CreateGridItem(shelf, null, Vector2.zero, 0).GetComponent<StorageEntity>();
+            _game.Do("look 0 -60", "key Mouse0", "wait 0.2", "look 0 60");
+            var storage = Object.FindObjectsOfType<StorageEntity>().Single(e => e.StorageEntityName == "Simple Bookshelf");
             Assert.Equal(5, storage.ItemSlots.Count);
             storage.SetStoredInstance(null, 0, Il2CppScheduleOne.Registry.GetItem("ogkush").GetDefaultInstance(3));
             Assert.Equal(3, storage.ItemSlots[0].Quantity);
 
-            _game.Do("click < Back", "click ✕");
+            _game.Do("key F9", "wait 0.5");
             _game.LogOut();
             _game.Do("scene Main");
             LoadManager.LoadSave(Path.Combine(_game.Folder, "save.json"));

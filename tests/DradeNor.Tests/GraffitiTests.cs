@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Graffiti;
 using Il2CppScheduleOne.PlayerScripts;
@@ -27,49 +26,47 @@ namespace DradeNor.Tests
         void Lab(string user, params string[] on)
         {
             _game.Register(user);
-            _game.Do("click BANK SETTINGS", "click MOD CONFIG", "click Graffiti Lab", "wait 0.3");
+            OpenLab();
             foreach (var row in new[] { Toolkit, Anywhere, Preview, Cap }) Set(row, on.Contains(row));
+        }
+
+        // Opens the app if it is closed, then the Graffiti Lab page.
+        void OpenLab()
+        {
+            if (GameObject.Find(Toolkit + "Container") != null) return;
+            if (!_game.Screen().Contains("[BANK SETTINGS]")) _game.Do("key F9", "wait 0.5");
+            _game.Do("click BANK SETTINGS", "click MOD CONFIG", "click Graffiti Lab", "wait 0.3");
         }
 
         static void Set(string row, bool on) => GameObject.Find(row + "Container").GetComponentInChildren<Toggle>().isOn = on;
 
-        // Spray paint in the hotbar, equipped with its number key (again to put it away).
-        string Spray()
-        {
-            var inv = PlayerSingleton<PlayerInventory>.Instance;
-            if (!inv.hotbarSlots.ToList().Any(s => s.ItemInstance?.ID == "spraypaint")) inv.AddItemToInventory(Registry.GetItem("spraypaint").GetDefaultInstance(1));
-            return "key Alpha" + (inv.hotbarSlots.ToList().FindIndex(s => s.ItemInstance?.ID == "spraypaint") + 1);
-        }
+        // The save's spray paint, equipped with its hotbar number key (again to put it away).
+        static string Spray => "key Alpha" + (PlayerSingleton<PlayerInventory>.Instance.hotbarSlots.ToList().FindIndex(s => s.ItemInstance?.ID == "spraypaint") + 1);
 
-        // A wall 2 units along the mouse ray; the ray enters its front face at the returned point.
-        static GameObject Wall(out Vector3 hit)
+        // Closes the app and turns to the wall 3 m east of the start; returns where the mouse ray meets it.
+        bool _aimed;
+        RaycastHit Aim()
         {
-            var ray = Cam.ScreenPointToRay(Input.mousePosition);
-            var wall = new GameObject("TestGraffitiWall");
-            wall.transform.position = ray.GetPoint(2f);
-            wall.AddComponent<BoxCollider>().size = new Vector3(6f, 6f, 0.2f);
-            Physics.Raycast(ray, out var h, 4.5f);
-            hit = h.point;
-            return wall;
+            _game.Do("key F9", "wait 0.2", "look 90 0");
+            _aimed = true;
+            Assert.True(Physics.Raycast(Cam.ScreenPointToRay(Input.mousePosition), out var hit, 4.5f));
+            return hit;
         }
 
         // Runs the job, then closes any canvas, puts the spray and the camera back, switches the toolkit off and logs out.
-        void Run(string user, string[] rows, Action<GameObject, Vector3> job)
+        void Run(string user, string[] rows, Action job)
         {
             var camPos = Cam.transform.localPosition; var camRot = Cam.transform.localRotation;
             Lab(user, rows);
-            string equip = Spray();
-            var wall = Wall(out var hit);
-            try { job(wall, hit); }
+            try { job(); }
             finally
             {
-                UnityEngine.Object.Destroy(wall);
                 _game.Do("wait 1.1", "hold F8 0.1");
-                if (PlayerSingleton<PlayerInventory>.Instance.isAnythingEquipped) _game.Do(equip);
-                PlayerSingleton<PlayerInventory>.Instance.hotbarSlots.ToList().First(s => s.ItemInstance?.ID == "spraypaint").ClearStoredInstance();
+                if (PlayerSingleton<PlayerInventory>.Instance.isAnythingEquipped) _game.Do(Spray);
                 foreach (var w in Walls) w.SpraySurface.ClearDrawing();
                 Cam.transform.localPosition = camPos; Cam.transform.localRotation = camRot;
-                if (GameObject.Find(Toolkit + "Container") == null) _game.Do("click BANK SETTINGS", "click MOD CONFIG", "click Graffiti Lab", "wait 0.3");
+                if (_aimed) _game.Do("look -90 0");
+                OpenLab();
                 Set(Toolkit, false);
                 _game.LogOut();
             }
@@ -78,25 +75,25 @@ namespace DradeNor.Tests
         [Fact]
         public void F6PlacesAFreeCanvasOnTheWallInViewOnlyWithSprayPaintAndTheSettingOn()
         {
-            Run("gr_place", new[] { Toolkit }, (wall, hit) =>
+            Run("gr_place", new[] { Toolkit }, () =>
             {
-                _game.Do(Spray(), "key F6", "wait 0.3");
+                var hit = Aim();
+                _game.Do(Spray, "key F6", "wait 0.3");
                 Assert.Null(Open); // anywhere placement off
+                OpenLab();
                 Set(Anywhere, true);
-                _game.Do(Spray(), "key F6", "wait 0.3");
+                _game.Do("key F9", "wait 0.2", Spray, "key F6", "wait 0.3");
                 Assert.Null(Open); // spray paint put away
-                wall.SetActive(false);
-                _game.Do(Spray(), "key F6", "wait 0.3");
+                _game.Do(Spray, "look -90 0", "key F6", "wait 0.3");
                 Assert.Null(Open); // nothing in view
-                wall.SetActive(true);
-                _game.Do("key F6", "wait 0.3");
+                _game.Do("look 90 0", "key F6", "wait 0.3");
 
                 var open = Open;
                 Assert.NotNull(open);
                 Assert.True(open.Canvas.gameObject.activeSelf);
                 Assert.Equal(252, open.SpraySurface.Width);
                 var centre = (open.SpraySurface.BottomLeftPoint.position + open.SpraySurface.TopRightPoint) * 0.5f;
-                Assert.True(Vector3.Distance(centre, hit + Vector3.back * 0.02f) < 0.01f, centre + " vs " + hit);
+                Assert.True(Vector3.Distance(centre, hit.point + hit.normal * 0.02f) < 0.01f, centre + " vs " + hit.point);
                 Assert.True(Vector3.Distance(Cam.transform.position, open.CameraPosition.position) < 0.01f);
                 Assert.Contains("Free graffiti canvas opened (F8 to force close)", _game.Screen());
             });
@@ -105,10 +102,11 @@ namespace DradeNor.Tests
         [Fact]
         public void F8ClosesTheCanvasAfterItsFirstSecondAndPutsAnUnpaintedWallBack()
         {
-            Run("gr_close", new[] { Toolkit, Anywhere }, (wall, hit) =>
+            Run("gr_close", new[] { Toolkit, Anywhere }, () =>
             {
                 var homes = Walls.ToDictionary(w => w, w => w.transform.position);
-                _game.Do(Spray(), "key F6", "wait 0.3");
+                Aim();
+                _game.Do(Spray, "key F6", "wait 0.3");
                 var open = Open;
                 var home = homes[open];
                 Assert.NotEqual(home, open.transform.position);
@@ -125,21 +123,24 @@ namespace DradeNor.Tests
         [Fact]
         public void ThePreviewOutlinesTheSpotInViewWhileSprayPaintIsEquipped()
         {
-            Run("gr_preview", new[] { Toolkit, Anywhere, Preview }, (wall, hit) =>
+            Run("gr_preview", new[] { Toolkit, Anywhere, Preview }, () =>
             {
-                _game.Do(Spray(), "wait 0.2");
+                var hit = Aim();
+                _game.Do(Spray, "wait 0.2");
                 var line = GameObject.Find("DAB_GraffitiPlacementPreview")?.GetComponent<LineRenderer>();
                 Assert.NotNull(line);
                 var centre = (line.GetPosition(0) + line.GetPosition(2)) * 0.5f;
-                Assert.True(Vector3.Distance(centre, hit + Vector3.back * 0.02f) < 0.01f);
+                Assert.True(Vector3.Distance(centre, hit.point + hit.normal * 0.02f) < 0.01f);
                 Assert.Equal(1f, Vector3.Distance(line.GetPosition(0), line.GetPosition(1)), 3);
+                OpenLab();
                 Set(Preview, false);
-                _game.Do("wait 0.2");
+                _game.Do("key F9", "wait 0.2");
                 Assert.Null(GameObject.Find("DAB_GraffitiPlacementPreview"));
+                OpenLab();
                 Set(Preview, true);
-                _game.Do(Spray(), "wait 0.2");
+                _game.Do("key F9", Spray, "wait 0.2");
                 Assert.Null(GameObject.Find("DAB_GraffitiPlacementPreview")); // put away
-                _game.Do(Spray(), "key F6", "wait 0.2");
+                _game.Do(Spray, "key F6", "wait 0.2");
                 Assert.NotNull(Open);
                 Assert.Null(GameObject.Find("DAB_GraffitiPlacementPreview")); // hidden while a canvas is open
             });
@@ -148,7 +149,7 @@ namespace DradeNor.Tests
         [Fact]
         public void ThePaintCapOverrideScalesThePaintedPixelsTheGameCounts()
         {
-            Run("gr_cap", new[] { Toolkit }, (wall, hit) =>
+            Run("gr_cap", new[] { Toolkit }, () =>
             {
                 var surface = Walls[0].SpraySurface;
                 var strokes = new Il2CppSystem.Collections.Generic.List<SprayStroke>();
@@ -181,18 +182,21 @@ namespace DradeNor.Tests
             File.SetLastWriteTimeUtc(Path.Combine(folder, "red.png"), DateTime.UtcNow.AddMinutes(-1));
             try
             {
-                Run("gr_import", new[] { Toolkit, Anywhere }, (wall, hit) =>
+                Run("gr_import", new[] { Toolkit, Anywhere }, () =>
                 {
                     Assert.Contains("Selected: broken.png", _game.Screen()); // the newest is chosen first
-                    _game.Do(Spray(), "key F6", "wait 0.3", "click IMPORT broken.png", "wait 0.1");
+                    Aim();
+                    _game.Do(Spray, "key F6", "wait 0.3", "click IMPORT broken.png", "wait 0.1");
                     Assert.Contains("Could not read image broken.png", _game.Screen());
                     var open = Open;
                     Assert.Equal(0, open.SpraySurface.DrawingStrokeCount);
 
-                    _game.Do("wait 1", "hold F8 0.1", "click red", "wait 0.1");
+                    _game.Do("wait 1", "hold F8 0.1");
+                    OpenLab();
+                    _game.Do("click red", "wait 0.1");
                     Assert.Contains("Selected: red.png", _game.Screen());
                     Assert.Null(GameObject.Find("GraffitiImportBtn")); // no canvas open
-                    _game.Do("key F6", "wait 0.3", "click IMPORT red.png", "wait 0.1");
+                    _game.Do("key F9", "wait 0.2", "key F6", "wait 0.3", "click IMPORT red.png", "wait 0.1");
                     open = Open;
                     int count = open.SpraySurface.DrawingStrokeCount;
                     Assert.Contains($"Imported red.png ({count} strokes)", _game.Screen());

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using DradeNor.Minimap;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
@@ -43,16 +44,36 @@ namespace DradeNor.Tests
 
         string Minimap() => _game.Screen().Split("      GAME").Last();
 
+        const string ClockText = @"(\d+):(\d\d) ([AP])M";
+
+        // The game time the minimap shows, in minutes after midnight.
+        int Clock()
+        {
+            var m = Regex.Match(Minimap(), ClockText);
+            Assert.True(m.Success);
+            return int.Parse(m.Groups[1].Value) % 12 * 60 + int.Parse(m.Groups[2].Value) + (m.Groups[3].Value == "P" ? 720 : 0);
+        }
+
         [Fact]
         public void AfterLoginTheMinimapShowsTimeGpsProductsAndDealers()
         {
             LoginFresh("mm_show");
             _game.Do("key F9", "wait 6");
             string screen = Minimap();
-            Assert.Contains("9:00 AM", screen);
             Assert.Contains("50m NE\nDeal for Kyle Cooley", screen);
             Assert.Contains("Product Summary\nMorning: 2x OG Kush", screen);
             Assert.True(Active("DealerMarker_Benji"));
+
+            // The game clock runs a game minute a second.
+            int time = Clock();
+            _game.Do("wait 60");
+            Assert.InRange((Clock() - time + 1440) % 1440, 59, 61);
+
+            // Walking 10 m north brings the deal 8 m closer; walking back, as far again.
+            _game.Do("hold W 2", "wait 1");
+            Assert.Contains("42m NE\nDeal for Kyle Cooley", Minimap());
+            _game.Do("hold S 2", "wait 1");
+            Assert.Contains("50m NE\nDeal for Kyle Cooley", Minimap());
             End();
         }
 
@@ -69,8 +90,9 @@ namespace DradeNor.Tests
             Flip("Track Vehicles");
             Flip("Track Dealers");
             var lines = Minimap().Split('\n').Select(l => l.Trim()).ToList();
-            foreach (var gone in new[] { "9:00 AM", "Product Summary", "NE", "!", "H", "V" })
+            foreach (var gone in new[] { "Product Summary", "NE", "!", "H", "V" })
                 Assert.DoesNotContain(gone, lines);
+            Assert.DoesNotContain(lines, l => Regex.IsMatch(l, ClockText));
             Assert.DoesNotContain(lines, l => l.StartsWith("50m NE"));
             Assert.False(Active("DealerMarker_Benji"));
             Flip("Enable Minimap");
@@ -84,7 +106,7 @@ namespace DradeNor.Tests
 
             LoginFresh("mm_toggles", false);
             _game.Do("key F9", "wait 0.5");
-            Assert.DoesNotContain("9:00 AM", Minimap());
+            Assert.DoesNotMatch(ClockText, Minimap());
             Assert.True(Active("MinimapContainer"));
             MinimapManager.Instance.Cleanup();
             End();

@@ -12,22 +12,14 @@ namespace DradeNor.Tests
         readonly Game _game;
         public ProjectorTests(Game game) { _game = game; }
 
-        // The projector stands on a floor: a box below the player camera, which looks down at it.
-        static GameObject Floor()
-        {
-            var cam = Camera.main.transform;
-            cam.rotation = Quaternion.Euler(60f, 0f, 0f);
-            var floor = new GameObject("TestFloor");
-            floor.AddComponent<BoxCollider>().size = new Vector3(10f, 0.2f, 10f);
-            floor.transform.position = cam.position + Vector3.down * 1.5f;
-            return floor;
-        }
+        // The projector stands on the floor: in placement mode the player looks down at the ground.
+        const string LookDown = "look 0 -60";
 
-        static void End(Game game, GameObject floor)
+        // Closes the app, looks up again and logs out.
+        static void End(Game game)
         {
-            Object.Destroy(floor);
-            Camera.main.transform.rotation = Quaternion.identity;
-            if (!game.Screen().Contains("[LOGOUT]")) game.Do("key F9", "wait 0.5");
+            if (game.Screen().Contains("https://bank-service.example")) game.Do("key F9", "wait 0.5");
+            game.Do("look 0 60", "key F9", "wait 0.5");
             game.LogOut();
         }
 
@@ -51,16 +43,16 @@ namespace DradeNor.Tests
         {
             _game.Register("proj_place");
             _game.Login("proj_place");
-            var floor = Floor();
-            _game.Do("click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", "key Escape", "wait 0.2");
+            // Looking ahead there is no floor in view, so a click places nothing; Escape cancels.
+            _game.Do("click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", "key Mouse0", "wait 0.2", "key Escape", "wait 0.2");
             Assert.False(ProjectorStore.HasProjector);
 
-            _game.Do("key F9", "wait 0.5", "click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", "key Mouse0", "wait 0.2");
+            _game.Do("key F9", "wait 0.5", "click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", LookDown, "key Mouse0", "wait 0.2");
             Assert.True(ProjectorStore.HasProjector);
             Assert.Contains("PROJECTOR CONTROL", _game.Screen());
             Assert.Null(ProjectorStore.PlaceProjector(Vector3.zero, Quaternion.identity));
             _game.Do("click Remove Projector", "wait 0.2");
-            End(_game, floor);
+            End(_game);
         }
 
         [Fact]
@@ -71,8 +63,7 @@ namespace DradeNor.Tests
             File.WriteAllBytes(Path.Combine(videos, "clip.mp4"), new byte[16]);
             _game.Register("proj_video");
             _game.Login("proj_video");
-            var floor = Floor();
-            _game.Do("click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", "key Mouse0", "wait 0.2");
+            _game.Do("click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", LookDown, "key Mouse0", "wait 0.2");
             Assert.Contains("[clip]", _game.Screen());
 
             _game.Do("click clip", "wait 0.5");
@@ -94,7 +85,7 @@ namespace DradeNor.Tests
             Assert.Contains(Object.FindObjectsOfType<AudioSource>(), a => Mathf.Abs(a.volume - 0.3f) < 0.001f);
             Assert.Equal(0.3f, ProjectorStore.PlacedProjector.Volume, 0.001f);
             _game.Do("click Remove Projector", "wait 0.2");
-            End(_game, floor);
+            End(_game);
         }
 
         [Fact]
@@ -105,8 +96,7 @@ namespace DradeNor.Tests
             {
                 _game.Register("proj_browse");
                 _game.Login("proj_browse");
-                var floor = Floor();
-                _game.Do("click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", "key Mouse0", "wait 0.2",
+                _game.Do("click SETTINGS", "click PRODUCTS", "click Projector", "wait 0.2", LookDown, "key Mouse0", "wait 0.2",
                          "click Browse Movies/TV");
                 string screen = Until("POPULAR MOVIES");
                 Assert.Contains("POPULAR MOVIES", screen);
@@ -131,7 +121,7 @@ namespace DradeNor.Tests
                 Assert.StartsWith($"http://127.0.0.1:{_game.WebPort}/", stream?.url);
                 Assert.True(stream.isPlaying);
                 _game.Do("key F9", "wait 0.5", "click SETTINGS", "click PRODUCTS", "click Projector", "click Remove Projector", "wait 0.2");
-                End(_game, floor);
+                End(_game);
             }
             finally { _game.StopWeb(); }
         }

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using Il2CppFunly.SkyStudio;
-using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 using UnityEngine.UI;
@@ -76,16 +75,19 @@ namespace DradeNor.Tests
             File.WriteAllText(vault, "{\"Items\":[{\"StackId\":\"s1\",\"ItemID\":\"ogkush\",\"Quantity\":80,\"Weight\":40}]}");
             _game.Register("wx_weight");
             _game.Login("wx_weight");
-            _game.Do("wait 1");
-            var movement = PlayerSingleton<PlayerMovement>.Instance;
-            Assert.Equal(0.42f, movement.MoveSpeedMultiplier, 0.01f);
+            // A second of W walks the player 5 m at full speed; loaded, at the vault's 0.42 of it.
+            var player = Player.Local.transform;
+            var start = player.position;
+            _game.Do("key F9", "wait 1", "hold W 1");
+            Assert.Equal(5f * 0.42f, Vector3.Distance(start, player.position), 0.05f);
 
-            _game.Do("click SETTINGS", "click GENERAL", "click Notifications");
+            _game.Do("hold S 1", "key F9", "wait 0.5", "click SETTINGS", "click GENERAL", "click Notifications");
             var row = Object.FindObjectsOfType<Transform>().First(t => t.name == "Weight Affects SpeedContainer");
             var toggle = row.GetComponentInChildren<Toggle>();
             toggle.isOn = false;
-            _game.Do("click SAVE PREFERENCES", "wait 1");
-            Assert.Equal(1f, movement.MoveSpeedMultiplier, 0.01f);
+            _game.Do("click SAVE PREFERENCES", "wait 1", "key F9", "wait 0.5", "hold W 1");
+            Assert.Equal(5f, Vector3.Distance(start, player.position), 0.05f);
+            _game.Do("hold S 1", "key F9", "wait 0.5");
             _game.LogOut();
         }
     }

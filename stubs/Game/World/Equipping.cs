@@ -1,4 +1,4 @@
-// Stand-in for Il2CppScheduleOne.Equipping: items the player holds in hand, including the trash grabber.
+// Stand-in for Il2CppScheduleOne.Equipping: items the player holds in hand, including buildable items and the trash grabber.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
@@ -15,6 +15,22 @@ namespace Il2CppScheduleOne.Equipping
         public ItemInstance itemInstance;
         public virtual void Equip(ItemInstance item) => itemInstance = item;
         public virtual void Unequip() => itemInstance = null;
+    }
+
+    // A buildable item in hand is build mode: placing it is BuildManager's.
+    public class Equippable_BuildableItem : Equippable
+    {
+        public override void Equip(ItemInstance item)
+        {
+            base.Equip(item);
+            Singleton<Il2CppScheduleOne.Building.BuildManager>.Instance?.StartBuilding(item);
+        }
+
+        public override void Unequip()
+        {
+            base.Unequip();
+            Singleton<Il2CppScheduleOne.Building.BuildManager>.Instance?.StopBuilding();
+        }
     }
 
     public class TrashBag_Equippable : Equippable

@@ -162,6 +162,8 @@ namespace Il2CppScheduleOne.Persistence
         };
 
         public bool IsGameLoaded;
+        // Leaving a scene ends the loaded game until the next save is loaded, as the game's exit to the menu does.
+        static LoadManager() => UnityEngine.SceneManagement.SceneManager.sceneUnloaded += _ => { if (Instance != null) Instance.IsGameLoaded = false; };
         public string LoadedGameFolderPath = string.Empty;
         public string LoadedSavePath = string.Empty;
         public SaveFile LoadedSave;
@@ -209,6 +211,7 @@ namespace Il2CppScheduleOne.Persistence
             foreach (var rec in save.Items) registry.AddToRegistry(CreateDefinition(rec));
             GamePrefabs.AddTo(registry);
             GraffitiWorld.Build(registry);
+            Ground.Build();
 
             var playerGo = new GameObject("Player_Local");
             var player = playerGo.AddComponent<Player>();
@@ -369,6 +372,7 @@ namespace Il2CppScheduleOne.Persistence
         static void BuildCameraAndPhone(Transform player, PlayerCamera playerCamera)
         {
             var camera = Child(player, "CameraContainer/Camera", false).gameObject.AddComponent<Camera>();
+            camera.transform.parent.localPosition = new Vector3(0f, 1.7f, 0f); // eye height
             camera.gameObject.tag = "MainCamera";
             playerCamera.Camera = camera;
             var apps = Child(camera.transform, "OverlayCamera/GameplayMenu/Phone/phone/AppsCanvas", true);

@@ -25,9 +25,10 @@ namespace Il2CppScheduleOne.PlayerScripts
         public HotbarSlot equippedSlot;
         public bool isAnythingEquipped => equippedSlot != null;
         // The number keys equip the hotbar slot of that number (a copy of its item's Equippable in
-        // hand); the equipped one's key puts it away.
+        // hand); the equipped one's key puts it away, as does using its last item up.
         void Update()
         {
+            if (equippedSlot != null && equippedSlot.ItemInstance == null) Equip(null);
             for (int i = 0; i < hotbarSlots.Count && i < 9; i++)
                 if (Input.GetKeyDown(KeyCode.Alpha1 + i)) Equip(equippedSlot == hotbarSlots[i] ? null : hotbarSlots[i]);
         }
@@ -84,15 +85,39 @@ namespace Il2CppScheduleOne.PlayerScripts
 
     public class PlayerMovement : PlayerSingleton<PlayerMovement>
     {
+        public const float WalkSpeed = 5f;
         public bool CanMove = true;
         public float MoveSpeedMultiplier = 1f;
+        // The player walks where they face, from the game's movement keys W/A/S/D (the arrow keys
+        // are not bound to walking).
+        void Update()
+        {
+            if (!CanMove) return;
+            var move = transform.right * Axis(KeyCode.D, KeyCode.A) + transform.forward * Axis(KeyCode.W, KeyCode.S);
+            if (move.sqrMagnitude > 1f) move = move.normalized;
+            transform.position += move * WalkSpeed * MoveSpeedMultiplier * Time.deltaTime;
+        }
+        static float Axis(KeyCode plus, KeyCode minus) => (Input.GetKey(plus) ? 1f : 0f) - (Input.GetKey(minus) ? 1f : 0f);
     }
 
     public class PlayerCamera : PlayerSingleton<PlayerCamera>
     {
         public bool CanLook = true;
         public Camera Camera;
-        void Start() { if (Camera == null) Camera = gameObject.GetComponentInChildren<Camera>() ?? gameObject.AddComponent<Camera>(); }
+        void Start()
+        {
+            if (Camera == null) Camera = gameObject.GetComponentInChildren<Camera>() ?? gameObject.AddComponent<Camera>();
+            LockMouse();
+        }
+        // Mouse look: the mouse turns the player (a degree a unit) and tilts the camera.
+        void Update()
+        {
+            float x = Input.GetAxis("Mouse X"), y = Input.GetAxis("Mouse Y");
+            if (!CanLook || (x == 0f && y == 0f)) return;
+            transform.Rotate(0f, x, 0f);
+            float pitch = Mathf.DeltaAngle(0f, Camera.transform.localRotation.eulerAngles.x) - y;
+            Camera.transform.localRotation = Quaternion.Euler(Mathf.Clamp(pitch, -89f, 89f), 0f, 0f);
+        }
         public void OverrideTransform(Vector3 worldPos, Quaternion rot, float lerpTime, bool keepParented = false)
         {
             if (Camera == null) return;

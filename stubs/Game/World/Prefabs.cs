@@ -44,7 +44,7 @@ namespace Il2CppScheduleOne
                 floorRack.StackLimit = 10;
                 floorRack.BasePurchasePrice = 45f;
                 floorRack.BuiltItem = item;
-                floorRack.Equippable = equippable.AddComponent<Equippable>();
+                floorRack.Equippable = equippable.AddComponent<Equippable_BuildableItem>();
             }
             registry.AddToRegistry(floorRack);
         }
