@@ -96,7 +96,7 @@ public static class Program
         for (int i = 0; i < count; i++) EngineHost.RunFrame(1f / Fps);
     }
 
-    /// <summary>Runs one command of the start (key, hold, click, type, wait, screen, scene, handover, join, checkout, choose, use).</summary>
+    /// <summary>Runs one command of the start (key, hold, look, click, type, wait, screen, scene, handover, join, checkout, choose, use).</summary>
     public static void Run(string line)
     {
         var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
@@ -108,6 +108,10 @@ public static class Program
                 break;
             case "hold":
                 Hold(Key(parts[1]), (int)(float.Parse(parts[2]) * Fps));
+                break;
+            case "look":
+                EngineHost.MouseDelta = new Vector2(float.Parse(parts[1]), float.Parse(parts[2]));
+                Frames(1);
                 break;
             case "wait":
                 Frames((int)(float.Parse(arg) * Fps));
