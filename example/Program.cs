@@ -184,10 +184,9 @@ public static class Program
     static string Label(GameObject go) =>
         go.GetComponentInChildren<Text>()?.text ?? go.GetComponentInChildren<TMP_Text>()?.text ?? "";
 
-    // A control whose label is exactly TEXT wins over one whose label or name only contains it; of
-    // several with that label, the one on the topmost open page, which the app opens inside the page
-    // below it (the one nested deepest). "ROW > TEXT" takes, where labels repeat on a page, the
-    // control nearest below an ancestor whose name or text contains ROW.
+    // A control whose label is exactly TEXT wins over one whose label or name only contains it.
+    // "ROW > TEXT" takes, where labels repeat, the control nearest below an ancestor whose name or
+    // own text (its title or label: a text on it or on a child of it) contains ROW.
     static void Click(string text)
     {
         int split = text.LastIndexOf(" > ", StringComparison.Ordinal);
@@ -200,8 +199,7 @@ public static class Program
             var near = matches.Select(g => (g, d: Below(g.transform, row))).Where(m => m.d > 0).ToList();
             matches = near.Where(m => m.d == near.Min(n => n.d)).Select(m => m.g).ToList();
         }
-        var go = matches.Where(g => string.Equals(Label(g).Trim(), text, StringComparison.OrdinalIgnoreCase))
-                        .OrderByDescending(g => Depth(g.transform)).FirstOrDefault() ?? matches.FirstOrDefault();
+        var go = matches.FirstOrDefault(g => string.Equals(Label(g).Trim(), text, StringComparison.OrdinalIgnoreCase)) ?? matches.FirstOrDefault();
         if (go == null) { Console.WriteLine("no active button or toggle matches: " + (row != null ? row + " > " : "") + text); return; }
         var selectable = (Selectable)go.GetComponent<Button>() ?? go.GetComponent<Toggle>();
         if (!selectable.interactable) { Console.WriteLine($"'{go.name}' is not interactable"); return; }
@@ -209,16 +207,15 @@ public static class Program
         else ((Toggle)selectable).isOn = !((Toggle)selectable).isOn;
     }
 
-    static int Depth(Transform t) => t.parent == null ? 0 : 1 + Depth(t.parent);
-
-    // How many levels above t the nearest ancestor whose name or texts contain row is (0: none).
+    // How many levels above t the nearest ancestor whose name or own text contains row is (0: none).
     static int Below(Transform t, string row)
     {
         int depth = 0;
         for (var a = t.parent; a != null; a = a.parent)
         {
             depth++;
-            if (Has(a.name, row) || a.GetComponentsInChildren<Text>().Any(x => Has(x.text, row)) || a.GetComponentsInChildren<TMP_Text>().Any(x => Has(x.text, row)))
+            var own = Enumerable.Range(0, a.childCount).Select(i => a.GetChild(i).gameObject).Where(c => c.activeInHierarchy).Append(a.gameObject);
+            if (Has(a.name, row) || own.Any(c => Has(c.GetComponent<Text>()?.text, row) || Has(c.GetComponent<TMP_Text>()?.text, row)))
                 return depth;
         }
         return 0;
