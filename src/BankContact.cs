@@ -701,7 +701,7 @@ namespace DradeNor
                 $"<b>LOAN APPROVED! 💵</b>\n" +
                 $"Amount: ${amount:N2}\n" +
                 $"Term: {termMonths} months\n" +
-                $"Rate: {interestRate:F1}%",
+                $"Rate: {interestRate * 100f:F1}%",
                 true, BankMessageType.Loan);
         }
         

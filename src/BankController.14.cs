@@ -506,9 +506,11 @@ namespace DradeNor
                 c.Toggle();
                 if (c._chatSettingsPage != null)
                 {
-                    // The settings page is reactivated so the user lands back where positioning
-                    // was started.
+                    // The settings page and the dim behind it are reactivated so the user lands
+                    // back where positioning was started.
+                    c._modalDim.SetActive(true);
                     c._chatSettingsPage.SetActive(true);
+                    c.UpdateUrl("/settings/chat");
                 }
             }
 

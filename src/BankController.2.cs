@@ -287,6 +287,7 @@ namespace DradeNor
             // nothing keeps pointing at objects that belonged to the destroyed canvas. Any new
             // panel field also has to be reset here.
             if (_canvasGO != null) { UnityEngine.Object.Destroy(_canvasGO); _canvasGO = null; }
+            if (_chatHudCanvas != null) { UnityEngine.Object.Destroy(_chatHudCanvas); _chatHudCanvas = null; }
             _dimmer = null; _loginPanel = null; _registerPanel = null; _dashboardPanel = null;
             _modalDim = null; _openAccountModal = null; _accountDetailModal = null;
             // The tab arrays are allocated again at their fixed sizes instead of cleared, because

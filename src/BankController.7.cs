@@ -46,12 +46,13 @@ public partial class BankController : MonoBehaviour
         {
             // On the first successful read the shown values jump straight to the real ones.
             // Animating from zero would make the totals visibly count up the first time the window
-            // opens.
+            // opens; the flag only has AnimateBalances write them once.
             if (!_balanceInitialized)
             {
                 _displayedCash = _targetCash = cash;
                 _displayedCard = _targetCard = card;
                 _balanceInitialized = true;
+                _balanceAnimating = true;
             }
             else
             {

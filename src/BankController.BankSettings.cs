@@ -87,6 +87,7 @@ namespace DradeNor
             CreateSettingsLinkCard(list, "Minimap", "Minimap layers and position", "<color=#66bb6a>M</color>", new Color(0.4f, 0.73f, 0.42f), 0, OnMinimapSettingsClicked);
             CreateSettingsLinkCard(list, "Weather", "Weather events and forecast", "<color=#4fc3f7>W</color>", new Color(0.31f, 0.76f, 0.97f), 0, OnWeatherSettingsClicked);
             CreateSettingsLinkCard(list, "Games", "Mini-games paid from Game Funds", "<color=#ffb85c>G</color>", new Color(1f, 0.72f, 0.36f), 0, ShowGamesModal);
+            CreateSettingsToggleCard(list, "Dark Theme", "Dark or light app colours", "<color=#b0bec5>T</color>", new Color(0.69f, 0.75f, 0.77f), 0, BankTheme.IsDark, on => { BankTheme.IsDark = on; BankTheme.Save(); RebuildUI(); Open(); });
             // 1: security
             CreateSettingsLinkCard(list, "Security", "Two-factor PIN and transfer threshold", "<color=#e83b3b>S</color>", new Color(0.91f, 0.23f, 0.23f), 1, OnSecuritySettingsClicked);
             CreateSettingsLinkCard(list, "Security Cameras", "Place and watch your cameras", "<color=#90a4ae>C</color>", new Color(0.56f, 0.64f, 0.68f), 1, OnSecurityCamerasClicked);

@@ -744,7 +744,7 @@ namespace DradeNor
         #region Price & Portfolio Alerts
         
         /// <summary>
-        /// Check price and portfolio value alerts
+        /// Check portfolio value alerts
         /// </summary>
         public static void CheckPriceAndPortfolioAlerts()
         {
@@ -773,12 +773,8 @@ namespace DradeNor
             {
                 _lastPortfolioValue = currentValue;
             }
-            
-            // Check individual crypto price alerts (5% change)
-            if (BankController.NotifyCryptoPriceAlerts)
-            {
-                CheckCryptoPriceAlerts();
-            }
+            // Price alerts are CheckPriceAlerts' work, which FetchPrices runs beside this;
+            // CheckCryptoPriceAlerts here would text the same move of an owned coin twice.
         }
         
         /// <summary>
@@ -1706,6 +1702,7 @@ namespace DradeNor
                     GenerateNews();
                     ResolvePredictions();
                     CheckPriceAlerts();
+                    CheckPriceAndPortfolioAlerts();
                     
                     DabLogger.Info(DabLogger.LogModule.CRYPTO, $"Prices updated. BTC: ${GetPrice("BTC"):N2}");
                     success = true;

@@ -259,7 +259,7 @@ namespace DradeNor
                 _autoCollectToggle.isOn = _dealer.AutoCollectEnabled;
                 _intervalInput.text = _dealer.AutoCollectIntervalSeconds.ToString();
                 var acc = _controller?.GetAccountByNumber(_dealer.TargetAccountNumber);
-                _targetAccountText.text = acc != null ? $"{acc.FriendlyName} (****{acc.Last4})" : "None (cash stays with dealers)";
+                _targetAccountText.text = acc != null ? $"{acc.FriendlyName} (****{acc.Last4})" : "None (collected as cash)";
                 _perDealerToggle.isOn = _dealer.CreatePerDealerAccounts;
                 for (int i = 0; i < _dealerToggles.Length; i++) _dealerToggles[i].isOn = GetDealerFlag(i);
                 _trackerEnabledToggle.isOn = _tracker.Enabled;

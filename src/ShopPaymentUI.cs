@@ -14,6 +14,7 @@ namespace DradeNor
     {
         private static BankController _controller;
         private static GameObject _page;
+        private static Toggle _hudToggle;
         private static bool _positioning;
         private static float _origX, _origY, _origW, _origH;
 
@@ -55,12 +56,12 @@ namespace DradeNor
             status = text(content, "", 13, FontStyle.Italic, TextAnchor.MiddleCenter, BankTheme.TextSecondary);
             UiBuilders.Fill(status.rectTransform, new Vector2(0f, 0.32f), new Vector2(1f, 0.39f));
 
-            var hudToggle = SettingsRowUi.ToggleRow(content, "Show bank balance HUD", (new Vector2(0f, 0.2f), new Vector2(1f, 0.3f)), text, v =>
+            _hudToggle = SettingsRowUi.ToggleRow(content, "Show bank balance HUD", (new Vector2(0f, 0.2f), new Vector2(1f, 0.3f)), text, v =>
             {
                 BankBalanceHUD.SetEnabled(v);
                 BankBalanceHUD.SaveSettings();
             });
-            hudToggle.isOn = BankBalanceHUD.IsEnabled;
+            _hudToggle.isOn = BankBalanceHUD.IsEnabled;
             SettingsRowUi.ButtonAt(content, "Position HUD", new Vector2(0.25f, 0.06f), new Vector2(0.75f, 0.17f), UiBuilders.GetFont(), StartHUDPositioning);
 
             accountDropdown = dropdown;
@@ -68,7 +69,7 @@ namespace DradeNor
             RefreshAccountDropdown(dropdown, status, controller);
         }
 
-        /// <summary>Rebuilds the account buttons and the status line from the current settings.</summary>
+        /// <summary>Rebuilds the account buttons and the status line, and sets the HUD switch, from the current settings.</summary>
         public static void RefreshAccountDropdown(GameObject dropdown, Text statusText, BankController controller)
         {
             if (controller != null) _controller = controller;
@@ -99,6 +100,7 @@ namespace DradeNor
                 SettingsRowUi.MakeText(none.transform, "No eligible accounts", 13, FontStyle.Italic, TextAnchor.MiddleCenter, BankTheme.TextDim);
             }
 
+            if (_hudToggle != null) _hudToggle.isOn = BankBalanceHUD.IsEnabled;
             if (statusText == null) return;
             var payAcct = ShopPaymentIntegration.GetPaymentAccount();
             if (!ShopPaymentIntegration.EnableBankPayments)

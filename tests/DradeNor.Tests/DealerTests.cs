@@ -80,7 +80,9 @@ namespace DradeNor.Tests
             _game.Register("dl_collect");
             _game.Login("dl_collect");
             _game.Do("click OPEN ACCOUNT", "type Bills Main", "type 1000 100", "click CREATE", "wait 1",
-                "click BANK SETTINGS", "click MOD SECURITY", "click Dealer Settings", "click ►", "click X",
+                "click BANK SETTINGS", "click MOD SECURITY", "click Dealer Settings");
+            Assert.Contains("None (collected as cash)", _game.Screen());   // the game's own collection takes it then
+            _game.Do("click ►", "click X",
                 "click Enhanced Dealers", "click Auto-collect Benji", "click X",
                 // Switched on last, so the first pass that finds it on collects; passes come at
                 // most 300 seconds apart.

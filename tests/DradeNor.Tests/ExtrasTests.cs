@@ -126,11 +126,21 @@ namespace DradeNor.Tests
         }
 
         [Fact]
-        public void TheThemeIsReadFromThemeTxt()
+        public void TheThemeIsReadFromThemeTxtAndItsSwitchSavesItAndRebuildsTheApp()
         {
             string path = Path.Combine(Main.AccountsPath, "theme.txt");
             try
             {
+                _game.Register("ext_theme");
+                _game.Do("click BANK SETTINGS", "click GENERAL", "click Dark Theme", "wait 0.5");
+                Assert.Equal("Light", File.ReadAllText(path));
+                Assert.Equal(new Color32(210, 210, 218, 255), (Color32)GameObject.Find("TopBar").GetComponent<Image>().color);   // rebuilt light
+                Assert.Contains("Welcome back, ext_theme", _game.Screen());   // reopened on the dashboard
+                Assert.Single(Object.FindObjectsOfType<Canvas>(), c => c.name == "ChatHudCanvas");   // rebuilt, not doubled
+                _game.Do("click BANK SETTINGS", "click GENERAL", "click Dark Theme", "wait 0.5");
+                Assert.Equal("Dark", File.ReadAllText(path));
+                End();
+
                 File.WriteAllText(path, " light \n");
                 BankTheme.Load();
                 Assert.False(BankTheme.IsDark);
@@ -184,6 +194,8 @@ namespace DradeNor.Tests
             _game.Do("key Return", "wait 0.2");
             Assert.DoesNotContain("CHAT HUD POSITIONING", _game.Screen());
             Assert.Contains("[LOGOUT]", _game.Screen());
+            Assert.Contains("https://bank-service.example/settings/chat", _game.Screen());   // back on the chat page
+            Assert.Contains("GLOBAL CHAT", _game.Screen());
             Assert.Equal(new Vector2(-400, 0), card.offsetMin);
             string prefs = File.ReadAllText(AccountPaths.ChatPrefs(_game.UserDir("ext_chathud")));
             Assert.DoesNotContain("HudAnchorX=0.01\n", prefs);

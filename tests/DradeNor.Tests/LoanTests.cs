@@ -54,12 +54,14 @@ namespace DradeNor.Tests
         [Fact]
         public void ALoanWithinTheCreditLimitIsPaidOutAndItsFileReadsBack()
         {
-            _game.Register("loan_take");
+            NewUser("loan_take");
             Bank.Open(_game, "Main", 100);
             OpenLoans();
             _game.Do("click REQUEST NEW LOAN", "wait 0.5", "type LOAN 600", "click REQUEST");
             Assert.Contains("First-time borrowers limited to $500. Build credit!", _game.Screen());
+            int texts = Bank.TextCount;
             _game.Do("type LOAN 500", "click REQUEST", "wait 0.5");
+            Assert.Contains("LOAN APPROVED! 💵</b>\nAmount: $500.00\nTerm: 6 months\nRate: 5.0%", Bank.Texts(texts));
             string screen = _game.Screen();
             Assert.Contains("Remaining: <color=#21d463>$525</color>", screen);
             Assert.Contains("$600", screen);

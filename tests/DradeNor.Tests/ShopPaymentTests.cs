@@ -33,13 +33,16 @@ namespace DradeNor.Tests
             Game.Frames(60);
             const string user = "shop_pay";
             _game.Register(user);
+            File.WriteAllText(AccountPaths.HudSettings(_game.UserDir(user)), "{\"enabled\":false}");   // the HUD switched off in an earlier session
+            _game.Login(user);
             var ming = new GameObject("Ming").AddComponent<DialogueController_Ming>();
             try
             {
                 _game.Do("click OPEN ACCOUNT", "type Bills Spend", "type 1000 300", "click CREATE", "wait 1",
                     "click BANK SETTINGS", "click PRODUCTS", "click Game Purchases", "wait 0.5");
                 Assert.Contains("Bank payments OFF", _game.Screen());
-                var on = _game.Do("click Pay game purchases", "click Spend (", "wait 0.5", "screen");
+                Assert.Contains("[ ] Show bank balance HUD", _game.Screen());
+                var on = _game.Do("click Show bank balance HUD", "click Pay game purchases", "click Spend (", "wait 0.5", "screen");
                 Assert.Contains("[● Spend (****", on);
                 Assert.Contains("Bank payments ON</color> — paying from Spend", on);
                 _game.Do("key F9", "wait 1");

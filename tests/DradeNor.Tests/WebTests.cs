@@ -6,6 +6,9 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.Persistence;
 using Xunit;
 
 namespace DradeNor.Tests
@@ -126,7 +129,9 @@ namespace DradeNor.Tests
                 s.Register("web_chat1");
                 Assert.NotNull(User("web_chat1"));
                 Assert.Contains("Login failed: Invalid username or password", s.Login("web_chat1", "wrongpw"));
-                Assert.Contains("Welcome back, web_chat1", s.Login("web_chat1"));
+                var dashboard = s.Login("web_chat1");
+                Assert.Contains("Welcome back, web_chat1", dashboard);
+                Assert.Contains("Cash: <color=#21d463>$5,000</color>", dashboard);   // the balances of the app's first open
                 s.Do("click BANK SETTINGS", "click Chat", "type ChatInput hello-from-one", "click SEND");
                 Thread.Sleep(500);
                 s.Register("web_chat2");
@@ -341,6 +346,33 @@ namespace DradeNor.Tests
                 Assert.Matches(@"WEB\n +site_fan\n +\d\d:\d\d\n +hud-on", card);
             }
             finally { _game.StopWeb(); }
+        }
+
+        [Fact]
+        public void APortfolioMoveOfFivePercentIsTextedAtAPriceUpdate()
+        {
+            _game.StartWeb();
+            try
+            {
+                _game.Register("web_folio");
+                Bank.Open(_game, "Main", 1000);
+                // The exchange is closed with its X: closing the app would leave it open under the next page.
+                _game.Do("click BANK SETTINGS", "click PRODUCTS", "click Crypto Exchange", "wait 1", "click BUY", "type 0.00 650", "click CONFIRM BUY", "wait 0.5", "click X");
+                _game.Login("web_folio");   // notices on; the portfolio's $650 at login is what a move is measured from
+                Edit(d => d["prices"]["BTC"] = 71500.0);
+                Thread.Sleep(30000);        // the portfolio is checked at most every 30 real seconds
+                int texts = Bank.TextCount;
+                _game.Do("wait 61");        // prices update every minute
+                Assert.Contains("PORTFOLIO UP 📈</b>\nValue: $715.00\nToday: <color=#4CAF7D>+$65.00 (+10.00%)", Bank.Texts(texts));
+                _game.LogOut();
+                NetworkSingleton<MoneyManager>.Instance.cashBalance += 1000f;   // the cash the account took, saved back for the tests that reload this save
+                Singleton<SaveManager>.Instance.Save();
+            }
+            finally
+            {
+                Edit(d => d["prices"]["BTC"] = 65000.0);
+                _game.StopWeb();
+            }
         }
     }
 }
