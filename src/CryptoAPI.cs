@@ -1706,6 +1706,7 @@ namespace DradeNor
                     GenerateNews();
                     ResolvePredictions();
                     CheckPriceAlerts();
+                    CheckPriceAndPortfolioAlerts();
                     
                     DabLogger.Info(DabLogger.LogModule.CRYPTO, $"Prices updated. BTC: ${GetPrice("BTC"):N2}");
                     success = true;
