@@ -95,7 +95,7 @@ namespace DradeNor.Tests
         public void TheDealerTrackerShowsRecruitedDealersTogglesWithF5DragsWithF10AndSavesWithF4()
         {
             _game.Register("ext_tracker");
-            _game.Do("click BANK SETTINGS", "click MOD SECURITY", "click Dealer Tracker", "wait 0.3", "click Show dealer tracker", "click X", "key F9", "wait 1");
+            _game.Do("click BANK SETTINGS", "click MOD SECURITY", "click Dealer Tracker", "wait 0.3", "click Show dealer tracker", "click X", "key F9", "wait 31");   // the list refreshes every 30 seconds
             string screen = _game.Screen();
             Assert.Contains("Dealer Information", screen);
             Assert.Contains("<color=#ffcc00>Benji</color>", screen);
