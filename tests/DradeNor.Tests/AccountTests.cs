@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Il2CppScheduleOne.Money;
@@ -169,13 +168,7 @@ namespace DradeNor.Tests
             _game.Do("click RememberMeCheck"); // off again: clears the saved login here
             Assert.DoesNotContain("acct_auto", File.ReadAllText(Path.Combine(_game.Folder, "UserData", "DradeNor", "login_settings.txt")));
 
-            string exe = Path.Combine(Game.Repo, "example", "bin", "Debug", "net10.0", "example.dll");
-            var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{exe}\" \"{folder}\" \"{Path.Combine(folder, "save.json")}\"")
-            { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
-            p.StandardInput.Write("wait 2\nkey F9\nwait 1\nscreen\n");
-            p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
+            string output = StartupTests.Start(folder, Path.Combine(folder, "save.json"), "wait 2", "key F9", "wait 1", "screen");
             try { Directory.Delete(folder, true); } catch (IOException) { }
             Assert.Contains("Welcome back, acct_auto", output);
         }

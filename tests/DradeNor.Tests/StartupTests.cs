@@ -27,10 +27,10 @@ namespace DradeNor.Tests
         }
 
         // Runs the start on a game folder of its own (and a save) with the given commands and returns what it printed.
-        static string Start(string folder, string save = "", params string[] commands)
+        internal static string Start(string folder, string save = null, params string[] commands)
         {
             string exe = Path.Combine(Game.Repo, "example", "bin", "Debug", "net10.0", "example.dll");
-            var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{exe}\" \"{folder}\" {save}") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
+            var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{exe}\" \"{folder}\"" + (save != null ? $" \"{save}\"" : "")) { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
             foreach (var c in commands) p.StandardInput.WriteLine(c);
             p.StandardInput.Close();
             string output = p.StandardOutput.ReadToEnd();
