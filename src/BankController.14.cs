@@ -111,6 +111,9 @@ namespace DradeNor
             {
                 DabLogger.Minor(DabLogger.LogModule.SETTINGS, $"Failed to load chat preferences: {ex.Message}");
             }
+            // The card is built with the app, before any login, so the loaded place (or the
+            // default, for a user with none saved) is applied here.
+            finally { ApplyChatHudPosition(); }
         }
 
         // ===== Chat HUD Overlay =====

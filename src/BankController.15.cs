@@ -405,6 +405,7 @@ namespace DradeNor
                 // below work on this user.
                 CryptoAPI.SetUserContext(Main.AccountsPath, username);
                 LoadNotificationPreferences();
+                LoadChatPreferences();
                 LoadVaultSettings();
                 LoadWeatherSettings();
                 ShopPaymentIntegration.LoadSettings(username);

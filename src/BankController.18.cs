@@ -167,9 +167,9 @@ namespace DradeNor
             foreach (var e in fileEntries.Concat(memEntries).OrderBy(l => l.Timestamp))
             {
                 if (e == null) continue;
-                // The dedup key uses the raw tick count, not the displayed HH:mm:ss. Two identical
-                // messages logged in the same second still count as separate entries.
-                var key = $"{e.Timestamp.Ticks}|{e.Level}|{e.Module}|{e.Message}|{e.Details}";
+                // The dedup key keeps the time only as precisely as the log file writes it, so an
+                // entry read back from the file matches its copy in the memory buffer.
+                var key = $"{e.Timestamp.ToString(DabLogger.IncludeMilliseconds ? "yyyy-MM-dd HH:mm:ss.fff" : "yyyy-MM-dd HH:mm:ss")}|{e.Level}|{e.Module}|{e.Message}|{e.Details}";
                 if (seen.Add(key)) entries.Add(e);
             }
 

@@ -57,13 +57,6 @@ public partial class BankController : MonoBehaviour
             DabLogger.Info(DabLogger.LogModule.BANK, $"WebAPI registration successful! User ID: {registerResponse.UserId}");
             
             _webApiUserId = registerResponse.UserId;
-            
-            // Initial zero balance sync for the new web user
-            try
-            {
-                WebApiClient.UpdateBalance(registerResponse.UserId, 0f, 0f, false);
-            }
-            catch { }
         }
         else
         {
@@ -95,36 +88,21 @@ public partial class BankController : MonoBehaviour
         };
         SaveAccount(path, acc);
 
-        _currentUser = safeName;
-        // Tell CryptoAPI whose data to load/save
-        CryptoAPI.SetUserContext(Main.AccountsPath, safeName);
-        
-        DabLogger.SetUser(safeName);
-        DabLogger.AuthSuccess(safeName);
-        
-        // Load per-user settings
-        ShopPaymentIntegration.LoadSettings(safeName);
+        // The new user is signed in through the login's own path, which also gets the server
+        // token and loads every per-user setting.
+        _loginUserInput.text = safeName;
+        _loginPassInput.text = pass;
+        OnLoginClicked();
 
-        BankBalanceHUD.LoadSettings(safeName);
-        DealerSettingsUI.LoadSettings(this);
-        RefreshEnforceLaunderingToggle();
-        StorageVaultManager.SetUser(safeName);
-        DealerInventoryManager.SetUser(safeName);
-        DealerInventoryManager.ApplyAllSavedUpgrades();
-        OnlineVaultManager.SetUser(safeName);
-        
-        // Save credentials if "Remember Me" is checked
-        if (_rememberMeToggle != null && _rememberMeToggle.isOn)
+        // Initial zero balance sync for the new web user, now that the login holds its token
+        if (_webApiAvailable && _webApiUserId > 0)
         {
-            _savedUsername = safeName;
-            _savedPassword = pass; // Save the original password for re-login
-            RememberCredentials = true;
-            SaveLoginSettings();
-            DabLogger.Info(DabLogger.LogModule.BANK, "Credentials saved for auto-login");
+            try
+            {
+                WebApiClient.UpdateBalance(_webApiUserId, 0f, 0f, false);
+            }
+            catch { }
         }
-        
-        ShowDashboard();
-        RefreshDashboardHeader();
     }
 
     private void OnLoginClicked()

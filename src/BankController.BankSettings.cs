@@ -203,6 +203,7 @@ namespace DradeNor
                 return;
             }
             UpdateUrl(url);
+            DealerSettingsUI.RefreshControls();
             page.SetActive(true);
         }
 

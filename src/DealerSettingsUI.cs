@@ -250,7 +250,7 @@ namespace DradeNor
         }
 
         /// <summary>Writes the loaded settings into the controls without saving them back.</summary>
-        private static void RefreshControls()
+        public static void RefreshControls()
         {
             if (_dealerPage == null) return;
             _refreshing = true;

@@ -98,8 +98,9 @@ namespace DradeNor
             if (_bgTexture == null)
                 return;
 
-            // If already set up, just make sure it's animating
-            if (_uiBgImage != null && _uiBgImage.gameObject != null)
+            // If already set up under this display, just make sure it's animating. One under an
+            // older display, whose app was rebuilt and is destroyed at the end of the frame, is replaced.
+            if (_uiBgImage != null && _uiBgImage.gameObject != null && _uiBgImage.transform.parent == avatarDisplay.transform.parent)
             {
                 StartAnimation();
                 return;

@@ -18,7 +18,6 @@ namespace DradeNor.Tests
         void OpenCameraPage(string user)
         {
             _game.Register(user);
-            _game.Login(user);
             _game.Do("click OPEN ACCOUNT", "type FRIENDLY Main", "type INITIAL 1500", "click CREATE", "wait 0.5",
                      "click SETTINGS", "click SECURITY", "click Security Cameras");
         }

@@ -135,6 +135,7 @@ namespace DradeNor.Tests
                 Assert.Equal(new Color32(210, 210, 218, 255), (Color32)GameObject.Find("TopBar").GetComponent<Image>().color);   // rebuilt light
                 Assert.Contains("Welcome back, ext_theme", _game.Screen());   // reopened on the dashboard
                 Assert.Single(Object.FindObjectsOfType<Canvas>(), c => c.name == "ChatHudCanvas");   // rebuilt, not doubled
+                Assert.NotNull(GameObject.Find("PassportBg"));                  // the photo keeps its background
                 _game.Do("click BANK SETTINGS", "click GENERAL", "click Dark Theme", "wait 0.5");
                 Assert.Equal("Dark", File.ReadAllText(path));
                 End();
@@ -198,6 +199,11 @@ namespace DradeNor.Tests
             string prefs = File.ReadAllText(AccountPaths.ChatPrefs(_game.UserDir("ext_chathud")));
             Assert.DoesNotContain("HudAnchorX=0.01\n", prefs);
             Assert.DoesNotContain("HudWidth=0.22\n", prefs);
+            Vector2 saved = card.anchorMin;
+            _game.Register("ext_chathud2");
+            Assert.Equal(new Vector2(0.01f, 0.85f), card.anchorMin);     // a user with no saved place: the default
+            _game.Login("ext_chathud");
+            Assert.Equal(saved, card.anchorMin);                         // the saved place, as after a restart
             float x = card.anchorMin.x;
             _game.Do("click ✥", "wait 0.2", "hold LeftArrow 0.5", "key Escape", "wait 0.2");
             Assert.Equal(x, card.anchorMin.x);

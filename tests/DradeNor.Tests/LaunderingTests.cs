@@ -86,14 +86,17 @@ namespace DradeNor.Tests
         [Fact]
         public void DealerSettingsPagesSaveAndReload()
         {
-            using var s = new Start(_game, "dealer-settings");
-            s.Register("laund_dset");
-            s.Do("click OPEN ACCOUNT", "type Bills Payroll", "type 1000 300", "click CREATE", "wait 1");
-            s.Do("click BANK SETTINGS", "click MOD SECURITY",
-                "click Dealer Settings", "click Auto-collect dealer", "click ►", "type Collect 120", "click X",
-                "click Dealer Tracker", "click Show cash", "type Font 18", "click Theme", "click X",
-                "click Enhanced Dealers", "click Auto-collect Benji", "click X", "click ✕");
+            using (var first = new Start(_game, "dealer-settings"))
+            {
+                first.Register("laund_dset");
+                first.Do("click OPEN ACCOUNT", "type Bills Payroll", "type 1000 300", "click CREATE", "wait 1");
+                first.Do("click BANK SETTINGS", "click MOD SECURITY",
+                    "click Dealer Settings", "click Auto-collect dealer", "click ►", "type Collect 120", "click X",
+                    "click Dealer Tracker", "click Show cash", "type Font 18", "click Theme", "click X",
+                    "click Enhanced Dealers", "click Auto-collect Benji", "click X", "click ✕");
+            }
 
+            using var s = new Start(_game, "dealer-settings");   // a restart of the same game folder
             s.Login("laund_dset");
             s.Do("click BANK SETTINGS", "click MOD SECURITY");
             var dealer = s.Do("click Dealer Settings", "screen");

@@ -17,16 +17,9 @@ namespace DradeNor.Tests
 
         void OpenLoans() => _game.Do("click BANK SETTINGS", "wait 0.5", "click PRODUCTS", "click <color=#ffc857>L</color>", "wait 0.5");
 
-        /// <summary>A new user, logged in again so that the notification settings load.</summary>
-        void NewUser(string user)
-        {
-            _game.Register(user);
-            _game.Login(user);
-        }
-
         void TakeLoan(string user)
         {
-            NewUser(user);
+            _game.Register(user);
             Bank.Open(_game, "Main", 100);
             OpenLoans();
             _game.Do("click REQUEST NEW LOAN", "wait 0.5", "type LOAN 500", "click REQUEST", "wait 0.5");
@@ -54,7 +47,7 @@ namespace DradeNor.Tests
         [Fact]
         public void ALoanWithinTheCreditLimitIsPaidOutAndItsFileReadsBack()
         {
-            NewUser("loan_take");
+            _game.Register("loan_take");   // right after registering: the notification settings are loaded
             Bank.Open(_game, "Main", 100);
             OpenLoans();
             _game.Do("click REQUEST NEW LOAN", "wait 0.5", "type LOAN 600", "click REQUEST");
@@ -121,7 +114,7 @@ namespace DradeNor.Tests
         [Fact]
         public void ASavingsGoalTextsItsProgressAndCanBeRemoved()
         {
-            NewUser("extra_goal");
+            _game.Register("extra_goal");
             Bank.Open(_game, "Main", 100);
             int texts = Bank.TextCount;
             Bank.Actions(_game, "Main");

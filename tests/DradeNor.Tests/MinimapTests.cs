@@ -20,8 +20,8 @@ namespace DradeNor.Tests
         void LoginFresh(string user, bool register = true)
         {
             MinimapManager.Instance.Cleanup();
-            if (register) _game.Register(user);
-            _game.Login(user);
+            if (register) _game.Register(user);   // a registration signs in as a login does
+            else _game.Login(user);
         }
 
         static bool Active(string name) =>

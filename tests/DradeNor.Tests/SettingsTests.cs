@@ -191,6 +191,7 @@ namespace DradeNor.Tests
             Assert.Contains("[CRITICAL]", rows);
             Assert.DoesNotContain("[SUCCESS]", rows);
             Assert.DoesNotContain("[MINOR]", rows);
+            Assert.Single(Regex.Matches(rows, "Test CRITICAL log entry"));   // the file's copy and the memory's are one entry
 
             _game.Do("click Export Logs", "wait 0.2");
             var export = Directory.GetFiles(Path.Combine(_game.UserDir("set_debug"), "Logs"), "export_*.log").Single();

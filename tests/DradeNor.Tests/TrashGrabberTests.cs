@@ -38,9 +38,7 @@ namespace DradeNor.Tests
             string path = Path.Combine(_game.Folder, "trash-save.json");
             File.WriteAllText(path, Save(trash));
             Load(path);
-            // Registering keeps the last user's settings in memory; logging in loads the new user's.
             _game.Register(user);
-            _game.Login(user);
             _game.Do("click BANK SETTINGS", "click MOD CONFIG", "click Trash Grabber", "wait 0.3");
             foreach (var row in rows)
             {

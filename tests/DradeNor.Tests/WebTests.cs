@@ -136,8 +136,7 @@ namespace DradeNor.Tests
                 Assert.Contains("Cash: <color=#21d463>$5,000</color>", dashboard);   // the balances of the app's first open
                 s.Do("click BANK SETTINGS", "click Chat", "type ChatInput hello-from-one", "click SEND");
                 Thread.Sleep(500);
-                s.Register("web_chat2");
-                s.Login("web_chat2");
+                s.Register("web_chat2");   // no second login: the registration signed in on the server
                 s.Do("click BANK SETTINGS", "click Chat");
                 Assert.Contains("<b>web_chat1</b>", s.Until("hello-from-one"));
                 Assert.Contains("hello-from-one", s.Until("hello-from-one"));
