@@ -144,6 +144,18 @@ namespace DradeNor.Tests
                 Assert.Contains("Insufficient funds! Need $6,000", _game.Screen());
                 Assert.Equal(500f, MainAccount("emp_upg").Balance);
                 Assert.Equal(1.25f, ann.Movement.MoveSpeedMultiplier);
+
+                // Renamed too, then a restart of the same game (the save loaded again, a new login):
+                // the save kept Ann's GUID, so the name and the upgrade are still hers.
+                _game.Do("type RenameInput Annie Park", "click RENAME", "click CloseUpgradeModal");
+                GameObject.Find("WageManagerPage").SetActive(false);
+                _game.Do("scene Main");
+                LoadManager.LoadSave(Path.Combine(_game.Folder, "emp_upg.json"));
+                Game.Frames(60);
+                _game.Login("emp_upg");
+                var annie = Emp("Annie");
+                Assert.Equal("Park", annie.LastName);
+                Assert.Equal(1.25f, BankController.EmployeeSpeedMultipliers[annie.GUID.ToString()]);
             }
             finally { Restore(); }
         }

@@ -112,6 +112,7 @@ namespace Il2CppScheduleOne.Persistence
     public class EmployeeRecord
     {
         public string Type { get; set; } = "Botanist";
+        public string GUID { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
         public string Property { get; set; }
@@ -178,7 +179,10 @@ namespace Il2CppScheduleOne.Persistence
             load.LoadedSavePath = Path.GetFullPath(path);
             load.LoadedGameFolderPath = Path.GetDirectoryName(load.LoadedSavePath);
             load.LoadedSave = save;
+            bool newGuids = save.Employees.Exists(e => !Guid.TryParse(e.GUID, out _));
             load.BuildWorld(save);
+            // An employee gets its GUID at the first load, and the save keeps it from then on.
+            if (newGuids) File.WriteAllText(load.LoadedSavePath, JsonSerializer.Serialize(save, Json));
             load.IsGameLoaded = true;
             return load;
         }
@@ -315,6 +319,8 @@ namespace Il2CppScheduleOne.Persistence
                 var go = new GameObject(rec.FirstName + " " + rec.LastName);
                 go.transform.position = ToVector(rec.Position);
                 var employee = AddEmployee(go, rec.Type);
+                if (!Guid.TryParse(rec.GUID, out var guid)) rec.GUID = (guid = Guid.NewGuid()).ToString();
+                employee.GUID = guid;
                 employee.FirstName = rec.FirstName;
                 employee.LastName = rec.LastName;
                 employee.DailyWage = rec.DailyWage;
@@ -549,7 +555,7 @@ namespace Il2CppScheduleOne.Persistence
                     foreach (var e in employees.AllEmployees)
                         save.Employees.Add(new EmployeeRecord
                         {
-                            Type = e.EmployeeType.ToString(), FirstName = e.FirstName, LastName = e.LastName,
+                            Type = e.EmployeeType.ToString(), GUID = e.GUID.ToString(), FirstName = e.FirstName, LastName = e.LastName,
                             Property = e.AssignedProperty?.PropertyCode, DailyWage = e.DailyWage, SigningFee = e.SigningFee,
                             Paid = e.PaidForToday, Fired = e.Fired, Home = e.Home != null, MoveSpeed = e.Movement.MoveSpeedMultiplier,
                             Position = new[] { e.transform.position.x, e.transform.position.y, e.transform.position.z },
