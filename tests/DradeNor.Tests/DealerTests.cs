@@ -26,18 +26,11 @@ namespace DradeNor.Tests
   ]
 }";
 
-        void Load(string path)
-        {
-            _game.Do("scene Main");
-            LoadManager.LoadSave(path);
-            Game.Frames(60);
-        }
-
         void LoadOwnSave()
         {
             string path = Path.Combine(_game.Folder, "dealers.json");
             File.WriteAllText(path, Save);
-            Load(path);
+            _game.Load(path);
         }
 
         static Dealer DealerNamed(string first) => GameObject.Find(first).GetComponent<Dealer>();
@@ -51,7 +44,7 @@ namespace DradeNor.Tests
             Assert.Equal(new[] { 1, 2, 3 }, Enumerable.Range(0, 3).Select(i => benji[i].Quantity));
             // A dealer whose items fit keeps its slot count.
             Assert.Equal(2, DealerNamed("Jane").Inventory.ItemSlots.Count);
-            Load(Path.Combine(_game.Folder, "save.json"));
+            _game.Load(Path.Combine(_game.Folder, "save.json"));
         }
 
         [Fact]
@@ -70,16 +63,14 @@ namespace DradeNor.Tests
             // Assign comes after the sixteen rows and stays while a row is free.
             Assert.Equal(16, customers.Find("Assign").GetSiblingIndex());
             Assert.True(customers.Find("Assign").gameObject.activeSelf);
-            Load(Path.Combine(_game.Folder, "save.json"));
+            _game.Load(Path.Combine(_game.Folder, "save.json"));
         }
 
         [Fact]
         public void TickedDealersCashLandsInTheTargetAccountThenUnlaunderedWhenEnforced()
         {
             LoadOwnSave();
-            // Notices follow the preferences loaded at login (a fresh registration loads none).
             _game.Register("dl_collect");
-            _game.Login("dl_collect");
             _game.Do("click OPEN ACCOUNT", "type Bills Main", "type 1000 100", "click CREATE", "wait 1",
                 "click BANK SETTINGS", "click MOD SECURITY", "click Dealer Settings");
             Assert.Contains("None (collected as cash)", _game.Screen());   // the game's own collection takes it then
@@ -114,7 +105,7 @@ namespace DradeNor.Tests
             Assert.Contains(BankContact.BankConversation.messageHistory.ToArray(), m => m.text.Contains("DEPOSIT (Main (Unlaundered))"));
 
             _game.LogOut();
-            Load(Path.Combine(_game.Folder, "save.json"));
+            _game.Load(Path.Combine(_game.Folder, "save.json"));
         }
     }
 }

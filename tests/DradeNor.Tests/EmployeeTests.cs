@@ -30,9 +30,7 @@ namespace DradeNor.Tests
         {
             string path = Path.Combine(_game.Folder, user + ".json");
             File.WriteAllText(path, Save);
-            _game.Do("scene Main");
-            LoadManager.LoadSave(path);
-            Game.Frames(60);
+            _game.Load(path);
             _game.Register(user);
             _game.Do("click OPEN ACCOUNT", "type Bills Main", "type 1000 3000", "click CREATE", "wait 1",
                 "click BANK SETTINGS", "click MOD SECURITY", "click Wage Manager", "wait 1");
@@ -47,9 +45,7 @@ namespace DradeNor.Tests
             _game.Do("click CloseUpgradeModal");
             GameObject.Find("WageManagerPage")?.SetActive(false);
             _game.LogOut();
-            _game.Do("scene Main");
-            LoadManager.LoadSave(Path.Combine(_game.Folder, "save.json"));
-            Game.Frames(60);
+            _game.Load(Path.Combine(_game.Folder, "save.json"));
         }
 
         static Employee Emp(string first)
@@ -149,9 +145,7 @@ namespace DradeNor.Tests
                 // the save kept Ann's GUID, so the name and the upgrade are still hers.
                 _game.Do("type RenameInput Annie Park", "click RENAME", "click CloseUpgradeModal");
                 GameObject.Find("WageManagerPage").SetActive(false);
-                _game.Do("scene Main");
-                LoadManager.LoadSave(Path.Combine(_game.Folder, "emp_upg.json"));
-                Game.Frames(60);
+                _game.Load(Path.Combine(_game.Folder, "emp_upg.json"));
                 _game.Login("emp_upg");
                 var annie = Emp("Annie");
                 Assert.Equal("Park", annie.LastName);

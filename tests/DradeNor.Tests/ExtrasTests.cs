@@ -17,14 +17,6 @@ namespace DradeNor.Tests
 
         static string Texts => string.Join("\n", BankContact.BankConversation.messageHistory.ToArray().Select(m => m.text));
 
-        // Scene Main drops the old world before the save builds the new one.
-        void Load(string path)
-        {
-            _game.Do("scene Main");
-            LoadManager.LoadSave(path);
-            Game.Frames(60);
-        }
-
         static void Flip(string row)
         {
             var container = Object.FindObjectsOfType<Transform>().First(t => t.name == row && t.gameObject.activeInHierarchy);
@@ -70,7 +62,7 @@ namespace DradeNor.Tests
             // The HUD looks for the game's cash panel by its "$0" card balance.
             string path = Path.Combine(_game.Folder, "hud-save.json");
             File.WriteAllText(path, File.ReadAllText(Path.Combine(_game.Folder, "save.json")).Replace("\"onlineBalance\": 1200", "\"onlineBalance\": 0"));
-            Load(path);
+            _game.Load(path);
             _game.Register("ext_hud");
             _game.Do("click OPEN ACCOUNT", "type FRIENDLY Main", "type INITIAL 100", "click CREATE", "wait 0.5");
             Text Balance() => Object.FindObjectsOfType<Text>().FirstOrDefault(t => t.name == "BalanceTextContainer");
@@ -88,7 +80,7 @@ namespace DradeNor.Tests
             Assert.Null(Balance());
             _game.Do("click X");
             End();
-            Load(Path.Combine(_game.Folder, "save.json"));
+            _game.Load(Path.Combine(_game.Folder, "save.json"));
         }
 
         [Fact]

@@ -69,6 +69,14 @@ namespace DradeNor.Tests
             return output.ToString();
         }
 
+        /// <summary>Loads a save as the start does: scene Main drops the old world before the save builds the new one.</summary>
+        public void Load(string path)
+        {
+            Do("scene Main");
+            LoadManager.LoadSave(path);
+            Frames(60);
+        }
+
         /// <summary>The active UI as the start's screen command prints it.</summary>
         public string Screen() => Do("screen");
 

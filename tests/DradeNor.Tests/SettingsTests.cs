@@ -39,22 +39,14 @@ namespace DradeNor.Tests
         {
             string path = Path.Combine(_game.Folder, "settings-save.json");
             File.WriteAllText(path, Save);
-            Load(path);
+            _game.Load(path);
         }
 
         void End(bool reload)
         {
             if (!_game.Screen().Contains("[LOGOUT]")) _game.Do("key F9", "wait 0.5");
             _game.LogOut();
-            if (reload) Load(Path.Combine(_game.Folder, "save.json"));
-        }
-
-        // Scene Main drops the old world before the save builds the new one.
-        void Load(string path)
-        {
-            _game.Do("scene Main");
-            LoadManager.LoadSave(path);
-            Game.Frames(60);
+            if (reload) _game.Load(Path.Combine(_game.Folder, "save.json"));
         }
 
         // Registers a user and opens a checking account funded with cash.

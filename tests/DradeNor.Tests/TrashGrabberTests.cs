@@ -37,7 +37,7 @@ namespace DradeNor.Tests
         {
             string path = Path.Combine(_game.Folder, "trash-save.json");
             File.WriteAllText(path, Save(trash));
-            Load(path);
+            _game.Load(path);
             _game.Register(user);
             _game.Do("click BANK SETTINGS", "click MOD CONFIG", "click Trash Grabber", "wait 0.3");
             foreach (var row in rows)
@@ -53,14 +53,7 @@ namespace DradeNor.Tests
         {
             _game.Do("key Alpha1", "wait 0.2", "key F9", "wait 0.5");
             _game.LogOut();
-            Load(Path.Combine(_game.Folder, "save.json"));
-        }
-
-        void Load(string path)
-        {
-            _game.Do("scene Main");
-            LoadManager.LoadSave(path);
-            Game.Frames(60);
+            _game.Load(Path.Combine(_game.Folder, "save.json"));
         }
 
         static TrashGrabberInstance Grabber() => (TrashGrabberInstance)PlayerSingleton<PlayerInventory>.Instance.hotbarSlots[0].ItemInstance;
