@@ -234,9 +234,11 @@ namespace DradeNor
         {
             var list = TargetAccounts();
             if (list.Count == 0) return;
+            // The place after the last account is "None": the game's own collection takes the cash.
             int idx = list.FindIndex(a => a.AccountNumber == _dealer.TargetAccountNumber);
-            idx = idx < 0 ? 0 : (idx + dir + list.Count) % list.Count;
-            _dealer.TargetAccountNumber = list[idx].AccountNumber;
+            if (idx < 0) idx = list.Count;
+            idx = (idx + dir + list.Count + 1) % (list.Count + 1);
+            _dealer.TargetAccountNumber = idx < list.Count ? list[idx].AccountNumber : "";
             SaveDealer();
             RefreshControls();
         }

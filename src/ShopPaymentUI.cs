@@ -29,8 +29,10 @@ namespace DradeNor
             GameObject dropdown = null;
             enableToggle = SettingsRowUi.ToggleRow(content, "Pay game purchases from bank", (new Vector2(0f, 0.9f), new Vector2(1f, 1f)), text, v =>
             {
+                bool changed = ShopPaymentIntegration.EnableBankPayments != v;   // not when the page only shows the saved state
                 ShopPaymentIntegration.EnableBankPayments = v;
                 ShopPaymentIntegration.SaveSettings();
+                if (changed) BankContact.NotifyPaymentSettingsChange($"<b>PAYMENT SETTINGS</b>\nGame purchases from bank: {(v ? "ON" : "OFF")}");
                 BankBalanceHUD.SetEnabled(BankBalanceHUD.IsEnabled);
                 BankBalanceHUD.ForceRefresh();
                 if (dropdown != null && status != null) RefreshAccountDropdown(dropdown, status, _controller);
@@ -86,6 +88,7 @@ namespace DradeNor
                 {
                     ShopPaymentIntegration.PaymentAccountNumber = number;
                     ShopPaymentIntegration.SaveSettings();
+                    BankContact.NotifyPaymentSettingsChange($"<b>PAYMENT SETTINGS</b>\nGame purchases now paid from {acct.FriendlyName} (****{acct.Last4})");
                     BankBalanceHUD.ForceRefresh();
                     RefreshAccountDropdown(dropdown, statusText, _controller);
                 }, UiBuilders.GetFont());

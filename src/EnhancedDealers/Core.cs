@@ -288,6 +288,7 @@ namespace EnhancedDealers
                             dealer.CollectCash();
                         }
                         
+                        BankContact.NotifyDealerCollection(cashAmount, dealerName);
                         DabLogger.Info(DabLogger.LogModule.DEALER, $"Auto-collected ${cashAmount:F2} from {dealerName}");
                     }
                 }

@@ -91,6 +91,7 @@ namespace DradeNor.Tests
             var tx = TransactionStorage.LoadTransactions(Main.AccountsPath, "dl_collect", main.AccountNumber);
             Assert.Contains(tx, t => t.Type == "Dealer Deposit" && t.Amount == 750f && t.Description == "Auto-collected from Benji");
             Assert.Contains(BankContact.BankConversation.messageHistory.ToArray(), m => m.text.Contains("DEPOSIT (Main)") && m.text.Contains("+$750.00"));
+            Assert.Contains(BankContact.BankConversation.messageHistory.ToArray(), m => m.text.Contains("DEALER COLLECTION") && m.text.Contains("$750.00"));
 
             // With laundering enforced the next pass holds the new cash as unlaundered.
             _game.Do("click X", "click Enforce Laundering");
@@ -103,6 +104,19 @@ namespace DradeNor.Tests
             tx = TransactionStorage.LoadTransactions(Main.AccountsPath, "dl_collect", main.AccountNumber);
             Assert.Contains(tx, t => t.Type == "Unlaundered Deposit" && t.Amount == 300f && t.Description == "Auto-collected from Benji (pending laundering)");
             Assert.Contains(BankContact.BankConversation.messageHistory.ToArray(), m => m.text.Contains("DEPOSIT (Main (Unlaundered))"));
+
+            // ◄ from the only account goes back to "None": the game's collection pays the cash, and
+            // with "Dealer Collections" off no text tells of it.
+            _game.Do("click Dealer Settings", "click ◄", "click X", "click GENERAL", "click Notifications", "wait 0.3",
+                "click Dealer CollectionsContainer > Toggle", "click SAVE PREFERENCES", "wait 0.3");
+            Assert.Contains("None (collected as cash)", _game.Do("click BANK SETTINGS", "click MOD SECURITY", "click Dealer Settings", "screen"));
+            float cash = Bank.Cash;
+            int texts = BankContact.BankConversation.messageHistory.Count;
+            DealerNamed("Benji").SetCash(200f);
+            _game.Do("wait 301");
+            Assert.Equal(cash + 200f, Bank.Cash);
+            Assert.Equal(300f, bank.GetAllAccounts().Single(a => a.FriendlyName == "Main").UnlaunderedBalance);
+            Assert.Equal(texts, BankContact.BankConversation.messageHistory.Count);
 
             _game.LogOut();
             _game.Load(Path.Combine(_game.Folder, "save.json"));

@@ -47,11 +47,17 @@ namespace DradeNor.Tests
             int count = BankContact.BankConversation.messageHistory.Count;
             _game.Do("click OPEN ACCOUNT", "type FRIENDLY Main", "type INITIAL 100", "click CREATE", "wait 0.5");
             Assert.True(BankContact.BankConversation.messageHistory.Count > count);
+            _game.Do("click BANK SETTINGS", "click PRODUCTS", "click Game Purchases", "wait 0.3", "click Pay game", "click Main (", "wait 0.3", "click X");
+            Assert.Contains("PAYMENT SETTINGS</b>\nGame purchases from bank: ON", Texts);
+            Assert.Contains("PAYMENT SETTINGS</b>\nGame purchases now paid from Main (****", Texts);
             count = BankContact.BankConversation.messageHistory.Count;
-            _game.Do("click BANK SETTINGS", "click GENERAL", "click Notifications", "wait 0.3");
+            _game.Do("click GENERAL", "click Notifications", "wait 0.3");
             Flip("New Account OpenedContainer");
+            Flip("Payment SettingsContainer");
             _game.Do("click SAVE PREFERENCES", "wait 0.3", "click ✕", "click OPEN ACCOUNT", "type FRIENDLY Second", "type INITIAL 50", "click CREATE", "wait 0.5");
             Assert.Contains("[Second]", _game.Screen());
+            _game.Do("click BANK SETTINGS", "click PRODUCTS", "click Game Purchases", "wait 0.3", "click Pay game", "wait 0.3", "click X");
+            Assert.False(ShopPaymentIntegration.EnableBankPayments);
             Assert.Equal(count, BankContact.BankConversation.messageHistory.Count);
             End();
         }
