@@ -374,6 +374,8 @@ namespace UnityEngine
                 try { h(); } catch (Exception e) { Debug.LogException(e); }
         }
 
+        static double time, unscaledTime, realtime;
+
         public static void RunFrame(float deltaTime = 1f / 60f)
         {
             Time.unscaledDeltaTime = deltaTime;
@@ -393,9 +395,13 @@ namespace UnityEngine
                 pendingDestroy.Remove(p);
                 if (!p.obj.destroyed) DestroyNow(p.obj);
             }
-            Time.time += Time.deltaTime;
-            Time.unscaledTime += deltaTime;
-            Time.realtimeSinceStartup += deltaTime;
+            // Running sums kept in double, as the engine does, and handed out as float copies.
+            time += Time.deltaTime;
+            unscaledTime += deltaTime;
+            realtime += deltaTime;
+            Time.time = (float)time;
+            Time.unscaledTime = (float)unscaledTime;
+            Time.realtimeSinceStartup = (float)realtime;
             Time.frameCount++;
             MouseDelta = Vector2.zero;
             down.Clear(); up.Clear();

@@ -129,7 +129,7 @@ namespace DradeNor.Tests
             {
                 using var s = new Start(_game, "chat");
                 s.Register("web_chat1");
-                Assert.NotNull(User("web_chat1"));
+                Assert.True(UntilData(() => User("web_chat1") != null, s));
                 Assert.Contains("Login failed: Invalid username or password", s.Login("web_chat1", "wrongpw"));
                 var dashboard = s.Login("web_chat1");
                 Assert.Contains("Welcome back, web_chat1", dashboard);
@@ -307,6 +307,7 @@ namespace DradeNor.Tests
                 using var s = new Start(_game, "deal");
                 s.Register("web_deal");
                 s.Login("web_deal");
+                Assert.True(UntilData(() => User("web_deal") != null, s));
                 int id = (int)User("web_deal")["id"];
                 s.Do("handover Kyle Cooley");
                 JsonNode Deal() => Data()["deal_activity"].AsArray().FirstOrDefault(a => (int)a["user_id"] == id);
