@@ -169,7 +169,7 @@ namespace DradeNor
                 if (e == null) continue;
                 // The dedup key keeps the time only as precisely as the log file writes it, so an
                 // entry read back from the file matches its copy in the memory buffer.
-                var key = $"{e.Timestamp.ToString(DabLogger.IncludeMilliseconds ? "yyyy-MM-dd HH:mm:ss.fff" : "yyyy-MM-dd HH:mm:ss")}|{e.Level}|{e.Module}|{e.Message}|{e.Details}";
+                var key = $"{e.Timestamp.ToString(DabLogger.TimestampFormat)}|{e.Level}|{e.Module}|{e.Message}|{e.Details}";
                 if (seen.Add(key)) entries.Add(e);
             }
 

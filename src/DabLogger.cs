@@ -67,9 +67,8 @@ namespace DradeNor
             {
                 // The format follows the live IncludeMilliseconds setting at the time of writing.
                 // Parse relies on TryParse, so it accepts both forms.
-                string timeFormat = IncludeMilliseconds ? "yyyy-MM-dd HH:mm:ss.fff" : "yyyy-MM-dd HH:mm:ss";
                 var sb = new System.Text.StringBuilder();
-                sb.Append($"[{Timestamp.ToString(timeFormat)}] ");
+                sb.Append($"[{Timestamp.ToString(TimestampFormat)}] ");
                 sb.Append($"[DAB] [{Level}] [{Module}] ");
                 sb.Append(Message);
                 if (!string.IsNullOrEmpty(Details))
@@ -167,6 +166,8 @@ namespace DradeNor
         public static long MaxLogFileSize { get; set; } = 5 * 1024 * 1024; // 5MB
         public static int MaxBackupFiles { get; set; } = 3;
         public static bool IncludeMilliseconds { get; set; } = true;
+        /// <summary>The time format a log line is written with now.</summary>
+        public static string TimestampFormat => IncludeMilliseconds ? "yyyy-MM-dd HH:mm:ss.fff" : "yyyy-MM-dd HH:mm:ss";
         public static bool IncludeStackTraceForCritical { get; set; } = true;
         
         // Log level filters
