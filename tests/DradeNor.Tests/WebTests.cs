@@ -148,7 +148,6 @@ namespace DradeNor.Tests
         static void WithAccount(Start s, string user, string deposit)
         {
             s.Register(user);
-            s.Login(user);
             s.Until("Cash: <color");
             s.Do("click OPEN ACCOUNT", "type Bills Main", "type 1000 " + deposit, "click CREATE", "wait 1");
         }
@@ -306,7 +305,6 @@ namespace DradeNor.Tests
             {
                 using var s = new Start(_game, "deal");
                 s.Register("web_deal");
-                s.Login("web_deal");
                 Assert.True(UntilData(() => User("web_deal") != null, s));
                 int id = (int)User("web_deal")["id"];
                 s.Do("handover Kyle Cooley");
