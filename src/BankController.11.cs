@@ -346,12 +346,12 @@ namespace DradeNor
             var toAcct = _subAccounts[_transferToIndex];
 
             // Tries the invariant culture first, then the current locale. If both fail, amount
-            // stays 0 and is rejected below. NumberStyles.Any accepts thousands separators and
-            // currency symbols, so "1,500" parses as 1500 under the invariant culture.
+            // stays 0 and is rejected below. The invariant pass accepts currency symbols but not
+            // thousands separators, so "1,500" or "1,5" is left to the current locale.
             string amtText = (_transferAmountInput?.text ?? "").Trim();
             float amount = 0f;
             // Try invariant culture first
-            if (!float.TryParse(amtText, System.Globalization.NumberStyles.Any, 
+            if (!float.TryParse(amtText, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, 
                 System.Globalization.CultureInfo.InvariantCulture, out amount))
             {
                 float.TryParse(amtText, out amount); // Try current locale
