@@ -123,9 +123,9 @@ namespace DradeNor
         {
             if (string.IsNullOrEmpty(text))
                 return "";
-            // A zero-width space goes before each '<' and after each '>', so no tag can form,
+            // A zero-width space goes after each '<' and after each '>', so no tag can form,
             // while the visible text stays the same. Null and empty input both give "".
-            return text.Replace("<", "\u200B<").Replace(">", ">\u200B");
+            return text.Replace("<", "<\u200B").Replace(">", ">\u200B");
         }
 
         private void SaveVaultSettings()
