@@ -429,11 +429,13 @@ namespace DradeNor
                         EmployeeSpeedMultipliers[guid] = speedMult;
                         if (emp.Movement != null)
                         {
+                            float prevMult = emp.Movement.MoveSpeedMultiplier;
                             emp.Movement.MoveSpeedMultiplier = speedMult;
                             var agent = emp.Movement.Agent;
-                            // The agent speed is only set while the agent is on a NavMesh.
+                            // The agent speed is only set while the agent is on a NavMesh; the
+                            // previous multiplier is taken out before the new one is applied.
                             if (agent != null && agent.isOnNavMesh)
-                                agent.speed = agent.speed * speedMult;
+                                agent.speed = prevMult > 0f ? agent.speed / prevMult * speedMult : agent.speed * speedMult;
                         }
                     }
                     catch (Exception ex)
