@@ -314,7 +314,7 @@ namespace DradeNor
         {
             _loanError.text = "";
 
-            if (!float.TryParse((_loanAmountInput?.text ?? "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out float amount))
+            if (!float.TryParse((_loanAmountInput?.text ?? "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out float amount) || float.IsNaN(amount))
             {
                 _loanError.text = "Enter a valid loan amount.";
                 return;
@@ -337,8 +337,8 @@ namespace DradeNor
                 _loanError.text = "Minimum loan is $500.";
                 return;
             }
-            // A NaN amount parsed from input would pass both checks, because every comparison with
-            // NaN is false.
+            // A NaN amount is rejected at parse time, since it would pass both checks, because
+            // every comparison with NaN is false.
             if (amount > maxLoan)
             {
                 string msg = creditScore == 0
