@@ -140,6 +140,15 @@ namespace DradeNor
 
                 DabLogger.Info(DabLogger.LogModule.CRYPTO, $"Created {direction} prediction for {_predictionSelectedSymbol} @ ${betAmount} from {account.FriendlyName}. New balance: ${account.Balance:N2}");
             }
+            else
+            {
+                // Return the bet to the account when no prediction could be created
+                account.Balance += betAmount;
+                SaveUserBankAccounts();
+                ForceGameSave();
+                SetPredictionError("Could not place prediction!");
+                return;
+            }
 
             // Refresh dashboard
             RefreshDashboardHeader();
