@@ -538,13 +538,13 @@ namespace DradeNor
         {
             UpdateUrl("/settings/chat");
             LoadChatPreferences();
-            // Setting isOn here fires onValueChanged and so AutoSaveChatSettings. That save may
-            // rewrite the values just loaded. Load must come before these assignments, or the old
-            // switch states would overwrite the saved file.
-            if (_chatEnabledToggle != null) _chatEnabledToggle.isOn = _chatSettings.ChatEnabled;
-            if (_chatTimestampsToggle != null) _chatTimestampsToggle.isOn = _chatSettings.ShowTimestamps;
-            if (_chatHudToggle != null) _chatHudToggle.isOn = _chatSettings.HudOverlayEnabled;
-            if (_chatNotifyToggle != null) _chatNotifyToggle.isOn = _chatSettings.NotifySoundEnabled;
+            // The switches are set without notifying onValueChanged, so AutoSaveChatSettings does
+            // not run here and cannot rewrite the values just loaded. Load must come before these
+            // assignments.
+            if (_chatEnabledToggle != null) _chatEnabledToggle.SetIsOnWithoutNotify(_chatSettings.ChatEnabled);
+            if (_chatTimestampsToggle != null) _chatTimestampsToggle.SetIsOnWithoutNotify(_chatSettings.ShowTimestamps);
+            if (_chatHudToggle != null) _chatHudToggle.SetIsOnWithoutNotify(_chatSettings.HudOverlayEnabled);
+            if (_chatNotifyToggle != null) _chatNotifyToggle.SetIsOnWithoutNotify(_chatSettings.NotifySoundEnabled);
             _chatSettingsPage.SetActive(true);
             // Resetting the poll timer makes the next poll happen right away after the page opens,
             // without waiting for a full interval.

@@ -76,6 +76,8 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(m_IsOn);
             }
         }
+
+        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
     }
 
     public class ToggleGroup : MonoBehaviour
