@@ -236,7 +236,7 @@ namespace DradeNor
             float amount = 0f;
             string amountStr = (_recurringAmountInput?.text ?? "").Trim();
             // Try both formats: culture-invariant first, then user's locale.
-            if (!float.TryParse(amountStr, System.Globalization.NumberStyles.Any,
+            if (!float.TryParse(amountStr, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out amount))
                 float.TryParse(amountStr, out amount);
             if (amount <= 0f)
