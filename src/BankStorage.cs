@@ -123,7 +123,7 @@ namespace DradeNor
                 if (!string.IsNullOrEmpty(dir))
                     Directory.CreateDirectory(dir);
 
-                using var writer = new StreamWriter(path, false);
+                using var writer = new StreamWriter(path + ".tmp", false);
                 writer.WriteLine("# DradeNor User Bank Accounts");
                 writer.WriteLine("# WARNING: Balance data is encrypted. DO NOT edit manually.");
                 writer.WriteLine("# Tampering will result in account closure.");
@@ -173,6 +173,9 @@ namespace DradeNor
                         
                     writer.WriteLine("");
                 }
+                writer.Close();
+                if (File.Exists(path)) File.Replace(path + ".tmp", path, null);
+                else File.Move(path + ".tmp", path);
                 DabLogger.Success(DabLogger.LogModule.IO, "Bank accounts saved", $"Count={accounts?.Count ?? 0}");
             }
             catch (Exception ex)
