@@ -881,6 +881,8 @@ namespace DradeNor
             // Hide edge view
             if (_coinEdge != null)
                 _coinEdge.SetActive(false);
+            if (_coinOuterRing != null)
+                _coinOuterRing.SetActive(true);
 
             _showingResult = true;
             _resultFlashTimer = 0f;
@@ -931,6 +933,8 @@ namespace DradeNor
 
                 // Switch to result panel
                 _playingPanel.SetActive(false);
+                _letItRideButton.SetActive(true);
+                _cashOutButton.SetActive(true);
                 _resultPanel.SetActive(true);
 
                 UpdateStreakDots();
@@ -961,6 +965,10 @@ namespace DradeNor
                 // Hide playing panel and end the game
                 _playingPanel.SetActive(false);
                 EndGame(false);
+                // The loss stays on screen until New Game is pressed
+                _letItRideButton.SetActive(false);
+                _cashOutButton.SetActive(false);
+                _resultPanel.SetActive(true);
             }
         }
 
@@ -1143,10 +1151,10 @@ namespace DradeNor
 
             RefreshHistoryDisplay();
             // SaveStats runs after the history insert and any best-win update, so the file
-            // captures both. ResetGame comes last because it zeroes _consecutiveWins and
-            // _currentWinnings, which the entry and payout above still read.
+            // captures both. ResetGame comes last, on a cash-out only, because it zeroes
+            // _consecutiveWins and _currentWinnings, which the entry and payout above still read.
             SaveStats();
-            ResetGame();
+            if (won) ResetGame();
         }
 
         /// <summary>Reset game to start state.</summary>
