@@ -152,6 +152,9 @@ namespace DradeNor
                 string target = AccountPaths.UserDir(_currentUser);
                 string path = AccountPaths.GameFile(target, "crash_stats.txt");
                 
+                _bestWin = 0;
+                _highestMultiplier = 1.0f;
+                _crashHistory.Clear();
                 if (System.IO.File.Exists(path))
                 {
                     string[] lines = System.IO.File.ReadAllLines(path);
@@ -358,7 +361,7 @@ namespace DradeNor
             if (_stars == null || _stars.Count == 0 || !_gameRunning)
                 return;
             
-            float timeOffset = _gameTimer * 0.05f;
+            float timeOffset = Time.deltaTime * 0.05f;
             
             for (int i = 0; i < _stars.Count; i++)
             {
@@ -370,9 +373,8 @@ namespace DradeNor
                 Vector2 basePos = _starBasePositions[i];
                 float speed = _starSpeeds[i];
                 
-                // The offset is based on total elapsed time, yet it is subtracted from a base that
-                // is overwritten every frame. This makes the movement per frame grow as the round
-                // goes on.
+                // The offset is based on the time since the last frame and is subtracted from a
+                // base that is updated every frame, so each star drifts at a steady speed.
                 float currentX = basePos.x - (timeOffset * speed);
                 
                 if (currentX < -0.1f)
