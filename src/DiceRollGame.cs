@@ -61,8 +61,8 @@ namespace DradeNor
         /// read, and slots 0 and 1 are never reached. For example, a bet of 25 on OVER 7 pays 25 *
         /// 2.0 = 50.
         /// </summary>
-        private static readonly float[] OVER_MULTIPLIERS = { 0f, 0f, 1.1f, 1.2f, 1.3f, 1.5f, 1.8f, 2.0f, 2.5f, 3.5f, 6.0f, 12.0f, 36.0f };
-        private static readonly float[] UNDER_MULTIPLIERS = { 0f, 0f, 36.0f, 12.0f, 6.0f, 3.5f, 2.5f, 2.0f, 1.8f, 1.5f, 1.3f, 1.2f, 1.1f };
+        private static readonly float[] OVER_MULTIPLIERS = { 0f, 0f, 1.1f, 1.2f, 1.3f, 1.5f, 1.8f, 2.0f, 2.5f, 3.5f, 6.0f, 12.0f, 0f };
+        private static readonly float[] UNDER_MULTIPLIERS = { 0f, 0f, 0f, 12.0f, 6.0f, 3.5f, 2.5f, 2.0f, 1.8f, 1.5f, 1.3f, 1.2f, 1.1f };
 
         private class DiceHistoryEntry
         {
@@ -278,6 +278,7 @@ namespace DradeNor
             CreateHistoryPanel();
             RefreshHistoryDisplay();
             ResetGame();
+            SelectPrediction(_prediction);
             UpdateBetButtons();
             UpdatePayoutDisplay();
         }
@@ -1183,6 +1184,7 @@ namespace DradeNor
 
         public static void Hide()
         {
+            if (_isRolling && _gameModal != null) CompleteRoll();
             _gameRunning = false;
             _isRolling = false;
             _showingResult = false;
