@@ -268,17 +268,24 @@ namespace EnhancedDealers
                         
                         if (!string.IsNullOrEmpty(settings.TargetAccountNumber))
                         {
-                            // The dealer's cash is cleared before the deposit call. The deposit
-                            // helpers catch their own errors, so if the bank controller is missing
-                            // or throws, the cash is gone and nothing is credited.
+                            // The dealer's cash is cleared before the deposit call, so the game
+                            // save that the deposit makes holds the collected cash. If the bank
+                            // controller is missing or the deposit fails, the dealer gets the cash
+                            // back for a later pass.
                             dealer.SetCash(0);
+                            bool deposited;
                             if (DealerSettingsUI.IsLaunderingEnforced)
                             {
-                                DepositUnlaunderedToBankAccount(settings.TargetAccountNumber, cashAmount, $"Auto-collected from {dealerName} (pending laundering)");
+                                deposited = DepositUnlaunderedToBankAccount(settings.TargetAccountNumber, cashAmount, $"Auto-collected from {dealerName} (pending laundering)");
                             }
                             else
                             {
-                                DepositToBankAccount(settings.TargetAccountNumber, cashAmount, $"Auto-collected from {dealerName}");
+                                deposited = DepositToBankAccount(settings.TargetAccountNumber, cashAmount, $"Auto-collected from {dealerName}");
+                            }
+                            if (!deposited)
+                            {
+                                dealer.SetCash((float)cashAmount);
+                                return;
                             }
                         }
                         else
@@ -336,7 +343,7 @@ namespace EnhancedDealers
             }
         }
 
-        private void DepositToBankAccount(string accountNumber, decimal amount, string description)
+        private bool DepositToBankAccount(string accountNumber, decimal amount, string description)
         {
             try
             {
@@ -346,7 +353,7 @@ namespace EnhancedDealers
                     BankController bankController = logicObj.GetComponent<BankController>();
                     if (bankController != null)
                     {
-                        bankController.DepositDealerCash(accountNumber, amount, description);
+                        return bankController.DepositDealerCash(accountNumber, amount, description);
                     }
                 }
             }
@@ -354,9 +361,10 @@ namespace EnhancedDealers
             {
                 DabLogger.Critical(DabLogger.LogModule.DEALER, $"Failed to deposit ${amount:F2}: {ex.Message}");
             }
+            return false;
         }
 
-        private void DepositUnlaunderedToBankAccount(string accountNumber, decimal amount, string description)
+        private bool DepositUnlaunderedToBankAccount(string accountNumber, decimal amount, string description)
         {
             try
             {
@@ -368,7 +376,7 @@ namespace EnhancedDealers
                     {
                         // The unlaundered deposit takes a float, so this amount is narrowed from
                         // decimal and can lose precision on large values.
-                        bankController.DepositUnlaundered(accountNumber, (float)amount, description);
+                        return bankController.DepositUnlaundered(accountNumber, (float)amount, description);
                     }
                 }
             }
@@ -376,6 +384,7 @@ namespace EnhancedDealers
             {
                 DabLogger.Critical(DabLogger.LogModule.DEALER, $"Failed to unlaundered deposit ${amount:F2}: {ex.Message}");
             }
+            return false;
         }
 
         private BankController FindBankController()
