@@ -850,6 +850,8 @@ namespace DradeNor
                 if (_modalBgImage != null) _modalBgImage.color = COLOR_BG_WIN;
 
                 _playingPanel.SetActive(false);
+                if (_letItRideButton != null) _letItRideButton.SetActive(true);
+                if (_cashOutButton != null) _cashOutButton.SetActive(true);
                 _resultPanel.SetActive(true);
                 UpdateStreakDots();
             }
@@ -868,8 +870,11 @@ namespace DradeNor
 
                 _playingPanel.SetActive(false);
                 // A loss pays nothing. The stake was already taken in StartReveal, so EndGame only
-                // records the entry and resets.
+                // records the entry; the loss stays on screen until New Game resets.
                 EndGame(false);
+                if (_letItRideButton != null) _letItRideButton.SetActive(false);
+                if (_cashOutButton != null) _cashOutButton.SetActive(false);
+                _resultPanel.SetActive(true);
             }
         }
 
@@ -990,7 +995,7 @@ namespace DradeNor
         }
 
         /// <summary>
-        /// Records the game, pays out a win, saves, and then resets. ResetGame must come last
+        /// Records the game, pays out a win, saves, and then resets after a win. ResetGame must come last
         /// because it clears the streak and winnings this method reads.
         /// </summary>
         private static void EndGame(bool won)
@@ -1027,7 +1032,7 @@ namespace DradeNor
 
             RefreshHistoryDisplay();
             SaveStats();
-            ResetGame();
+            if (won) ResetGame();
         }
 
         /// <summary>
