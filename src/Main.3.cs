@@ -43,6 +43,8 @@ namespace DradeNor
                 // The fixed name is what lets DestroyMenuObjectIfExists find this clone on the
                 // next call.
                 clone.name = CustomMenuAvatarCloneName;
+                // The source may already be hidden by an earlier call, so the clone is shown explicitly.
+                clone.SetActive(true);
 
                 // Position the clone in a visible forward lane so it isn't hidden behind the original or vanilla props.
                 Vector3 clonePos = cam.transform.position
