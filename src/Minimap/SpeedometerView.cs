@@ -63,6 +63,10 @@ public class SpeedometerView : MonoBehaviour
         {
             glowContainer.SetActive(false);
         }
+        else if (isVisible && isInVehicle && glowContainer != null)
+        {
+            glowContainer.SetActive(true);
+        }
     }
 
     public void ShowForVehicle()
