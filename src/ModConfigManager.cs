@@ -116,9 +116,11 @@ namespace DradeNor
                     
                     foreach (var prefix in possiblePrefixes)
                     {
-                        // A prefix match is enough. For "My Mod", identifiers "MyMod_General",
-                        // "my_mod" and "My-ModX" all match.
-                        if (category.Identifier.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                        // A prefix match must end the identifier or be followed by a separator. For
+                        // "My Mod", identifiers "MyMod_General" and "my_mod" match, "My-ModX" does not.
+                        if (category.Identifier.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
+                            (category.Identifier.Length == prefix.Length ||
+                             !char.IsLetterOrDigit(category.Identifier[prefix.Length])))
                         {
                             categories.Add(category);
                             // The break stops one category being added twice when more than one
@@ -248,8 +250,8 @@ namespace DradeNor
             
             try
             {
-                // Only the parsed primitives, string and enum get typed handling. Long, Color and
-                // any other type fall to the raw string fallback.
+                // The parsed primitives, long, Color, Color32, string and enum get typed handling.
+                // Any other type falls to the raw string fallback.
                 var type = GetEntryType(entry);
                 
                 if (type == typeof(bool))
@@ -267,6 +269,29 @@ namespace DradeNor
                     if (int.TryParse(value, out int intVal))
                     {
                         entry.BoxedValue = intVal;
+                        return true;
+                    }
+                }
+                else if (type == typeof(long))
+                {
+                    if (long.TryParse(value, out long longVal))
+                    {
+                        entry.BoxedValue = longVal;
+                        return true;
+                    }
+                }
+                else if (type == typeof(Color) || type == typeof(Color32))
+                {
+                    // A color reads "RGBA(r, g, b, a)", as its ToString writes it in an export.
+                    string[] channels = value.Trim().Replace("RGBA(", "").TrimEnd(')').Split(',');
+                    float[] c = new float[4];
+                    int parsed = 0;
+                    while (channels.Length == 4 && parsed < 4 && float.TryParse(channels[parsed], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out c[parsed]))
+                        parsed++;
+                    if (parsed == 4)
+                    {
+                        if (type == typeof(Color)) entry.BoxedValue = new Color(c[0], c[1], c[2], c[3]);
+                        else entry.BoxedValue = new Color32((byte)c[0], (byte)c[1], (byte)c[2], (byte)c[3]);
                         return true;
                     }
                 }
@@ -352,8 +377,7 @@ namespace DradeNor
         /// </summary>
         public static bool IsSupportedEntryType(MelonPreferences_Entry entry)
         {
-            // Long is accepted here even though SetValueFromString has no long branch. A long
-            // entry only gets there through the string fallback.
+            // Every type accepted here besides KeyCode has a typed branch in SetValueFromString.
             var type = GetEntryType(entry);
             
             // Check for primitives
