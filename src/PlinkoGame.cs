@@ -314,6 +314,7 @@ namespace DradeNor
             hintText.rectTransform.offsetMax = Vector2.zero;
             
             CreateBoard();
+            _ball.SetActive(_ballDropping);
             
             _gameRunning = true;
             _gameModal.SetActive(true);
@@ -586,18 +587,16 @@ namespace DradeNor
         private static void CloseGame()
         {
             _gameRunning = false;
-            _ballDropping = false;
             _gameModal.SetActive(false);
             _onClose?.Invoke();
         }
         
         /// <summary>
-        /// The ball in flight is dropped without a payout, while the bet has already been charged.
+        /// A ball in flight stays in flight, paused, and falls on when the game is shown again.
         /// </summary>
         public static void Hide()
         {
             _gameRunning = false;
-            _ballDropping = false;
             if (_gameModal != null)
                 _gameModal.SetActive(false);
         }
