@@ -122,7 +122,7 @@ namespace DradeNor
                     try
                     {
                         var cardParent = image.transform.parent;
-                        if (cardParent != null && cardParent.gameObject != null)
+                        if (cardParent != null && cardParent.gameObject != null && image != _detailPoster)
                         {
                             // The card is deactivated at once because Destroy only takes effect at
                             // the end of the frame. RepositionRowCards skips inactive children, so
@@ -202,6 +202,8 @@ namespace DradeNor
         private static void RepositionRowCards(Transform rowTransform)
         {
             if (rowTransform == null) return;
+            // The search results grid places cards by column and row, so it is not packed here.
+            if (_resultsGrid != null && rowTransform == _resultsGrid.transform) return;
 
             try
             {
@@ -268,6 +270,9 @@ namespace DradeNor
             _isVisible = false;
             _isShowingDetail = false;
             _selectedVideo = null;
+            // Pending thumbnails are dropped here, so the trending grid is rebuilt on the next
+            // show to request them again.
+            if (_pendingImages.Count > 0 && !_isLoading) _hasTrendingLoaded = false;
             // Clear pending images
             _pendingImages.Clear();
 
@@ -1111,6 +1116,7 @@ namespace DradeNor
             VideoSearchHelper.GetTMDBDetails(video.Id, video.ContentType,
                 (tmdb) =>
                 {
+                    if (_selectedVideo != video) return;
                     DabLogger.Info(DabLogger.LogModule.UI, $"[BrowseUI] Got TMDB data: {tmdb.Title}, {tmdb.Cast.Count} cast");
 
                     // Update description from TMDB with dynamic font sizing
@@ -1196,6 +1202,7 @@ namespace DradeNor
             VideoSearchHelper.GetTorrentOptions(video.Id, video.ContentType,
                 (options) =>
                 {
+                    if (_selectedVideo != video) return;
                     // The unfiltered list is stored so that filter toggles can re-render it
                     // without another request.
                     _currentStreams = options;
@@ -1205,6 +1212,7 @@ namespace DradeNor
                 },
                 (error) =>
                 {
+                    if (_selectedVideo != video) return;
                     DabLogger.Minor(DabLogger.LogModule.UI, "[BrowseUI] Stream error: " + error);
                     UpdateStreamStatus("Error: " + error, false);
                 });
