@@ -97,8 +97,9 @@ namespace DradeNor
         // === PERSISTENCE ===
         private static void LoadStats()
         {
-            // A missing or unreadable stats file leaves the game playable. The error is logged and
-            // the score keeps its current value.
+            // A missing or unreadable stats file leaves the game playable. Any error is logged and
+            // the score starts from 0.
+            _highScore = 0;
             try
             {
                 string path = AccountPaths.GameFile(AccountPaths.UserDir(_currentUser), "reactiontime_stats.txt");
