@@ -715,7 +715,8 @@ namespace DradeNor
                 // case-insensitively) receive top-ups, so a Premium deposit never lands in a Poor
                 // stack of the same item. ToList copies the matches so the stacks can be changed
                 // while looping.
-                foreach (var existingStack in _storedItems.Where(i => i.ItemID.Equals(itemKey, StringComparison.OrdinalIgnoreCase)).ToList())
+                string depositPackagingId = itemInstance.TryCast<ProductItemInstance>()?.AppliedPackaging?.ID;
+                foreach (var existingStack in _storedItems.Where(i => i.ItemID.Equals(itemKey, StringComparison.OrdinalIgnoreCase) && string.Equals(i.PackagingID, depositPackagingId)).ToList())
                 {
                     if (remainingToDeposit <= 0)
                         break;
@@ -1099,6 +1100,12 @@ namespace DradeNor
                                     if (slotQuality != null && stackQuality != null)
                                     {
                                         qualityMatch = slotQuality.Quality == stackQuality.Quality;
+                                    }
+                                    var slotProduct = slot.ItemInstance.TryCast<ProductItemInstance>();
+                                    var stackProduct = itemInstance.TryCast<ProductItemInstance>();
+                                    if (slotProduct != null && stackProduct != null)
+                                    {
+                                        qualityMatch = qualityMatch && string.Equals(slotProduct.AppliedPackaging?.ID, stackProduct.AppliedPackaging?.ID);
                                     }
                                 }
                                 catch { }
@@ -1610,8 +1617,8 @@ namespace DradeNor
         }
 
         /// <summary>
-        /// Only tiers, items and counters are reset here. History, rules, sort and alert settings
-        /// keep their previous values.
+        /// Tiers, items, counters, history, rules, sort and alert settings all return to their
+        /// defaults here.
         /// </summary>
         private static void ResetToDefaults()
         {
@@ -1622,6 +1629,14 @@ namespace DradeNor
             _storedItems = new List<VaultItem>();
             _totalDeposits = 0;
             _totalWithdrawals = 0;
+
+            _transactionHistory = new List<TransactionRecord>();
+            _currentSortOption = VaultSortOption.Default;
+            _autoSortOnDeposit = false;
+            _autoDepositRules = new List<AutoDepositRule>();
+            _autoStackMerging = true;
+            _lowStockAlertsEnabled = true;
+            _activeVaultId = "default";
         }
 
         /// <summary>
