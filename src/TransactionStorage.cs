@@ -48,7 +48,7 @@ namespace DradeNor
                 var path = GetTransactionPath(accountsRoot, username, accountNumber);
                 // Each log call reads the whole file and rewrites it, giving one full load and
                 // save per transaction.
-                var transactions = LoadTransactions(accountsRoot, username, accountNumber);
+                var transactions = LoadTransactions(accountsRoot, username, accountNumber, true);
                  
                 // Add new transaction at the beginning (newest first)
                 transactions.Insert(0, transaction);
@@ -68,6 +68,11 @@ namespace DradeNor
         
         /// <summary>Load all transactions for an account.</summary>
         public static List<Transaction> LoadTransactions(string accountsRoot, string username, string accountNumber)
+        {
+            return LoadTransactions(accountsRoot, username, accountNumber, false);
+        }
+
+        private static List<Transaction> LoadTransactions(string accountsRoot, string username, string accountNumber, bool throwOnError)
         {
             var transactions = new List<Transaction>();
             var path = GetTransactionPath(accountsRoot, username, accountNumber);
@@ -120,6 +125,7 @@ namespace DradeNor
             catch (Exception ex)
             {
                 DabLogger.Critical(DabLogger.LogModule.IO, $"Failed to load transactions: {ex.Message}", null);
+                if (throwOnError) throw;
             }
             return transactions;
         }
