@@ -395,7 +395,7 @@ namespace DradeNor
                 float.TryParse(raw, out amount);
             }
             // Zero and negative amounts are rejected here, before any PIN check or balance change.
-            if (amount <= 0f) { _withdrawError.text = "Enter a valid amount."; return; }
+            if (amount <= 0f || float.IsNaN(amount)) { _withdrawError.text = "Enter a valid amount."; return; }
 
             // Check 2FA
             BankAccountData acct = LoadAccount(GetAccountPath(_currentUser));
@@ -698,7 +698,7 @@ namespace DradeNor
                 float.TryParse(raw, out amount);
             }
             // Same parsing and zero-or-negative rejection as withdrawals.
-            if (amount <= 0f) { _depositError.text = "Enter a valid amount."; return; }
+            if (amount <= 0f || float.IsNaN(amount)) { _depositError.text = "Enter a valid amount."; return; }
 
             // Check 2FA
             BankAccountData acct = LoadAccount(GetAccountPath(_currentUser));

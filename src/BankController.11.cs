@@ -359,7 +359,7 @@ namespace DradeNor
 
             // Rejects zero, negative and unparsable input. No account is touched before this
             // point.
-            if (amount <= 0)
+            if (amount <= 0 || float.IsNaN(amount))
             {
                 _transferError.text = "Enter a valid amount.";
                 return;

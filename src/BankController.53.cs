@@ -535,7 +535,7 @@ namespace DradeNor
             // Parsing is repeated here instead of trusting the preview, since confirm can be
             // pressed whatever the preview showed. Zero and negative amounts are rejected before
             // any funds move.
-            if (!float.TryParse(_cryptoAmountInput.text.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out usdAmount) || usdAmount <= 0)
+            if (!float.TryParse(_cryptoAmountInput.text.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out usdAmount) || usdAmount <= 0 || float.IsNaN(usdAmount))
             { DabLogger.Minor(DabLogger.LogModule.CRYPTO, "Invalid amount", null); return; }
 
             // PAPER TRADING - use dedicated paper account

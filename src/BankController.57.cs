@@ -82,7 +82,7 @@ namespace DradeNor
 
             // TryParse follows the current culture's number format. Zero, negative and unparseable
             // input are all rejected with the same message.
-            if (!float.TryParse(_predictionBetInput.text, out float betAmount) || betAmount <= 0)
+            if (!float.TryParse(_predictionBetInput.text, out float betAmount) || betAmount <= 0 || float.IsNaN(betAmount))
             {
                 SetPredictionError("Invalid bet amount!");
                 return;

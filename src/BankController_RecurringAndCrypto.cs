@@ -239,7 +239,7 @@ namespace DradeNor
             if (!float.TryParse(amountStr, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out amount))
                 float.TryParse(amountStr, out amount);
-            if (amount <= 0f)
+            if (amount <= 0f || float.IsNaN(amount))
             {
                 if (_recurringError != null) _recurringError.text = "Enter a valid amount.";
                 return;
