@@ -386,11 +386,11 @@ namespace DradeNor
             _withdrawError.text = "";
 
             // Input is parsed with the invariant culture first and the current culture second. If
-            // both fail, amount stays 0 and is rejected by the check below. NumberStyles.Any
-            // accepts "1,500.50" as 1500.5.
+            // both fail, amount stays 0 and is rejected by the check below. The invariant pass
+            // takes no thousands separators, so "1,500.50" or "1,5" is left to the current locale.
             string raw = (_withdrawAmountInput?.text ?? "").Trim();
             float amount;
-            if (!float.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out amount))
+            if (!float.TryParse(raw, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amount))
             {
                 float.TryParse(raw, out amount);
             }
@@ -693,7 +693,7 @@ namespace DradeNor
 
             string raw = (_depositAmountInput?.text ?? "").Trim();
             float amount;
-            if (!float.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out amount))
+            if (!float.TryParse(raw, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amount))
             {
                 float.TryParse(raw, out amount);
             }
