@@ -2396,6 +2396,7 @@ namespace DradeNor
         /// </summary>
         private static void LoadStats()
         {
+            _highScore = 0; _highestLevel = 0; _lifetimeBricks = 0; _lifetimePowerups = 0;
             try
             {
                 string statsPath = AccountPaths.GameFile(AccountPaths.UserDir(_currentUser), "brickbreaker_stats.txt");

@@ -201,6 +201,7 @@ namespace DradeNor
         /// <summary>Load stats from file.</summary>
         private static void LoadStats()
         {
+            _bestWin = 0; _flipHistory.Clear();
             try
             {
                 string userDir = AccountPaths.UserDir(_currentUser);

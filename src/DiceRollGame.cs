@@ -161,6 +161,7 @@ namespace DradeNor
 
         private static void LoadStats()
         {
+            _bestWin = 0; _rollHistory.Clear();
             try
             {
                 string path = AccountPaths.GameFile(AccountPaths.UserDir(_currentUser), "diceroll_stats.txt");

@@ -1040,6 +1040,7 @@ namespace DradeNor
 
         private static void LoadHighScore()
         {
+            _highScore = 0;
             try
             {
                 if (string.IsNullOrEmpty(_currentUser)) return;

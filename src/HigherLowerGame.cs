@@ -219,6 +219,7 @@ namespace DradeNor
 
         private static void LoadStats()
         {
+            _bestWin = 0; _gameHistory.Clear();
             try
             {
                 string statsFile = AccountPaths.GameFile(AccountPaths.UserDir(_currentUser), "higherlower_stats.txt");

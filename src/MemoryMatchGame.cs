@@ -115,11 +115,12 @@ namespace DradeNor
         public static int GetHighScore() => _highScore;
 
         /// <summary>
-        /// A missing file keeps the current high score. Any IO error is logged and otherwise
+        /// A missing file leaves the high score at 0. Any IO error is logged and otherwise
         /// ignored.
         /// </summary>
         private static void LoadStats()
         {
+            _highScore = 0;
             try
             {
                 var path = AccountPaths.GameFile(AccountPaths.UserDir(_currentUser), "memorymatch_stats.txt");

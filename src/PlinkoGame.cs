@@ -1134,6 +1134,7 @@ namespace DradeNor
         /// </summary>
         public static void LoadHighScore()
         {
+            _highScore = 0;
             try
             {
                 if (string.IsNullOrEmpty(_currentUser)) return;

@@ -1784,6 +1784,7 @@ namespace DradeNor
 
         public static void LoadHighScore()
         {
+            _highScore = 0;
             try
             {
                 if (string.IsNullOrEmpty(_currentUser))
@@ -1812,7 +1813,7 @@ namespace DradeNor
             }
             catch (Exception ex)
             {
-                // A load failure keeps whatever high score was already in memory.
+                // A load failure leaves the high score at 0.
                 DabLogger.Minor(DabLogger.LogModule.GAMES, "Failed to load snake high score: " + ex.Message);
             }
         }

@@ -2023,6 +2023,7 @@ namespace DradeNor
         
         private static void LoadHighScore()
         {
+            _highestRow = 0;
             try
             {
                 if (string.IsNullOrEmpty(_currentUser)) return;

@@ -319,8 +319,9 @@ namespace DradeNor
 
         private static void LoadStats()
         {
-            // A missing or unreadable file leaves the high score as it was; a first line that does
-            // not parse sets it to 0, because TryParse writes its default.
+            // A missing or unreadable file leaves the high score at 0; a first line that does not
+            // parse sets it to 0 too, because TryParse writes its default.
+            _highScore = 0;
             try
             {
                 string path = AccountPaths.GameFile(AccountPaths.UserDir(_currentUser), "tetris_stats.txt");

@@ -1886,6 +1886,7 @@ namespace DradeNor.Games
 
         public static void LoadHighScore()
         {
+            _highScore = 0;
             try
             {
                 if (string.IsNullOrEmpty(_currentUser))
@@ -1910,7 +1911,7 @@ namespace DradeNor.Games
                     }
 
                     // The first well-formed MinesweeperHighScore line wins. A missing file or key
-                    // leaves _highScore at whatever it was before.
+                    // leaves _highScore at 0.
                     if (!parts[0].Trim().Equals("MinesweeperHighScore", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
