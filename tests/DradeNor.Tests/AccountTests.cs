@@ -124,6 +124,15 @@ namespace DradeNor.Tests
             Assert.Equal(cash + 250, Bank.Cash);
             Assert.DoesNotContain("[Second]", _game.Screen());
             Assert.Contains("[Main]", _game.Screen());
+
+            // Under a decimal-comma locale "1,5" moves 1.50, not 15.
+            Bank.Open(_game, "Third", 10);
+            Bank.Actions(_game, "Main");
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { _game.Do("click TRANSFER", "wait 0.5", "type AMOUNT 1,5", "click TRANSFER", "wait 0.5"); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(248.5f, BankController.ActiveInstance.GetAllAccounts().Single(a => a.FriendlyName == "Main").Balance);
             _game.LogOut();
         }
 

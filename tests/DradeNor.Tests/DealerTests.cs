@@ -118,6 +118,15 @@ namespace DradeNor.Tests
             Assert.Equal(300f, bank.GetAllAccounts().Single(a => a.FriendlyName == "Main").UnlaunderedBalance);
             Assert.Equal(texts, BankContact.BankConversation.messageHistory.Count);
 
+            // With the target account closed the deposit fails, and the dealer keeps the cash.
+            _game.Do("click ►", "click X");
+            Bank.Actions(_game, "Main");
+            _game.Do("click CLOSE ACCOUNT", "wait 0.5", "click Withdraw remaining", "click CLOSE ACCOUNT", "wait 0.5");
+            Assert.Empty(bank.GetAllAccounts());
+            DealerNamed("Benji").SetCash(120f);
+            _game.Do("wait 301");
+            Assert.Equal(120f, DealerNamed("Benji").Cash);
+
             _game.LogOut();
             _game.Load(Path.Combine(_game.Folder, "save.json"));
         }

@@ -206,6 +206,14 @@ namespace DradeNor.Tests
             _game.Do("click ✥", "wait 0.2", "hold LeftArrow 0.5", "key Escape", "wait 0.2");
             Assert.Equal(x, card.anchorMin.x);
             Assert.Equal(prefs, File.ReadAllText(AccountPaths.ChatPrefs(_game.UserDir("ext_chathud"))));
+
+            // Switches turned off are still off when the page opens after the next login.
+            _game.Do("key F9", "wait 0.5", "click BANK SETTINGS", "click GENERAL", "click Chat", "wait 0.3", "click Chat", "click Time");
+            _game.Login("ext_chathud");
+            _game.Do("click BANK SETTINGS", "click GENERAL", "click Chat", "wait 0.3");
+            prefs = File.ReadAllText(AccountPaths.ChatPrefs(_game.UserDir("ext_chathud")));
+            foreach (var off in new[] { "ChatEnabled", "ShowTimestamps", "HudOverlayEnabled", "NotifySoundEnabled" })
+                Assert.Contains(off + "=False", prefs);
             _game.Do("click ✕");
             End();
         }

@@ -100,7 +100,8 @@ namespace DradeNor.Tests
 
         [Fact]
         public void PlinkoTakesTheBetAndPaysTheSlotMultiple() =>
-            Gamble("games_plinko", "Plinko", "wait 0", new[] { "click DROP BALL", "wait 8" }, s =>
+            // The game is closed while the ball falls: it lands once the game is open again.
+            Gamble("games_plinko", "Plinko", "wait 0", new[] { "click DROP BALL", "wait 0.5", "click X", "wait 0.3", "click Plinko", "wait 8" }, s =>
             {
                 var m = Regex.Match(s, @"([\d.]+)x = \$(\d+)");
                 Assert.True(m.Success, s);
@@ -124,7 +125,10 @@ namespace DradeNor.Tests
 
         [Fact]
         public void DiceRollOverSevenPaysDouble() =>
-            Gamble("games_dice", "Dice Roll", "click OVER", new[] { "click ROLL", "wait 4" }, s => s.Contains("YOU WIN!") ? 50 : 0, seed: 89012);
+            // Over 12 cannot be rolled, so that roll is refused and only the roll over 7 takes the stake.
+            Gamble("games_dice", "Dice Roll", "click OVER", new[] { "click TARGET > >", "click TARGET > >", "click TARGET > >", "click TARGET > >", "click TARGET > >",
+                "click ROLL", "wait 4", "click TARGET > <", "click TARGET > <", "click TARGET > <", "click TARGET > <", "click TARGET > <", "click ROLL", "wait 4" },
+                s => { Assert.Contains("OVER 7", s); return s.Contains("YOU WIN!") ? 50 : 0; }, seed: 89012);
 
         [Fact]
         public void HigherOrLowerWinPaysOneAndAHalfTimesOnCashOut() =>

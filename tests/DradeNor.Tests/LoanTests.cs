@@ -50,7 +50,9 @@ namespace DradeNor.Tests
             _game.Register("loan_take");   // right after registering: the notification settings are loaded
             Bank.Open(_game, "Main", 100);
             OpenLoans();
-            _game.Do("click REQUEST NEW LOAN", "wait 0.5", "type LOAN 600", "click REQUEST");
+            _game.Do("click REQUEST NEW LOAN", "wait 0.5", "type LOAN NaN", "click REQUEST");
+            Assert.Contains("Enter a valid loan amount.", _game.Screen());
+            _game.Do("type LOAN 600", "click REQUEST");
             Assert.Contains("First-time borrowers limited to $500. Build credit!", _game.Screen());
             int texts = Bank.TextCount;
             _game.Do("type LOAN 500", "click REQUEST", "wait 0.5");
