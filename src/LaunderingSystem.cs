@@ -1,5 +1,5 @@
-// The bank files name LaunderingSystem plainly (only BankController.3.cs imports its namespace),
-// so the namespace is imported for the whole assembly here.
+// The bank files name LaunderingSystem plainly (only BankController.DealerDeposits.cs imports
+// its namespace), so the namespace is imported for the whole assembly here.
 global using DradeNor.Economy;
 
 using System;

@@ -1,4 +1,4 @@
-// The Games hub (issue 13): the hub and its tabs, each of the 14 games played from the start with
+// The Games hub: the hub and its tabs, each of the 14 games played from the start with
 // keys and clicks, the stake and payout rules of Game Funds, and the withdrawal limit.
 using System;
 using System.Collections.Generic;
