@@ -460,8 +460,8 @@ namespace DradeNor
                                     case "LoanId": loan.LoanId = val; break;
                                     case "PrincipalAmount": float.TryParse(val, NumberStyles.Any, CultureInfo.InvariantCulture, out loan.PrincipalAmount); break;
                                     case "RemainingBalance":
-                                        string dReaminingBalance = DecryptData(val, "ENCRYPTION_KEY_PLACEHOLDER");
-                                        if (dReaminingBalance != null && float.TryParse(dReaminingBalance, NumberStyles.Any, CultureInfo.InvariantCulture, out loan.RemainingBalance))
+                                        string dRemainingBalance = DecryptData(val, "ENCRYPTION_KEY_PLACEHOLDER");
+                                        if (dRemainingBalance != null && float.TryParse(dRemainingBalance, NumberStyles.Any, CultureInfo.InvariantCulture, out loan.RemainingBalance))
                                             break;
                                         DabLogger.Critical(DabLogger.LogModule.CRYPTO, "TAMPER DETECTED: Loan balance corrupted for user " + _currentUser);
                                         BankSecurity.FreezeAccountForTampering(Main.AccountsPath, _currentUser, "Loan balance decryption failed");
