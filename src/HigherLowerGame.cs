@@ -996,8 +996,8 @@ namespace DradeNor
         }
 
         /// <summary>
-        /// Records the game, pays out a win, saves, and then resets after a win. ResetGame must come last
-        /// because it clears the streak and winnings this method reads.
+        /// Records the game, pays out a win, saves, and then resets after a win. ResetGame must
+        /// come last because it clears the streak and winnings this method reads.
         /// </summary>
         private static void EndGame(bool won)
         {

@@ -711,10 +711,10 @@ namespace DradeNor
                 int remainingToDeposit = quantity;
                 int totalDeposited = 0;
 
-                // Only stacks whose full key matches (ID plus quality, compared
-                // case-insensitively) receive top-ups, so a Premium deposit never lands in a Poor
-                // stack of the same item. ToList copies the matches so the stacks can be changed
-                // while looping.
+                // Only stacks whose full key (ID plus quality, compared case-insensitively) and
+                // packaging match receive top-ups, so a Premium deposit never lands in a Poor stack
+                // of the same item. ToList copies the matches so the stacks can be changed while
+                // looping.
                 string depositPackagingId = itemInstance.TryCast<ProductItemInstance>()?.AppliedPackaging?.ID;
                 foreach (var existingStack in _storedItems.Where(i => i.ItemID.Equals(itemKey, StringComparison.OrdinalIgnoreCase) && string.Equals(i.PackagingID, depositPackagingId)).ToList())
                 {
