@@ -92,9 +92,9 @@ public partial class BankController : MonoBehaviour
 
         // Calculate total
         float total = amount * _cryptoCurrentPrice;
-        // The proceeds are always rounded up to a whole dollar. For example, 0.5 units at 123.45
-        // give 61.725, which is credited as 62.
-        total = Mathf.Ceil(total);
+        // The proceeds are rounded to the cent, as the dialog shows them. For example, 0.0001
+        // units at 65,432.10 give 6.54321, which is credited as 6.54.
+        total = Mathf.Round(total * 100f) / 100f;
 
         // Handle paper trading sell
         if (isPaperMode)
