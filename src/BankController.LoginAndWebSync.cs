@@ -41,6 +41,24 @@ public partial class BankController : MonoBehaviour
         var path = GetAccountPath(safeName);
         if (File.Exists(path)) { UiBuilders.SetError(_registerError, "That username is already taken."); return; }
 
+        // Check for prior security violations - 5000 penalty for new accounts. It is taken before
+        // the server account is made, so a registration denied for want of it leaves none there.
+        FundingSource? penaltySource = null;
+        if (BankSecurity.HasPriorViolations(Main.AccountsPath))
+        {
+            float REGISTRATION_PENALTY = 5000f;
+            if (GameBalances.TrySpend(REGISTRATION_PENALTY, FundingSource.Cash, "Account Registration Penalty")) penaltySource = FundingSource.Cash;
+            else if (GameBalances.TrySpend(REGISTRATION_PENALTY, FundingSource.Card, "Account Registration Penalty")) penaltySource = FundingSource.Card;
+            bool paid = penaltySource != null;
+            
+            if (!paid)
+            {
+                UiBuilders.SetError(_registerError, $"ACCOUNT REGISTRATION DENIED\n\nPENALTY: $5,000 required due to prior security violation.\nYou need $5,000 in cash or card to create a new account.\n\nInsufficient funds to pay penalty.");
+                return;
+            }
+            ForceGameSave();
+        }
+        
         // Create account with WebAPI integration
         if (_webApiAvailable)
         {
@@ -49,6 +67,8 @@ public partial class BankController : MonoBehaviour
 
             if (!registerResponse.Success)
             {
+                // A penalty taken above goes back where it came from.
+                if (penaltySource != null && GameBalances.TryDeposit(5000f, penaltySource.Value, "Account Registration Penalty Refund")) ForceGameSave();
                 UiBuilders.SetError(_registerError, $"Registration failed: {registerResponse.Error}");
                 DabLogger.Minor(DabLogger.LogModule.BANK, $"WebAPI registration failed: {registerResponse.Error}");
                 return;
@@ -63,22 +83,6 @@ public partial class BankController : MonoBehaviour
             DabLogger.Info(DabLogger.LogModule.BANK, "WebAPI offline - creating local account only");
         }
 
-        // Check for prior security violations - 5000 penalty for new accounts
-        if (BankSecurity.HasPriorViolations(Main.AccountsPath))
-        {
-            float REGISTRATION_PENALTY = 5000f;
-            bool paid = false;
-            if (GameBalances.TrySpend(REGISTRATION_PENALTY, FundingSource.Cash, "Account Registration Penalty")) paid = true;
-            else if (GameBalances.TrySpend(REGISTRATION_PENALTY, FundingSource.Card, "Account Registration Penalty")) paid = true;
-            
-            if (!paid)
-            {
-                UiBuilders.SetError(_registerError, $"ACCOUNT REGISTRATION DENIED\n\nPENALTY: $5,000 required due to prior security violation.\nYou need $5,000 in cash or card to create a new account.\n\nInsufficient funds to pay penalty.");
-                return;
-            }
-            ForceGameSave();
-        }
-        
         var acc = new BankAccountData
         {
             Username = safeName,
