@@ -110,7 +110,7 @@ public partial class Main : MelonMod
                                     continue;
 
                                 // Skip inclined surfaces (legs, corners, edges)
-                                if (hit.normal.y < CustomMenuAvatarScale)
+                                if (hit.normal.y < 0.95f)
                                     continue;
 
                                 // Skip the top surface of the furniture itself (the table top)
