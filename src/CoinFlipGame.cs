@@ -353,9 +353,9 @@ namespace DradeNor
             img.color = new Color(0.8f, 0.2f, 0.2f);
             var btn = closeGo.AddComponent<Button>();
             var proxy = closeGo.AddComponent<ButtonActionProxy>();
-            // Closing tears down the modal before notifying the owner, so _onClose sees
-            // IsModalActive as false.
-            proxy.SetId(ButtonActionProxy.Register(() => { Hide(); _onClose?.Invoke(); }));
+            // Closing settles a flip in the air and cashes out waiting winnings, then tears down
+            // the modal before notifying the owner, so _onClose sees IsModalActive as false.
+            proxy.SetId(ButtonActionProxy.Register(() => { if (_isFlipping) CompleteFlip(); CashOut(); Hide(); _onClose?.Invoke(); }));
             btn.onClick.AddListener(proxy.Invoke);
 
             var xText = _createText.Invoke(closeGo.transform, "X", 20, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);

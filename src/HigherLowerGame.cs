@@ -382,8 +382,9 @@ namespace DradeNor
             var btn = btnGO.AddComponent<Button>();
             var proxy = btnGO.AddComponent<ButtonActionProxy>();
             // Clicks go through ButtonActionProxy and a registered id rather than the lambda
-            // directly. Every button in this class follows the same pattern.
-            proxy.SetId(ButtonActionProxy.Register(() => { Hide(); _onClose?.Invoke(); }));
+            // directly. Every button in this class follows the same pattern. Closing settles a
+            // reveal under way and cashes out waiting winnings first.
+            proxy.SetId(ButtonActionProxy.Register(() => { if (_isRevealing) CompleteReveal(); CashOut(); Hide(); _onClose?.Invoke(); }));
             btn.onClick.AddListener(proxy.Invoke);
             var xt = _createText(btnGO.transform, "X", 20, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);
             SetAnchors(xt.rectTransform, 0, 0, 1, 1);
