@@ -67,8 +67,7 @@ namespace DradeNor
             _font = font;
             _onWin = onWin;
             _onClose = onClose;
-            // LoadData overwrites _lastSpinTime only when a readable file exists. Otherwise the
-            // value from the previous Initialize call stays in place.
+            // LoadData starts from no spin, so a user with no readable file can spin at once.
             LoadData();
         }
 
@@ -738,6 +737,7 @@ namespace DradeNor
                 
                 string userDir = AccountPaths.UserDir(_currentUser);
                 string filePath = AccountPaths.GameFile(userDir, "wheel_data.txt");
+                _lastSpinTime = DateTime.MinValue;
                 if (System.IO.File.Exists(filePath))
                 {
                     string content = System.IO.File.ReadAllText(filePath).Trim();
@@ -748,7 +748,8 @@ namespace DradeNor
             }
             catch (Exception ex)
             {
-                // A load failure is logged as minor, and the previous in-memory time is kept.
+                // A load failure is logged as minor. A file that can't be read counts as no spin, as a
+                // corrupt one does.
                 DabLogger.Minor(DabLogger.LogModule.GAMES, "[DopeBank] Failed to load Wheel data: " + ex.Message);
             }
         }
