@@ -678,7 +678,7 @@ namespace DradeNor
                 
                 // Check for draw condition (0% price change)
                 float priceChange = Math.Abs(pred.PriceAtResolution - pred.PriceAtPrediction);
-                if (priceChange < 0.01f) // Treat a change below one cent as flat price
+                if (priceChange == 0f) // Only an unchanged price is flat, whatever the coin's price
                 {
                     pred.Won = false;
                     
@@ -1465,6 +1465,9 @@ namespace DradeNor
             {
                 var userDir = AccountPaths.UserDir(_currentUser);
                 string filePath = AccountPaths.Crypto24hPrices(userDir);
+                // The snapshot is kept for a day, so a later login finds prices from 24h (or 7d or
+                // 30d) ago in it rather than those of the last fetch.
+                if (File.Exists(filePath) && (DateTime.Now - File.GetLastWriteTime(filePath)).TotalHours < 24) return;
                 var lines = new List<string>();
                 lines.Add($"Timestamp|{DateTime.Now:O}");
                 
@@ -1670,15 +1673,20 @@ namespace DradeNor
             _isFetching = true;
             bool success = false;
             
+            var coinList = string.Join(",", SupportedCoins.Keys);
+            var url = $"{BaseUrl}?fsyms={coinList}&tsyms=USD";
+            // The request runs off the game thread and the coroutine waits for it a frame at a time,
+            // so a slow network doesn't freeze the game. The wait stands outside the try, whose
+            // catch allows no yield; a failed request throws at GetResult inside it.
+            var client = new HttpClient();
+            var send = System.Threading.Tasks.Task.Run(() => client.SendAsync(new HttpRequestMessage(HttpMethod.Get, url)));
+            while (!send.IsCompleted) yield return null;
+            
             try
             {
-                var coinList = string.Join(",", SupportedCoins.Keys);
-                var url = $"{BaseUrl}?fsyms={coinList}&tsyms=USD";
-                
-                using (var client = new HttpClient())
+                using (client)
                 {
-                    var request = new HttpRequestMessage(HttpMethod.Get, url);
-                    var response = client.SendAsync(request).ConfigureAwait(false).GetAwaiter().GetResult();
+                    var response = send.GetAwaiter().GetResult();
                     var content = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     
                     ParsePrices(content);
@@ -1691,7 +1699,7 @@ namespace DradeNor
                             _priceHistory[kvp.Key] = new List<PricePoint>();
                         
                         var history = _priceHistory[kvp.Key];
-                        if (history.Count == 0 || Math.Abs(history[history.Count - 1].Price - kvp.Value) > 0.01f)
+                        if (history.Count == 0 || history[history.Count - 1].Price != kvp.Value)
                         {
                             history.Add(new PricePoint(now, kvp.Value));
                             if (history.Count > MAX_HISTORY)
