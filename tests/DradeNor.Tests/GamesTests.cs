@@ -120,8 +120,18 @@ namespace DradeNor.Tests
             });
 
         [Fact]
-        public void CoinFlipWinPaysOneAndAHalfTimesOnCashOut() =>
+        public void CoinFlipWinPaysOneAndAHalfTimesOnCashOut()
+        {
             Gamble("games_coin", "Coin Flip", "click TAILS", new[] { "click FLIP", "wait 4", "screen", "click OUT!", "wait 0.2" }, s => s.Contains("YOU WIN!") ? 37 : 0, seed: 345678);
+            // Closed mid-flip: the flip settles and a win is cashed out, as the reopened history shows.
+            Gamble("games_coin_x", "Coin Flip", "click TAILS", new[] { "click FLIP", "wait 0.5", "click X", "wait 0.3", "click Coin Flip", "wait 0.5" }, Settled, seed: 345678);
+        }
+
+        static int Settled(string screen)
+        {
+            Assert.True(screen.Contains("+$37") || screen.Contains("-$25"), screen);
+            return screen.Contains("+$37") ? 37 : 0;
+        }
 
         [Fact]
         public void DiceRollOverSevenPaysDouble() =>
@@ -131,8 +141,11 @@ namespace DradeNor.Tests
                 s => { Assert.Contains("OVER 7", s); return s.Contains("YOU WIN!") ? 50 : 0; }, seed: 89012);
 
         [Fact]
-        public void HigherOrLowerWinPaysOneAndAHalfTimesOnCashOut() =>
+        public void HigherOrLowerWinPaysOneAndAHalfTimesOnCashOut()
+        {
             Gamble("games_hilo", "Higher or Lower", "click HIGHER", new[] { "click REVEAL", "wait 4", "screen", "click OUT!", "wait 0.2" }, s => s.Contains("CORRECT!") ? 37 : 0, seed: 123);
+            Gamble("games_hilo_x", "Higher or Lower", "click HIGHER", new[] { "click REVEAL", "wait 0.5", "click X", "wait 0.3", "click Higher or Lower", "wait 0.5" }, Settled, seed: 123);
+        }
 
         // ---------- daily ----------
 
@@ -153,6 +166,12 @@ namespace DradeNor.Tests
             string again = _game.Do("click X", "wait 0.3", "click Wheel of Fortune", "wait 0.3", "click SPIN", "wait 9", "screen");
             Assert.True(again.Contains("Come back later!") || again.Contains("not interactable"), again);
             Assert.Equal(prize, Pending);
+            _game.Do("click X", "wait 0.3");
+            _game.LogOut();
+
+            // Another user, with no spin saved, spins the same day.
+            OpenHub("games_wheel2");
+            Assert.Contains("[SPIN!]", Open("DAILY", "Wheel of Fortune"));
             _game.Do("click X", "wait 0.3");
             _game.LogOut();
         }

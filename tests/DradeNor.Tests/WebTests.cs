@@ -140,6 +140,24 @@ namespace DradeNor.Tests
                 s.Do("click BANK SETTINGS", "click Chat");
                 Assert.Contains("<b>web_chat1</b>", s.Until("hello-from-one"));
                 Assert.Contains("hello-from-one", s.Until("hello-from-one"));
+
+                // After a closed account a registration costs $5,000: given back when the service
+                // refuses the name, and without it the service never hears of the user.
+                using var v = new Start(_game, "violation");
+                string ghost = Path.Combine(v.Folder, "UserData", "DradeNor", "Accounts", "ghost");
+                Directory.CreateDirectory(ghost);
+                File.WriteAllText(Path.Combine(ghost, "ACCOUNT_CLOSED.txt"), "closed");
+                v.Register("web_chat1");
+                var refused = v.Do("screen");
+                Assert.Contains("Registration failed", refused);
+                Assert.Matches(new Regex(@"^ *\$5,000$", RegexOptions.Multiline), refused);   // the cash
+                v.Do("click BACK TO LOGIN");
+                v.Register("web_payer");
+                Assert.Contains("Cash: <color=#21d463>$0", v.Do("screen"));
+                v.Register("web_unpaid");
+                Assert.Contains("ACCOUNT REGISTRATION DENIED", v.Do("screen", "click BACK TO LOGIN"));
+                Assert.Null(User("web_unpaid"));
+                Assert.Contains("Login failed", v.Login("web_unpaid"));
             }
             finally { _game.StopWeb(); }
         }
@@ -262,6 +280,9 @@ namespace DradeNor.Tests
                 Assert.Contains("$9,350.00", s.Do("click Paper Trading", "wait 0.5", "screen"));
                 Assert.Contains("$1,610", s.Do("click Main", "wait 0.5", "screen"));   // 2000 - 650 + 260: the paper buy took nothing
                 Assert.Contains("Holdings: 0.00600000 BTC", s.Do("click PAPER: ON", "wait 0.5", "screen"));
+                // A sale worth 65 cents is credited 65 cents.
+                s.Do("click SELL", "type 0.0000 0.00001", "click CONFIRM SELL", "wait 0.5");
+                Assert.Equal("0.65", File.ReadAllLines(Path.Combine(s.Folder, "UserData", "DradeNor", "Accounts", "web_crypto", "Crypto", "crypto_transactions.txt")).Last().Split('|')[5]);
             }
             finally { _game.StopWeb(); }
         }
@@ -293,6 +314,17 @@ namespace DradeNor.Tests
                 Assert.Contains("No active predictions", screen);
                 Assert.Contains("Winnings Balance: $100.00", screen);
                 Assert.Contains("[Main ($2,000)]", s.Do("click CASH OUT", "wait 0.5", "screen"));
+                // DOGE up by half a cent, from 0.145 to its 0.15, wins the prediction that it goes up.
+                s.Do("click Sym_DOGE", "click ↑ UP", "wait 0.5", "click CLOSE");
+                s.LogOut();
+                File.WriteAllLines(file, File.ReadAllLines(file).Select(l =>
+                {
+                    var p = l.Split('|');
+                    if (p[1] == "DOGE") { p[3] = "0.145"; p[5] = DateTime.Now.AddMinutes(-1).ToString("O"); }
+                    return string.Join("|", p);
+                }));
+                s.Login("web_predict");
+                Assert.Contains("Winnings Balance: $180.00", s.Do("click BANK SETTINGS", "click PRODUCTS", "click Crypto Exchange", "wait 1", "click PREDICTIONS", "wait 0.5", "screen"));
             }
             finally { _game.StopWeb(); }
         }
@@ -360,10 +392,15 @@ namespace DradeNor.Tests
                 _game.Do("click BANK SETTINGS", "click PRODUCTS", "click Crypto Exchange", "wait 1", "click BUY", "type 0.00 650", "click CONFIRM BUY", "wait 0.5", "click X");
                 _game.Login("web_folio");   // notices on; the portfolio's $650 at login is what a move is measured from
                 Edit(d => d["prices"]["BTC"] = 71500.0);
+                // A price snapshot two hours old is kept for a day, through the price update.
+                string snapshot = Path.Combine(_game.UserDir("web_folio"), "Crypto", "crypto_24h_prices.txt");
+                File.WriteAllLines(snapshot, new[] { "Timestamp|" + DateTime.Now.AddHours(-2).ToString("O"), "BTC|50000" });
+                File.SetLastWriteTime(snapshot, DateTime.Now.AddHours(-2));
                 Thread.Sleep(30000);        // the portfolio is checked at most every 30 real seconds
                 int texts = Bank.TextCount;
                 _game.Do("wait 61");        // prices update every minute
                 Assert.Contains("PORTFOLIO UP 📈</b>\nValue: $715.00\nToday: <color=#4CAF7D>+$65.00 (+10.00%)", Bank.Texts(texts));
+                Assert.Contains("BTC|50000", File.ReadAllText(snapshot));
                 _game.LogOut();
                 NetworkSingleton<MoneyManager>.Instance.cashBalance += 1000f;   // the cash the account took, saved back for the tests that reload this save
                 Singleton<SaveManager>.Instance.Save();
