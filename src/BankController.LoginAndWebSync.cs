@@ -43,15 +43,14 @@ public partial class BankController : MonoBehaviour
 
         // Check for prior security violations - 5000 penalty for new accounts. It is taken before
         // the server account is made, so a registration denied for want of it leaves none there.
+        float REGISTRATION_PENALTY = 5000f;
         FundingSource? penaltySource = null;
         if (BankSecurity.HasPriorViolations(Main.AccountsPath))
         {
-            float REGISTRATION_PENALTY = 5000f;
             if (GameBalances.TrySpend(REGISTRATION_PENALTY, FundingSource.Cash, "Account Registration Penalty")) penaltySource = FundingSource.Cash;
             else if (GameBalances.TrySpend(REGISTRATION_PENALTY, FundingSource.Card, "Account Registration Penalty")) penaltySource = FundingSource.Card;
-            bool paid = penaltySource != null;
             
-            if (!paid)
+            if (penaltySource == null)
             {
                 UiBuilders.SetError(_registerError, $"ACCOUNT REGISTRATION DENIED\n\nPENALTY: $5,000 required due to prior security violation.\nYou need $5,000 in cash or card to create a new account.\n\nInsufficient funds to pay penalty.");
                 return;
@@ -68,7 +67,7 @@ public partial class BankController : MonoBehaviour
             if (!registerResponse.Success)
             {
                 // A penalty taken above goes back where it came from.
-                if (penaltySource != null && GameBalances.TryDeposit(5000f, penaltySource.Value, "Account Registration Penalty Refund")) ForceGameSave();
+                if (penaltySource != null && GameBalances.TryDeposit(REGISTRATION_PENALTY, penaltySource.Value, "Account Registration Penalty Refund")) ForceGameSave();
                 UiBuilders.SetError(_registerError, $"Registration failed: {registerResponse.Error}");
                 DabLogger.Minor(DabLogger.LogModule.BANK, $"WebAPI registration failed: {registerResponse.Error}");
                 return;
